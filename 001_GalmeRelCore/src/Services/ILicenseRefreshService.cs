@@ -1,0 +1,12 @@
+namespace GalmeRel.Core.Services;
+
+/// <summary>
+/// Abstrakce pro spuštění obnovy licence.
+/// </summary>
+public interface ILicenseRefreshService
+{
+    /// <summary>
+    /// Obnoví licenci.
+    /// </summary>
+    Task RefreshAsync();
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace GalmeRel.App.Views;
+
+public partial class AuditLogView : UserControl
+{
+    /// <summary>
+    /// Code-behind only builds the XAML; behaviour lives in the bound view model.
+    /// </summary>
+    public AuditLogView() => InitializeComponent();
+}
