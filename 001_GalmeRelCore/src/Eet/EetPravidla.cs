@@ -11,7 +11,7 @@ public static class EetPravidla
 
     /// <summary>Hotovost i platební karta — jediné tržby zakládající povinnost evidence.</summary>
     public static bool PodlehaEet(string? zpusobPlatby, bool eetZapnuto) =>
-        eetZapnuto && ZpusobPlatby.Precti(zpusobPlatby) is PaymentMethod.Cash or PaymentMethod.Card;
+        eetZapnuto && ZpusobPlatby.Precti(zpusobPlatby) is PaymentMethod.Hotove or PaymentMethod.Kartou;
 
     /// <summary>
     /// Pořadové číslo = očištěné číslo dokladu + "/" + ID platby, zkrácené zleva na

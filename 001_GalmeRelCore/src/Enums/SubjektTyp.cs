@@ -33,5 +33,11 @@ public enum SubjektTyp
     PrispevkovaOrganizace = 7,
 
     [Description("Občan (fyzická osoba bez IČO)")]
-    Obcan = 8
+    Obcan = 8,
+
+    [Description("Nadace")]
+    Nadace = 9,
+
+    [Description("Nadační fond")]
+    NadacniFond = 10
 }

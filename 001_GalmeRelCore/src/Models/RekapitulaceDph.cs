@@ -44,5 +44,5 @@ public static class RekapitulaceDph
     /// daňové povinnosti.
     /// </summary>
     public static bool PatriNaDoklad(DphStatus stavPriVystaveni, bool prenesenaDanPovinnost) =>
-        stavPriVystaveni != DphStatus.Neplatce && !prenesenaDanPovinnost;
+        stavPriVystaveni != DphStatus.NePlatceDph && !prenesenaDanPovinnost;
 }

@@ -149,18 +149,18 @@ public static class AresParser
             }
 
             return new AresCompanyInfo(
-                ico: ico,
-                name: name,
-                dic: string.IsNullOrWhiteSpace(dic) ? null : dic,
-                address: address,
-                city: city,
-                psc: string.IsNullOrWhiteSpace(psc) ? null : psc,
-                pravniFormaKod: pravniFormaKod,
-                pravniFormaNazev: PravniFormaLabel(pravniFormaKod),
-                isVatPayer: isVatPayer,
-                dphStav: string.IsNullOrEmpty(dphState) ? null : dphState,
-                datumVzniku: datumVzniku,
-                spisovaZnacka: spisovaZnacka);
+                Ico: ico,
+                Nazev: name,
+                Dic: string.IsNullOrWhiteSpace(dic) ? null : dic,
+                Ulice: address,
+                Mesto: city,
+                Psc: string.IsNullOrWhiteSpace(psc) ? null : psc,
+                PravniFormaKod: pravniFormaKod,
+                PravniFormaNazev: PravniFormaLabel(pravniFormaKod),
+                JePlatceDph: isVatPayer,
+                DphStavRaw: string.IsNullOrEmpty(dphState) ? null : dphState,
+                DatumVzniku: datumVzniku,
+                SpisovaZnacka: spisovaZnacka);
         }
         catch (JsonException)
         {

@@ -120,7 +120,7 @@ public class DocumentTitleService : IDocumentTitleService
 
         return type switch
         {
-            SubjektTyp.FyzickaOsoba => "Fyzická osoba podnikající dle živnostenského zákona, zapsaná v živnostenském rejstříku",
+            SubjektTyp.Osvc => "Fyzická osoba podnikající dle živnostenského zákona, zapsaná v živnostenském rejstříku",
             _ => null
         };
     }

@@ -19,7 +19,7 @@ public class CnbRateService : ICnbRateService
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
-    public async Task<(CnbKurz? Kurz, string? Chyba)> GetRateAsync(string mena, DateTime den,
+    public async Task<(CnbKurz? Kurz, string? Error)> GetRateAsync(string mena, DateTime den,
         CancellationToken ct = default)
     {
         try

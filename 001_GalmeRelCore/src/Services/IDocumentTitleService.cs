@@ -25,20 +25,20 @@ public interface IDocumentTitleService
     /// <summary>
     /// Generuje text pro opravný daňový doklad.
     /// </summary>
-    string GetCorrectionText(string? puvodniCislo, DateTime? puvodniDuzp, string? duvod);
+    string? GetCorrectionText(string? puvodniCislo, DateTime? puvodniDuzp, string? duvod);
 
     /// <summary>
     /// Generuje text pro právní registraci podnikatele.
     /// </summary>
-    string GetLegalRegistrationText(SubjektTyp type, string? rejstrik, string? spisovaZnacka);
+    string? GetLegalRegistrationText(SubjektTyp type, string? rejstrik, string? spisovaZnacka);
 
     /// <summary>
     /// Generuje text pro přenesení daňové povinnosti.
     /// </summary>
-    string GetReverseChargeText(bool isReverseCharge);
+    string? GetReverseChargeText(bool isReverseCharge);
 
     /// <summary>
     /// Generuje prohlášení pro neplátce DPH.
     /// </summary>
-    string GetNonVatPayerDisclaimer(DphStatus status);
+    string? GetNonVatPayerDisclaimer(DphStatus status);
 }

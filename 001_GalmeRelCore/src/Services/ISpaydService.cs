@@ -8,15 +8,15 @@ public interface ISpaydService
     /// <summary>
     /// Vygeneruje SPAYD řetězec.
     /// </summary>
-    string GenerateSpayd(string iban, decimal amount, string? vs, string? ks, string? message, string currencyCode = "CZK");
+    string? GenerateSpayd(string iban, decimal amount, string? vs, string? ks, string? message, string currencyCode = "CZK");
 
     /// <summary>
     /// SPAYD z čísla účtu a kódu banky, není-li zadán IBAN.
     /// </summary>
-    string GenerateSpaydFromAccount(string? ucet, string? kodBanky, string? iban, decimal amount, string? vs, string? ks, string? message, string currencyCode = "CZK");
+    string? GenerateSpaydFromAccount(string? ucet, string? kodBanky, string? iban, decimal amount, string? vs, string? ks, string? message, string currencyCode = "CZK");
 
     /// <summary>
     /// CZ ucet+kodBanky -> IBAN.
     /// </summary>
-    string ConvertToIban(string? ucet, string? kodBanky);
+    string? ConvertToIban(string? ucet, string? kodBanky);
 }

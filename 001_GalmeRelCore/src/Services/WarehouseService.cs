@@ -11,7 +11,7 @@ public class WarehouseService : IWarehouseService
     /// </summary>
     private static Task<T> Throw<T>() => throw new NotImplementedException("Implementace v GalmeRel.Data.");
 
-    public Task<List<SkladZbozi>> GetItemsAsync(string searchText) => Throw<List<SkladZbozi>>();
+    public Task<List<SkladZbozi>> GetItemsAsync(string? searchText) => Throw<List<SkladZbozi>>();
     public Task<SkladZbozi?> GetByIdAsync(int id) => Throw<SkladZbozi?>();
     public Task<List<SkladZbozi>> GetByInvoiceIdAsync(int invoiceId) => Throw<List<SkladZbozi>>();
     public Task<List<Produkt>> GetProductsAsync(string? searchText = null, int? kategorieId = null, ProduktTyp? typ = null) => Throw<List<Produkt>>();
