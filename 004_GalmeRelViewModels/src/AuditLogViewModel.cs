@@ -34,7 +34,7 @@ public partial class AuditLogViewModel : ViewModelBase
         _settingsService = settingsService;
         // Paging calls back into LoadLogsAsync on page changes; the page size of 50 applies only
         // until InitializeAsync reads the stored setting.
-        Paging = new PaginationViewModel(() => LoadLogsAsync(), pageSize: 50);
+        Paging = new PaginationViewModel(() => LoadLogsAsync(), defaultPageSize: 50);
     }
 
     public override async Task InitializeAsync()

@@ -270,7 +270,7 @@ public partial class EetSettingsViewModel : ViewModelBase
             var vysledek = await _eet.OveritSpojeniAsync(nastaveni, string.IsNullOrEmpty(Heslo) ? null : Heslo);
             // Success means either a permitted verification answer or a real registration. Every
             // other result type counts as failure.
-            OvereniUspesne = vysledek.Typ is EetVysledekTyp.PovolenoOvereni or EetVysledekTyp.Evidovano;
+            OvereniUspesne = vysledek.Typ is EetVysledekTyp.OverovaciModOk or EetVysledekTyp.Potvrzeno;
 
             // Odpoved may be null, for example without a reply from the tax office. The summary
             // line is then shown alone.

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GalmeRel.Core.Interfaces;
 using GalmeRel.Core.Services;
 using GalmeRel.ViewModels.Base;
 

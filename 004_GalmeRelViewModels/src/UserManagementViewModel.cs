@@ -21,7 +21,7 @@ public partial class UserManagementViewModel : ViewModelBase
     [ObservableProperty] private string? _editEmail;
     [ObservableProperty] private string _editLogin = string.Empty;
     [ObservableProperty] private string _editPassword = string.Empty;
-    [ObservableProperty] private UserRole _editRole = UserRole.CinitelKonzultant;
+    [ObservableProperty] private UserRole _editRole = UserRole.Ucetni;
     [ObservableProperty] private bool _isResetPasswordVisible;
     [ObservableProperty] private string _newPassword = string.Empty;
 
@@ -38,10 +38,10 @@ public partial class UserManagementViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Neznama is left out of the role picker. Each read builds a new list.
+    /// Every role is offered in the role picker. Each read builds a new list.
     /// </summary>
     public IReadOnlyList<UserRole> RoleValues =>
-        Enum.GetValues<UserRole>().Where(r => r != UserRole.Neznama).ToList();
+        Enum.GetValues<UserRole>().ToList();
 
     public override async Task InitializeAsync()
     {
@@ -81,7 +81,7 @@ public partial class UserManagementViewModel : ViewModelBase
         EditEmail = null;
         EditLogin = string.Empty;
         EditPassword = string.Empty;
-        EditRole = UserRole.CinitelKonzultant;
+        EditRole = UserRole.Ucetni;
         IsEditing = true;
     }
 

@@ -111,7 +111,7 @@ public partial class VatControlStatementViewModel : ViewModelBase
         // Ordering by a bool descending puts true first, so VAT payers and companies registered
         // from a date come before the others, each group sorted by name.
         var firmy = (await _companyService.GetAllAsync())
-            .OrderByDescending(f => f.DphStatus == DphStatus.Platcov || f.DphStatus == DphStatus.RegistrovanOd)
+            .OrderByDescending(f => f.DphStatus == DphStatus.PlatceDph || f.DphStatus == DphStatus.IdentifikovanaOsoba)
             .ThenBy(f => f.Nazev)
             .ToList();
 
@@ -120,7 +120,7 @@ public partial class VatControlStatementViewModel : ViewModelBase
 
         // Preselects the first VAT-registered company, else the first company of any kind. With no
         // companies at all it stays null, and the preview command then only shows a toast.
-        VybranaFirma = firmy.FirstOrDefault(f => f.DphStatus == DphStatus.Platcov || f.DphStatus == DphStatus.RegistrovanOd)
+        VybranaFirma = firmy.FirstOrDefault(f => f.DphStatus == DphStatus.PlatceDph || f.DphStatus == DphStatus.IdentifikovanaOsoba)
                        ?? firmy.FirstOrDefault();
     }
 

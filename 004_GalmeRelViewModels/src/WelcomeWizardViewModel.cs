@@ -142,9 +142,9 @@ public partial class WelcomeWizardViewModel : ViewModelBase
     /// Platce takes precedence, so if both flags are set the status is Platce, not Identifikovana.
     /// </summary>
     public DphStatus EffectiveDphStatus =>
-        JePlatceDph ? DphStatus.Platce :
-        JeIdentifikovanaOsoba ? DphStatus.Identifikovana :
-        DphStatus.Neplatce;
+        JePlatceDph ? DphStatus.PlatceDph :
+        JeIdentifikovanaOsoba ? DphStatus.IdentifikovanaOsoba :
+        DphStatus.NePlatceDph;
 
     [RelayCommand]
     private void Next()
@@ -192,8 +192,8 @@ public partial class WelcomeWizardViewModel : ViewModelBase
                 FakturaCislo = 1,
                 FakturaPo = "",
                 VsTyp = "cislo",
-                ZpusobUcetnictvi = ZpusobUcetnictvi.JednoduchaEvidence,
-                SubjektTyp = SubjektTyp.FyzickaOsoba
+                ZpusobUcetnictvi = ZpusobUcetnictvi.DanovaEvidence,
+                SubjektTyp = SubjektTyp.Osvc
             };
 
             // Detekce typu firmy z názvu
@@ -205,12 +205,12 @@ public partial class WelcomeWizardViewModel : ViewModelBase
                 {
                     // "a.s." is tested first, so a name containing both markers becomes a
                     // joint-stock company.
-                    firma.SubjektTyp = Nazev.Contains("a.s.") ? SubjektTyp.AkciovaSpolecnost : SubjektTyp.SpolecnostSRO;
+                    firma.SubjektTyp = Nazev.Contains("a.s.") ? SubjektTyp.As : SubjektTyp.Sro;
                     firma.ZpusobUcetnictvi = ZpusobUcetnictvi.PodvojneUcetnictvi;
                 }
             }
 
-            if (firma.DphStatus == DphStatus.Platce)
+            if (firma.DphStatus == DphStatus.PlatceDph)
             {
                 // The VAT registration date defaults to the day of setup.
                 firma.DatumRegistraceDph = DateTime.Today;

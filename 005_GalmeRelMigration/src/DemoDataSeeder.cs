@@ -233,7 +233,7 @@ public static class DemoDataSeeder
         cmd.Parameters.AddWithValue("@prijmeni", "Uživatel");
         cmd.Parameters.AddWithValue("@login", "demo");
         cmd.Parameters.AddWithValue("@hash", hash);
-        cmd.Parameters.AddWithValue("@role", (int)GalmeRel.Core.UserRole.User);
+        cmd.Parameters.AddWithValue("@role", (int)GalmeRel.Core.Enums.UserRole.Ucetni);
         cmd.ExecuteNonQuery();
         Console.WriteLine("login: demo / heslo: demo1234");
     }

@@ -17,10 +17,10 @@ public interface IEetService
     /// <summary>
     /// Ulozi nastaveni EET.
     /// </summary>
-    Task UlozitNastaveniAsync(EetNastaveni nastaveni, string noveHeslo);
+    Task UlozitNastaveniAsync(EetNastaveni nastaveni, string? noveHeslo);
 
     /// <summary>Overi spojeni.</summary>
-    Task<EetVysledek> OveritSpojeniAsync(EetNastaveni nastaveni, string heslo, CancellationToken ct = default);
+    Task<EetVysledek> OveritSpojeniAsync(EetNastaveni nastaveni, string? heslo, CancellationToken ct = default);
 
     /// <summary>
     /// Zaradi platbu do fronty EET.
@@ -34,7 +34,7 @@ public interface IEetService
     Task<int> OdeslatCekajiciAsync(CancellationToken ct = default);
 
     /// <summary>Opakovane odeslani zaznamu.</summary>
-    Task<EetTrzbaZaznam> OdeslatZnovuAsync(int zaznamId, CancellationToken ct = default);
+    Task<EetTrzbaZaznam?> OdeslatZnovuAsync(int zaznamId, CancellationToken ct = default);
 
     /// <summary>Zaznamy EET pro vydanou fakturu.</summary>
     Task<List<EetTrzbaZaznam>> GetZaznamyDokladuAsync(int fakturaVydanaId);

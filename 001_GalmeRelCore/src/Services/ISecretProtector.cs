@@ -13,5 +13,5 @@ public interface ISecretProtector
     /// <summary>
     /// Desifruje text.
     /// </summary>
-    string Desifrovat(string sifra);
+    string? Desifrovat(string sifra);
 }

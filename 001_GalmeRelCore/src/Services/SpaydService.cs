@@ -59,7 +59,7 @@ public class SpaydService : ISpaydService
         return s;
     }
 
-    public string? GenerateSpaydFromAccount(string ucet, string kodBanky, string? iban, decimal amount, string? vs, string? ks, string? message, string currencyCode = "CZK")
+    public string? GenerateSpaydFromAccount(string? ucet, string? kodBanky, string? iban, decimal amount, string? vs, string? ks, string? message, string currencyCode = "CZK")
     {
         var iban2 = iban;
         // If the account cannot be converted, the null IBAN makes GenerateSpayd return null as
@@ -76,7 +76,7 @@ public class SpaydService : ISpaydService
     /// with bank code "0800" becomes "CZ" + check digits + "0800000019" + "2000145399". Returns
     /// null for any invalid input.
     /// </summary>
-    public string? ConvertToIban(string ucet, string kodBanky)
+    public string? ConvertToIban(string? ucet, string? kodBanky)
     {
         if (string.IsNullOrWhiteSpace(ucet) || string.IsNullOrWhiteSpace(kodBanky)) return null;
 

@@ -50,7 +50,7 @@ public static class StavFaktury
     /// maže, jinak se ponechá. Ruční stavy se nemění.
     /// </summary>
     public static (string stav, DateTime? datumZaplaceni) PodlePlateb(
-        string stav, DateTime? datumZaplaceni, decimal zaplaceno, decimal castkaSDph, DateTime? datumPlatby)
+        string stav, DateTime? datumZaplaceni, decimal zaplaceno, decimal castkaSDph, DateTime? datumPlatby = null)
     {
         if (!JeOdvozenyZPlateb(stav))
             return (stav, datumZaplaceni);

@@ -15,7 +15,7 @@ public class EfAuthService : IAuthService
 
     public EfAuthService(AppDbContext db) => _db = db;
 
-    public async Task<(Uzivatel? user, string? error)> LoginAsync(string login, string password)
+    public async Task<(Uzivatel? User, string? Error)> LoginAsync(string login, string password)
     {
         var user = await _db.Uzivatele
             .FirstOrDefaultAsync(u => u.Login == login);

@@ -45,7 +45,7 @@ public partial class EfEetService : IEetService
         {
             FirmaInfoId = firmaInfoId,
             Eic = EetPravidla.EicZDic(firma?.Dic),
-            Prostredi = EetProstredi.Overeni,
+            Prostredi = EetProstredi.Playground,
         };
     }
 
@@ -94,7 +94,7 @@ public partial class EfEetService : IEetService
         }
         catch (Exception e)
         {
-            return new EetVysledek(EetVysledekTyp.Chyba, "Certifikát: " + e.Message);
+            return new EetVysledek(EetVysledekTyp.Odmitnuto, "Certifikát: " + e.Message);
         }
 
         using (cert)
@@ -119,7 +119,7 @@ public partial class EfEetService : IEetService
             }
             catch (EetValidaceException e)
             {
-                return new EetVysledek(EetVysledekTyp.Chyba, string.Join(" ", e.Chyby));
+                return new EetVysledek(EetVysledekTyp.Odmitnuto, string.Join(" ", e.Chyby));
             }
         }
     }
@@ -156,7 +156,7 @@ public partial class EfEetService : IEetService
                 PoradCis = EetPravidla.PoradoveCislo(faktura.CisloFaktury, platba.Id),
                 DatTrzby = OkamzikTrzby(platba.DatumZaplaceni, nyni),
                 CelkTrzba = castkaKc ?? 0m,
-                Stav = EetStav.Nova,
+                Stav = EetStav.Ceka,
                 VytvorenoUtc = nyni.UtcDateTime,
             };
             // The settings are non-null here: PodlehaEet was given false for missing settings, and
@@ -192,9 +192,9 @@ public partial class EfEetService : IEetService
         var zaznam = await _db.EetTrzby.FirstOrDefaultAsync(z => z.FakturaVydanaPlatbaId == platbaId);
         // Sent records stay as they are and already cancelled ones need no change; only unsent
         // records can be cancelled.
-        if (zaznam is null || zaznam.Stav == EetStav.Odeslana || zaznam.Stav == EetStav.Zrusena) return;
+        if (zaznam is null || zaznam.Stav == EetStav.Evidovano || zaznam.Stav == EetStav.Zruseno) return;
 
-        zaznam.Stav = EetStav.Zrusena;
+        zaznam.Stav = EetStav.Zruseno;
         // Clearing the retry time keeps the cancelled record out of retry scheduling.
         zaznam.DalsiPokusUtc = null;
         await _db.SaveChangesAsync();
@@ -249,7 +249,7 @@ public partial class EfEetService : IEetService
             // Only the state filter runs in the database; the retry-time check runs in memory on
             // the loaded list.
             var cekajici = (await _db.EetTrzby
-                    .Where(z => z.Stav == EetStav.Nova || z.Stav == EetStav.Offline)
+                    .Where(z => z.Stav == EetStav.Ceka || z.Stav == EetStav.Nedoruceno)
                     .ToListAsync(ct))
                 .Where(z => EetFronta.MaSeOdeslat(z, nyniUtc))
                 .OrderBy(z => z.Id)
@@ -272,7 +272,7 @@ public partial class EfEetService : IEetService
                     if (cert == null)
                         // Certifikát nejde načíst: lhůta opakování běží dál, zpráva je v protokolu.
                         EetFronta.Zpracovat(zaznam, EetFronta.SestavitZpravu(zaznam, Nyni),
-                            new EetVysledek(EetVysledekTyp.ProvozniChyba, chybaCertifikatu), Nyni.UtcDateTime);
+                            new EetVysledek(EetVysledekTyp.Nedoruceno, chybaCertifikatu), Nyni.UtcDateTime);
                     else
                         await OdeslatJedenAsync(zaznam, cert, ct);
 
@@ -296,7 +296,7 @@ public partial class EfEetService : IEetService
         try
         {
             var zaznam = await _db.EetTrzby.FirstOrDefaultAsync(z => z.Id == zaznamId, ct);
-            if (zaznam == null || zaznam.Stav == EetStav.Odeslana) return zaznam; // odeslaná se znovu neodesílá
+            if (zaznam == null || zaznam.Stav == EetStav.Evidovano) return zaznam; // odeslaná se znovu neodesílá
 
             var nastaveni = await _db.EetNastaveni.AsNoTracking().FirstOrDefaultAsync(n => n.FirmaInfoId == zaznam.FirmaInfoId, ct);
             // Company data is copied again so that corrected settings apply to the resend.
@@ -381,7 +381,7 @@ public partial class EfEetService : IEetService
 
     public Task<List<EetTrzbaZaznam>> GetZaznamyDokladuAsync(int fakturaVydanaId) =>
         _db.EetTrzby.AsNoTracking()
-            .Where(z => z.FakturaVydanaId == fakturaVydanaId && z.Stav != EetStav.Zrusena)
+            .Where(z => z.FakturaVydanaId == fakturaVydanaId && z.Stav != EetStav.Zruseno)
             .OrderBy(z => z.Id)
             .ToListAsync();
 
@@ -391,7 +391,7 @@ public partial class EfEetService : IEetService
         // An empty id list returns an empty result without querying the database.
         if (fakturaVydanaIds.Count == 0) return new Dictionary<int, EetStav>();
         var zaznamy = await _db.EetTrzby.AsNoTracking()
-            .Where(z => z.FakturaVydanaId != null && fakturaVydanaIds.Contains(z.FakturaVydanaId.Value) && z.Stav != EetStav.Zrusena)
+            .Where(z => z.FakturaVydanaId != null && fakturaVydanaIds.Contains(z.FakturaVydanaId.Value) && z.Stav != EetStav.Zruseno)
             .Select(z => new { Id = z.FakturaVydanaId!.Value, z.Stav })
             .ToListAsync();
         // Cancelled records are excluded; invoices with no other records do not appear in the
@@ -406,7 +406,7 @@ public partial class EfEetService : IEetService
         // Records past their deadline are selected in memory after the state filter, like the send
         // queue.
         return (await _db.EetTrzby.AsNoTracking()
-                .Where(z => z.Stav == EetStav.Nova || z.Stav == EetStav.Offline)
+                .Where(z => z.Stav == EetStav.Ceka || z.Stav == EetStav.Nedoruceno)
                 .ToListAsync())
             .Where(z => EetFronta.JePoLhute(z, nyniUtc))
             .ToList();

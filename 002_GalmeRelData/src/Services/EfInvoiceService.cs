@@ -398,7 +398,7 @@ public class EfInvoiceService : IInvoiceService
         if (source is null)
             throw new InvalidOperationException($"Vydaná faktura s ID {sourceId} nebyla nalezena.");
 
-        // The copy starts as "Nová" with today's dates and no payments. Its number is assigned
+        // The copy starts unpaid with today's dates and no payments. Its number is assigned
         // from the series in CreateIssuedInvoiceWithNextNumberAsync.
         var copy = new FakturaVydana
         {
@@ -410,7 +410,7 @@ public class EfInvoiceService : IInvoiceService
             UctujeFy = source.UctujeFy,
             KodAdresare = source.KodAdresare,
             Text = source.Text,
-            Stav = "Nová",
+            Stav = StavFaktury.Nezaplaceno,
             CenaCelBezDph = source.CenaCelBezDph,
             CenaCelDph = source.CenaCelDph,
             CenaCelSDph = source.CenaCelSDph,

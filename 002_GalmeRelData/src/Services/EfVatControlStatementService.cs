@@ -44,7 +44,7 @@ public class EfVatControlStatementService : IVatControlStatementService
 
     public async Task<VatControlStatementReport> GenerateAsync(int firmaInfoId,
         VatControlPeriod obdobi,
-        VatControlFilingType typPodani = VatControlFilingType.Standard,
+        VatControlFilingType typPodani = VatControlFilingType.Radne,
         CancellationToken ct = default)
     {
         var firma = await _db.FirmaInfo.FirstOrDefaultAsync(f => f.Id == firmaInfoId, ct);
@@ -59,8 +59,8 @@ public class EfVatControlStatementService : IVatControlStatementService
             Dic = firma.Dic ?? string.Empty,
             KodFinancnihoUradu = firma.KodFinancnihoUradu,
             // „F" = fyzická osoba, "P" = právnická. Rozlišujeme podle typu subjektu firmy.
-            TypDs = firma.SubjektTyp == Core.Enums.SubjektTyp.FyzickaOsoba
-                || firma.SubjektTyp == Core.Enums.SubjektTyp.FyzickaOsobaPodnikajici
+            TypDs = firma.SubjektTyp == Core.Enums.SubjektTyp.Osvc
+                || firma.SubjektTyp == Core.Enums.SubjektTyp.Obcan
                 ? "F" : "P",
             Obdobi = obdobi,
             TypPodani = typPodani,
@@ -70,8 +70,8 @@ public class EfVatControlStatementService : IVatControlStatementService
         // Kontrolní hlášení se podává pouze plátci DPH. Pro neplátce výkaz
         // sice vygenerujeme (uživatel tak aspoň ověří, že žádné DPPD nespadá do období), ale
         // hned zobrazí varování, aby nikdo omylem neodeslal.
-        if (firma.DphStatus != Core.Enums.DphStatus.Platce
-            && firma.DphStatus != Core.Enums.DphStatus.Identifikovana)
+        if (firma.DphStatus != Core.Enums.DphStatus.PlatceDph
+            && firma.DphStatus != Core.Enums.DphStatus.IdentifikovanaOsoba)
         {
             // This only adds a warning and does not stop the statement, so a non-payer still gets
             // a full report.
@@ -612,9 +612,9 @@ public class EfVatControlStatementService : IVatControlStatementService
     /// Mapování typu podání na kód formy v XML (B, O, N).
     private static string MapFilingType(VatControlFilingType t) => t switch
     {
-        VatControlFilingType.Standard => "B",
-        VatControlFilingType.Correction => "O",
-        VatControlFilingType.Zero => "N",
+        VatControlFilingType.Radne => "B",
+        VatControlFilingType.Opravne => "O",
+        VatControlFilingType.Nasledne => "N",
         _ => "B"
     };
 

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace GalmeRel.ViewModels;
+
+public partial class InvoiceLineItemViewModel : ObservableObject
+{
+}

@@ -1,0 +1,7 @@
+using GalmeRel.ViewModels.Base;
+
+namespace GalmeRel.ViewModels;
+
+public partial class InvoiceRecapViewModel : ViewModelBase
+{
+}

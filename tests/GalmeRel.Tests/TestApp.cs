@@ -1,0 +1,88 @@
+using System.Runtime.CompilerServices;
+using GalmeRel.Core.Services;
+using GalmeRel.Data;
+using GalmeRel.Data.Services;
+using GalmeRel.ViewModels;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GalmeRel.Tests;
+
+/// <summary>
+/// The program's services composed as App.xaml.cs composes them, on a fresh SQLite file created
+/// as the program creates it (EnsureCreated, then SchemaUpgrader). Services of the WPF App that
+/// a test needs are added through <c>configure</c>.
+/// </summary>
+public sealed class TestApp : IDisposable
+{
+    public string DbPath { get; } = Path.Combine(TestData.Dir, $"galmerel-{Guid.NewGuid():N}.db");
+    public ServiceProvider Services { get; }
+
+    public TestApp(Action<IServiceCollection>? configure = null)
+    {
+        var services = new ServiceCollection();
+        services.AddDbContext<AppDbContext>(o => o.UseSqlite($"Data Source={DbPath}"), ServiceLifetime.Scoped);
+
+        services.AddSingleton<VatCalculator>();
+        services.AddSingleton<InvoiceNumberGenerator>();
+        services.AddSingleton<PeriodFilter>();
+        services.AddSingleton<IDocumentTitleService, DocumentTitleService>();
+        services.AddSingleton<ISpaydService, SpaydService>();
+        services.AddTransient<IInvoiceService, EfInvoiceService>();
+        services.AddTransient<IPaymentService, EfPaymentService>();
+        services.AddTransient<IAddressBookService, EfAddressBookService>();
+        services.AddTransient<ICompanyService, EfCompanyService>();
+        services.AddTransient<ISettingsService, EfSettingsService>();
+        services.AddTransient<IWarehouseService, EfWarehouseService>();
+        services.AddTransient<IAuditService, EfAuditService>();
+        services.AddTransient<IVatMonitorService, EfVatMonitorService>();
+        services.AddTransient<IVatControlStatementService, EfVatControlStatementService>();
+        services.AddTransient<IPohodaExportService, EfPohodaExportService>();
+        services.AddTransient<IAuthService, EfAuthService>();
+        services.AddTransient<ILicenseService, EfLicenseService>();
+        services.AddSingleton<ICnbRateService, CnbRateService>();
+        services.AddSingleton<Core.Eet.IEetTransport, Core.Eet.HttpEetTransport>();
+        services.AddSingleton<Core.Eet.IEetKlient, Core.Eet.EetKlient>();
+        services.AddTransient<IEetService, EfEetService>();
+
+        foreach (var vm in typeof(MainViewModel).Assembly.GetTypes()
+                     .Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("ViewModel") && t.Namespace == "GalmeRel.ViewModels"))
+            services.AddTransient(vm);
+        services.AddSingleton<Func<CustomerEditDialogViewModel>>(sp => () => sp.GetRequiredService<CustomerEditDialogViewModel>());
+
+        configure?.Invoke(services);
+        Services = services.BuildServiceProvider();
+
+        using var scope = Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        db.Database.EnsureCreated();
+        SchemaUpgrader.Upgrade(db);
+    }
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>A context of its own, e.g. to seed or check rows apart from the services.</summary>
+    public AppDbContext NewDb() =>
+        new(new DbContextOptionsBuilder<AppDbContext>().UseSqlite($"Data Source={DbPath}").Options);
+
+    public void Dispose()
+    {
+        Services.Dispose();
+        SqliteConnection.ClearAllPools();
+        try { File.Delete(DbPath); } catch (IOException) { }
+    }
+}
+
+/// <summary>Keeps the program's data folder (ZAUCTO_DATA_DIR) out of the user's profile.</summary>
+public static class TestData
+{
+    public static string Dir { get; } = Path.Combine(Path.GetTempPath(), "galmerel-tests", Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Dir);
+        Environment.SetEnvironmentVariable("ZAUCTO_DATA_DIR", Dir);
+    }
+}
