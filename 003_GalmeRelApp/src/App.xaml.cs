@@ -123,6 +123,7 @@ public partial class App : Application
         // The factory returns a new transient dialog viewmodel on each call, so every dialog gets
         // fresh state.
         services.AddSingleton<Func<CustomerEditDialogViewModel>>(sp => () => sp.GetRequiredService<CustomerEditDialogViewModel>());
+        services.AddSingleton<Func<PaymentDialogViewModel>>(sp => () => sp.GetRequiredService<PaymentDialogViewModel>());
 
         // Built once, and the static provider is used from every window and background task.
         Services = services.BuildServiceProvider();

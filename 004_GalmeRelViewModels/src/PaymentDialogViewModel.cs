@@ -4,4 +4,6 @@ namespace GalmeRel.ViewModels;
 
 public partial class PaymentDialogViewModel : DialogViewModelBase
 {
+    public int InvoiceId { get; set; }
+    public bool IsIssued { get; set; }
 }

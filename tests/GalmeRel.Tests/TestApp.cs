@@ -50,6 +50,7 @@ public sealed class TestApp : IDisposable
                      .Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("ViewModel") && t.Namespace == "GalmeRel.ViewModels"))
             services.AddTransient(vm);
         services.AddSingleton<Func<CustomerEditDialogViewModel>>(sp => () => sp.GetRequiredService<CustomerEditDialogViewModel>());
+        services.AddSingleton<Func<PaymentDialogViewModel>>(sp => () => sp.GetRequiredService<PaymentDialogViewModel>());
 
         configure?.Invoke(services);
         Services = services.BuildServiceProvider();
