@@ -40,7 +40,8 @@ public partial class App : Application
 
         var services = new ServiceCollection();
 
-        var dbPath = UserDataPaths.MainDb;
+        // Ukázková data (zapnutá z přihlášení) mají vlastní databázi.
+        var dbPath = UserDataPaths.IsDemoMode ? UserDataPaths.DemoDb : UserDataPaths.MainDb;
         services.AddDbContext<AppDbContext>(options =>
             options.UseSqlite($"Data Source={dbPath}"), ServiceLifetime.Scoped);
 

@@ -15,6 +15,24 @@ public static class UserDataPaths
     public static string DemoDb => Combine("GalmeRel_demo.db");
     public static string ProductionDb => Combine("GalmeRel_production.db");
     public static string DbModeMarker => Combine(".db_mode");
+
+    /// <summary>
+    /// Ukázková data zapnutá z přihlášení: DbModeMarker obsahuje "demo" a program při startu
+    /// otevře DemoDb místo MainDb. Nečitelný marker znamená vlastní data. False marker smaže.
+    /// </summary>
+    public static bool IsDemoMode
+    {
+        get
+        {
+            try { return File.Exists(DbModeMarker) && File.ReadAllText(DbModeMarker).Trim() == "demo"; }
+            catch { return false; }
+        }
+        set
+        {
+            if (value) File.WriteAllText(DbModeMarker, "demo");
+            else File.Delete(DbModeMarker);
+        }
+    }
     public static string ThemeMarker => Combine(".theme");
     public static string AppLog => Combine("app.log");
     public static string ErrorLog => Combine("error.log");
