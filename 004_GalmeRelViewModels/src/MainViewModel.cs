@@ -249,6 +249,9 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void NavigateToUsers() => _navigation.NavigateTo<UserManagementViewModel>();
 
+    [RelayCommand]
+    private void NavigateToEetSettings() => _navigation.NavigateTo<EetSettingsViewModel>();
+
     public Func<string?>? OpenLicenseFileAction { get; set; }
     public Action<string>? CopyToClipboardAction { get; set; }
 
@@ -293,6 +296,7 @@ public partial class MainViewModel : ViewModelBase
             VatControlStatementViewModel => "Kontrolní hlášení DPH",
             PohodaExportViewModel => "Pohoda XML export",
             DocumentationViewModel => "Dokumentace",
+            EetSettingsViewModel => "Nastavení EET",
             _ => "GalmeRel"
         };
     }
