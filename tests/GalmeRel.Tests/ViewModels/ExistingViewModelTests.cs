@@ -1,0 +1,177 @@
+using GalmeRel.Core.Entities;
+using GalmeRel.Core.Enums;
+using GalmeRel.Core.Services;
+using GalmeRel.ViewModels;
+
+namespace GalmeRel.Tests.ViewModels;
+
+/// <summary>The jobs of the view models that came with the first commit.</summary>
+public class ExistingViewModelTests
+{
+    private static int Firma(TestApp app, string nazev, DphStatus dph, string? dic = null)
+    {
+        using var db = app.NewDb();
+        var f = new FirmaInfo { Nazev = nazev, DphStatus = dph, Dic = dic };
+        db.FirmaInfo.Add(f);
+        db.SaveChanges();
+        return f.Id;
+    }
+
+    private static string XmlPath() => Path.Combine(TestData.Dir, $"{Guid.NewGuid():N}.xml");
+
+    [Fact]
+    public async Task Audit_log_pages_by_the_saved_page_size_and_filters()
+    {
+        using var app = Vm.App();
+        var audit = app.Get<IAuditService>();
+        for (var i = 0; i < 30; i++)
+            await audit.LogAsync("Test", "Oblast", $"záznam {i}");
+        var settings = app.Get<ISettingsService>();
+        var n = await settings.GetSettingsAsync();
+        n.VychoziPocetZaznamu = 25;
+        await settings.UpdateSettingsAsync(n);
+
+        var vm = app.Get<AuditLogViewModel>();
+        await vm.InitializeAsync();
+        Assert.Equal((25, 30, 2), (vm.Logs.Count, vm.TotalCount, vm.Paging.TotalPages));
+
+        vm.SearchText = "záznam 7";
+        await vm.LoadLogsCommand.ExecuteAsync(null);
+        Assert.Equal("záznam 7", Assert.Single(vm.Logs).Popis);
+
+        await vm.ClearFiltersCommand.ExecuteAsync(null);
+        await vm.Paging.NextPageCommand.ExecuteAsync(null);
+        Assert.Equal((5, 2), (vm.Logs.Count, vm.Paging.CurrentPage));
+    }
+
+    [Fact]
+    public async Task Users_are_created_edited_reset_and_deactivated()
+    {
+        using var app = Vm.App();
+        var auth = app.Get<IAuthService>();
+        var vm = app.Get<UserManagementViewModel>();
+        await vm.InitializeAsync();
+
+        vm.AddUserCommand.Execute(null);
+        (vm.EditJmeno, vm.EditLogin, vm.EditPassword) = ("Eva", "eva", "12345");
+        await vm.SaveUserCommand.ExecuteAsync(null);
+        Assert.True(vm.IsEditing);
+        vm.EditPassword = "tajne123";
+        await vm.SaveUserCommand.ExecuteAsync(null);
+        Assert.Equal(UserRole.Ucetni, Assert.Single(vm.Users).Role);
+
+        vm.SelectedUser = vm.Users[0];
+        vm.EditUserCommand.Execute(null);
+        vm.EditRole = UserRole.Admin;
+        await vm.SaveUserCommand.ExecuteAsync(null);
+        Assert.Equal(UserRole.Admin, (await auth.GetAllUsersAsync()).Single().Role);
+
+        vm.OpenResetPasswordCommand.Execute(null);
+        vm.NewPassword = "nove-heslo";
+        await vm.ConfirmResetPasswordCommand.ExecuteAsync(null);
+        Assert.NotNull((await auth.LoginAsync("eva", "nove-heslo")).User);
+
+        await vm.DeactivateUserCommand.ExecuteAsync(null);
+        Assert.Equal("Účet je deaktivován.", (await auth.LoginAsync("eva", "nove-heslo")).Error);
+    }
+
+    [Fact]
+    public async Task Vat_control_statement_prefers_a_payer_warns_of_missing_data_and_exports_xml()
+    {
+        using var app = Vm.App();
+        Firma(app, "A neplátce", DphStatus.NePlatceDph);
+        Firma(app, "B plátce", DphStatus.PlatceDph);
+        var vm = app.Get<VatControlStatementViewModel>();
+        await vm.InitializeAsync();
+        Assert.Equal("B plátce", vm.VybranaFirma!.Nazev);
+
+        await vm.NactiNahledCommand.ExecuteAsync(null);
+        Assert.True(vm.MaVarovani);
+        Assert.Contains(vm.VarovaniSeznam, w => w.StartsWith("[CHYBI_FINANCNI_URAD]"));
+
+        var path = XmlPath();
+        vm.SaveXmlFileAction = name => name.StartsWith("KH_DPH_") ? path : null;
+        await vm.ExportujXmlCommand.ExecuteAsync(null);
+        Assert.Contains("<DPHKH1", File.ReadAllText(path));
+        Assert.Equal("KH DPH", (await app.Get<IAuditService>().GetLogsAsync()).Single().Oblast);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Pohoda_export_writes_the_ranges_invoices_and_logs_it_unless_cancelled(bool save)
+    {
+        using var app = Vm.App();
+        var firmaId = Firma(app, "Alfa", DphStatus.PlatceDph);
+        using (var db = app.NewDb())
+        {
+            db.FakturyVydane.Add(new FakturaVydana { CisloFaktury = "FV2026001", FirmaInfoId = firmaId, DatumVydani = DateTime.Today });
+            db.SaveChanges();
+        }
+        var vm = app.Get<PohodaExportViewModel>();
+        await vm.InitializeAsync();
+        var path = XmlPath();
+        vm.SaveXmlFileAction = _ => save ? path : "";
+
+        await vm.ExportujCommand.ExecuteAsync(null);
+
+        Assert.Equal(save, File.Exists(path));
+        if (save) Assert.Contains("FV2026001", File.ReadAllText(path));
+        Assert.Equal(save ? 1 : 0, (await app.Get<IAuditService>().GetLogsAsync()).Count);
+    }
+
+    [Fact]
+    public async Task Address_book_fills_from_ares_checks_the_account_and_deletes_only_without_invoices()
+    {
+        using var app = Vm.App();
+        var vm = app.Get<AddressBookViewModel>();
+        await vm.InitializeAsync();
+
+        vm.AddCommand.Execute(null);
+        vm.EditingAddress!.Ico = "25596641";
+        await vm.NacistZAresCommand.ExecuteAsync(null);
+        Assert.Equal(("Alfa s.r.o.", "CZ25596641"), (vm.EditingAddress!.Nazev, vm.EditingAddress.Dic));
+        (vm.EditingAddress.CisloUctu, vm.EditingAddress.KodBanky) = ("19-2000145398", "0800");
+        await vm.SaveCommand.ExecuteAsync(null);
+        Assert.True(vm.IsEditing);
+        vm.EditingAddress.CisloUctu = "19-2000145399";
+        await vm.SaveCommand.ExecuteAsync(null);
+        var adresa = Assert.Single(vm.Addresses);
+        Assert.Same(adresa, vm.SelectedAddress);
+
+        var faktura = new FakturaVydana { CisloFaktury = "1", KodAdresare = adresa.Id };
+        using (var db = app.NewDb())
+        {
+            db.FakturyVydane.Add(faktura);
+            db.SaveChanges();
+        }
+        await vm.DeleteCommand.ExecuteAsync(null);
+        Assert.False(vm.IsDeleteConfirmVisible);
+        await app.Get<IInvoiceService>().DeleteIssuedInvoiceAsync(faktura.Id);
+        await vm.DeleteCommand.ExecuteAsync(null);
+        await vm.ConfirmDeleteCommand.ExecuteAsync(null);
+        Assert.Empty(vm.Addresses);
+    }
+
+    [Theory]
+    [InlineData("25596641", false, SubjektTyp.Sro, ZpusobUcetnictvi.PodvojneUcetnictvi, DphStatus.PlatceDph)]
+    [InlineData("", true, SubjektTyp.Osvc, ZpusobUcetnictvi.DanovaEvidence, DphStatus.IdentifikovanaOsoba)]
+    public async Task Welcome_wizard_creates_the_first_company(string ico, bool identifikovana, SubjektTyp typ, ZpusobUcetnictvi ucetnictvi, DphStatus dph)
+    {
+        using var app = Vm.App();
+        var vm = app.Get<WelcomeWizardViewModel>();
+        var finished = 0;
+        vm.OnFinishedAction = () => finished++;
+        vm.Ico = ico;
+        if (ico != "") await vm.LookupAresCommand.ExecuteAsync(null);
+        else vm.Nazev = "Jan Novák";
+        vm.JeIdentifikovanaOsoba = identifikovana;
+
+        await vm.FinishCommand.ExecuteAsync(null);
+
+        Assert.Equal(1, finished);
+        var firma = Assert.Single(await app.Get<ICompanyService>().GetAllAsync());
+        Assert.Equal((typ, ucetnictvi, dph), (firma.SubjektTyp, firma.ZpusobUcetnictvi, firma.DphStatus));
+        Assert.Equal(dph == DphStatus.PlatceDph ? DateTime.Today : null, firma.DatumRegistraceDph);
+    }
+}
