@@ -18,7 +18,7 @@ public static class UserDataPaths
 
     /// <summary>
     /// Ukázková data zapnutá z přihlášení: DbModeMarker obsahuje "demo" a program při startu
-    /// otevře DemoDb místo MainDb. Nečitelný marker znamená vlastní data. False marker smaže.
+    /// otevře DemoDb místo MainDb. Nečitelný marker znamená vlastní data; nastavení false marker smaže.
     /// </summary>
     public static bool IsDemoMode
     {
