@@ -1,0 +1,122 @@
+using GalmeRel.Core.Entities;
+using GalmeRel.Core.Enums;
+using GalmeRel.Core.Services;
+using GalmeRel.ViewModels;
+using Microsoft.EntityFrameworkCore;
+
+namespace GalmeRel.Tests.ViewModels.Faktury;
+
+public class InvoiceEditorViewModelTests
+{
+    [Fact]
+    public async Task Creates_an_issued_invoice_edits_it_and_makes_a_credit_note_from_it()
+    {
+        using var app = Faktury.Start();
+        Faktury.Seed(app);
+        var nav = app.Get<INavigationService>();
+
+        var ed = await Faktury.NovaFakturaAsync(app);
+        Assert.Equal("FV6", ed.CisloFaktury);
+        Assert.Equal((299.99m, 54.00m, 353.99m), (ed.CenaCelBezDph, ed.CenaCelDph, ed.CenaCelSDph));
+        await ed.SaveCommand.ExecuteAsync(null);
+        Assert.Null(ed.ErrorMessage);
+
+        int id;
+        using (var db = app.NewDb())
+        {
+            var f = db.FakturyVydane.Include(x => x.Polozky).Single();
+            id = f.Id;
+            Assert.Equal(("FV6", "6", "Zjednodušený daňový doklad", StavFaktury.Nezaplaceno),
+                (f.CisloFaktury, f.VariabilniSymbol, f.DokladTyp, f.Stav));
+            Assert.Equal((299.99m, 54.00m, 353.99m), (f.CenaCelBezDph, f.CenaCelDph, f.CenaCelSDph));
+            Assert.Equal([(200m, 42m, 242m), (99.99m, 12.00m, 111.99m)],
+                f.Polozky.OrderBy(p => p.Id).Select(p => (p.CelkemBez, p.CelkemDph, p.CelkemS)));
+            Assert.Equal(6, db.FirmaInfo.Single().FakturaCislo);
+        }
+
+        // Edit from the dashboard the editor returned to.
+        var dashboard = Assert.IsType<DashboardViewModel>(nav.CurrentView);
+        await dashboard.InitializeAsync();
+        dashboard.SelectedIssuedInvoice = Assert.Single(dashboard.IssuedInvoices);
+        dashboard.EditInvoiceCommand.Execute(null);
+        var edit = Assert.IsType<InvoiceEditorViewModel>(nav.CurrentView);
+        await edit.InitializeAsync();
+        Assert.Equal(("FV6", 2, "Zákazník a.s."), (edit.CisloFaktury, edit.LineItems.Count, edit.Zakaznik?.Nazev));
+        edit.LineItems[0].MjMnozstvi = 3;
+        await edit.SaveCommand.ExecuteAsync(null);
+        Assert.Null(edit.ErrorMessage);
+
+        dashboard = Assert.IsType<DashboardViewModel>(nav.CurrentView);
+        await dashboard.InitializeAsync();
+        dashboard.SelectedIssuedInvoice = Assert.Single(dashboard.IssuedInvoices);
+        dashboard.CreateCreditNoteCommand.Execute(null);
+        var dobropis = Assert.IsType<InvoiceEditorViewModel>(nav.CurrentView);
+        await dobropis.InitializeAsync();
+        dobropis.DuvodOpravy = "Vrácení zboží";
+        await dobropis.SaveCommand.ExecuteAsync(null);
+        Assert.Null(dobropis.ErrorMessage);
+
+        using (var db = app.NewDb())
+        {
+            var f = db.FakturyVydane.Include(x => x.Polozky).Single(x => x.Id == id);
+            Assert.Equal(("FV6", 399.99m, 75.00m, 474.99m, 2), (f.CisloFaktury, f.CenaCelBezDph, f.CenaCelDph, f.CenaCelSDph, f.Polozky.Count));
+            var d = db.FakturyVydane.Single(x => x.PuvodniDokladId == id);
+            Assert.Equal(("FV7", -474.99m, -75.00m, "Dobropis - opravný daňový doklad", "Vrácení zboží"),
+                (d.CisloFaktury, d.CenaCelSDph, d.CenaCelDph, d.DokladTyp, d.DuvodOpravy));
+        }
+    }
+
+    [Theory]
+    [InlineData(false, true, "Vyberte odběratele.")]
+    [InlineData(true, false, "Doklad musí mít alespoň jednu položku.")]
+    public async Task Refuses_an_invoice_without_customer_or_lines(bool zakaznik, bool polozka, string hlaska)
+    {
+        using var app = Faktury.Start();
+        var seed = Faktury.Seed(app);
+        var ed = app.Get<InvoiceEditorViewModel>();
+        await ed.InitializeAsync();
+        if (zakaznik) ed.Zakaznik = seed.Zakaznik;
+        if (polozka) ed.AddLineItemCommand.Execute(null);
+
+        await ed.SaveCommand.ExecuteAsync(null);
+
+        Assert.Equal(hlaska, ed.ErrorMessage);
+        using var db = app.NewDb();
+        Assert.Empty(db.FakturyVydane);
+    }
+
+    [Theory]
+    [InlineData(InvoiceEditorMode.Nova, false)]
+    [InlineData(InvoiceEditorMode.Zalohova, true)]
+    public async Task Without_licence_past_the_free_tier_refuses_taxable_invoices_not_advances(InvoiceEditorMode mode, bool ulozeno)
+    {
+        using var app = Faktury.Start();
+        var (firma, zakaznik) = Faktury.Seed(app);
+        var vydane = Enumerable.Range(1, 25).Select(i => new FakturaVydana
+        {
+            CisloFaktury = $"F{i}", FirmaInfoId = firma.Id, KodAdresare = zakaznik.Id, DatumVydani = DateTime.Today,
+            Stav = StavFaktury.Nezaplaceno, Polozky = { new SkladZbozi { NazevZbozi = "Práce", MjMnozstvi = 1, MjCenaBez = 10 } }
+        }).ToList();
+        using (var db = app.NewDb())
+        {
+            db.AddRange(vydane);
+            db.SaveChanges();
+        }
+        var ed = app.Get<InvoiceEditorViewModel>();
+        (ed.Mode, ed.SourceInvoiceId) = (mode, vydane[0].Id);
+        await ed.InitializeAsync();
+        if (mode == InvoiceEditorMode.Nova)
+        {
+            ed.Zakaznik = zakaznik;
+            ed.AddLineItemCommand.Execute(null);
+        }
+
+        await ed.SaveCommand.ExecuteAsync(null);
+
+        using var check = app.NewDb();
+        Assert.Equal(ulozeno ? 26 : 25, check.FakturyVydane.Count());
+        Assert.Equal(ulozeno ? null : "Bezplatná verze umožňuje vystavit 25 faktur za rok. Pro další doklady aktivujte licenci.",
+            ed.ErrorMessage);
+        if (ulozeno) Assert.Equal("Zálohová faktura", check.FakturyVydane.OrderBy(f => f.Id).Last().DokladTyp);
+    }
+}
