@@ -36,6 +36,7 @@ public sealed class TestApp : IDisposable
         services.AddTransient<ISettingsService, EfSettingsService>();
         services.AddTransient<IWarehouseService, EfWarehouseService>();
         services.AddTransient<IAuditService, EfAuditService>();
+        services.AddTransient<IBankImportService, EfBankImportService>();
         services.AddTransient<IVatMonitorService, EfVatMonitorService>();
         services.AddTransient<IVatControlStatementService, EfVatControlStatementService>();
         services.AddTransient<IPohodaExportService, EfPohodaExportService>();
