@@ -111,11 +111,11 @@ public class DocumentTitleService : IDocumentTitleService
         {
             var registerType = type switch
             {
-                SubjektTyp.Spolek => "spolkovém rejstříku",
-                SubjektTyp.Nadace or SubjektTyp.NadacniFond => "veřejném rejstříku",
-                _ => "obchodním rejstříku"
+                SubjektTyp.Spolek => "ve spolkovém rejstříku",
+                SubjektTyp.Nadace or SubjektTyp.NadacniFond => "ve veřejném rejstříku",
+                _ => "v obchodním rejstříku"
             };
-            return $"Zapsáno v {registerType} vedeném {rejstrik}, sp. zn. {spisovaZnacka}";
+            return $"Zapsáno {registerType} vedeném {rejstrik}, sp. zn. {spisovaZnacka}";
         }
 
         return type switch
