@@ -21,7 +21,7 @@ public class HttpAresLookupService : IAresLookupService
 
     public bool IsValidIco(string ico) => AresParser.IsValidIco(ico);
 
-    public async Task<(AresCompanyInfo? Data, string? Error)> LookupAsync(string ico, CancellationToken ct = default)
+    public async Task<(AresCompanyInfo? Info, string? Error)> LookupAsync(string ico, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(ico))
             return (null, "Zadejte IČO.");

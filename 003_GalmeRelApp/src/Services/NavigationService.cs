@@ -95,6 +95,7 @@ public class NavigationService : INavigationService
         if (_currentView != null)
         {
             _history.Push(_currentView);
+            TrimHistory();
         }
 
         var viewModel = _serviceProvider.GetRequiredService<TViewModel>();
@@ -108,6 +109,7 @@ public class NavigationService : INavigationService
         if (_currentView != null)
         {
             _history.Push(_currentView);
+            TrimHistory();
         }
 
         var viewModel = _serviceProvider.GetRequiredService<TViewModel>();

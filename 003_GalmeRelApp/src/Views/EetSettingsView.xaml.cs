@@ -14,8 +14,22 @@ public partial class EetSettingsView : UserControl
         DataContextChanged += (_, e) =>
         {
             if (e.NewValue is EetSettingsViewModel vm)
+            {
                 vm.BrowseCertificateAction = VybratCertifikat;
+                // PasswordBox.Password cannot be data-bound: the view model's clearing of Heslo
+                // (after saving, on a company change) is mirrored into the box.
+                vm.PropertyChanged += (_, a) =>
+                {
+                    if (a.PropertyName == nameof(vm.Heslo) && vm.Heslo.Length == 0) HesloBox.Clear();
+                };
+            }
         };
+    }
+
+    private void HesloBox_PasswordChanged(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (DataContext is EetSettingsViewModel vm)
+            vm.Heslo = HesloBox.Password;
     }
 
     private static string? VybratCertifikat()

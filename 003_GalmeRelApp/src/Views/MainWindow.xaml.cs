@@ -9,14 +9,8 @@ public partial class MainWindow : Window
 {
     public MainWindow()
     {
+        // App sets the DataContext and navigates to the dashboard.
         InitializeComponent();
-
-        // The view model is resolved from the application's service provider, so App.Services must
-        // be built before this window is constructed.
-        DataContext = App.Services.GetRequiredService<MainViewModel>();
-
-        // Pri startu spustime navigaci do dashboardu.
-        ((MainViewModel)DataContext).NavigateToDashboardCommand.Execute(null);
     }
 
     /// <summary>
