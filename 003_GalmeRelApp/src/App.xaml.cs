@@ -301,6 +301,7 @@ public partial class App : Application
         };
 
         var mainWindow = new MainWindow { DataContext = mainVm };
+        Current.MainWindow = mainWindow; // owner of the report dialog; the login window closes
 
         // Navigate to dashboard
         var navService = Services.GetRequiredService<INavigationService>();
