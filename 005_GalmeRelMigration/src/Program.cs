@@ -68,7 +68,7 @@ public static class Program
     public static int RunDemoSeed(string dbPath)
     {
         PripravSchema(dbPath);
-        using var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbPath }.ToString());
+        using var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbPath, Pooling = false }.ToString());
         conn.Open();
         DemoDataSeeder.SeedDemoData(conn);
         return 0;
@@ -77,7 +77,7 @@ public static class Program
     /// <summary>Schéma jako při startu aplikace: EnsureCreated, pak SchemaUpgrader. Vrací EF model.</summary>
     private static IModel PripravSchema(string dbPath)
     {
-        using var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlite($"Data Source={dbPath}").Options);
+        using var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseSqlite($"Data Source={dbPath};Pooling=False").Options);
         db.Database.EnsureCreated();
         SchemaUpgrader.Upgrade(db);
         return db.Model;
