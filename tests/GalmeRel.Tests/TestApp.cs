@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using GalmeRel.App.Services;
 using GalmeRel.Core.Services;
 using GalmeRel.Data;
 using GalmeRel.Data.Services;
@@ -10,17 +11,19 @@ using Microsoft.Extensions.DependencyInjection;
 namespace GalmeRel.Tests;
 
 /// <summary>
-/// The program's services composed as App.xaml.cs composes them, on a fresh SQLite file created
-/// as the program creates it (EnsureCreated, then SchemaUpgrader). Services of the WPF App that
-/// a test needs are added through <c>configure</c>.
+/// The program's services composed as App.xaml.cs composes them, the App's own included, on a
+/// fresh SQLite file created as the program creates it (EnsureCreated, then SchemaUpgrader).
+/// Doubles (Doubles.cs) stand only for DPAPI and the outside servers; <c>configure</c> may
+/// replace a service.
 /// </summary>
 public sealed class TestApp : IDisposable
 {
-    public string DbPath { get; } = Path.Combine(TestData.Dir, $"galmerel-{Guid.NewGuid():N}.db");
+    public string DbPath { get; }
     public ServiceProvider Services { get; }
 
-    public TestApp(Action<IServiceCollection>? configure = null)
+    public TestApp(Action<IServiceCollection>? configure = null, string? dbPath = null)
     {
+        DbPath = dbPath ?? Path.Combine(TestData.Dir, $"galmerel-{Guid.NewGuid():N}.db");
         var services = new ServiceCollection();
         services.AddDbContext<AppDbContext>(o => o.UseSqlite($"Data Source={DbPath}"), ServiceLifetime.Scoped);
 
@@ -29,6 +32,7 @@ public sealed class TestApp : IDisposable
         services.AddSingleton<PeriodFilter>();
         services.AddSingleton<IDocumentTitleService, DocumentTitleService>();
         services.AddSingleton<ISpaydService, SpaydService>();
+        services.AddSingleton<IQrCodeService, QrCodeService>();
         services.AddTransient<IInvoiceService, EfInvoiceService>();
         services.AddTransient<IPaymentService, EfPaymentService>();
         services.AddTransient<IAddressBookService, EfAddressBookService>();
@@ -40,12 +44,23 @@ public sealed class TestApp : IDisposable
         services.AddTransient<IVatMonitorService, EfVatMonitorService>();
         services.AddTransient<IVatControlStatementService, EfVatControlStatementService>();
         services.AddTransient<IPohodaExportService, EfPohodaExportService>();
+        services.AddSingleton<IBackupService, SqliteBackupService>();
+        services.AddTransient<IOnlineLicenseService, OnlineLicenseService>();
+        services.AddTransient<ILicenseRefreshService, OnlineLicenseService>();
         services.AddTransient<IAuthService, EfAuthService>();
         services.AddTransient<ILicenseService, EfLicenseService>();
+        services.AddSingleton<IMigrationService, DesktopMigrationService>();
+        services.AddSingleton<IUpdateService, HttpUpdateService>();
+        services.AddSingleton<IAdsService, HttpAdsService>();
+        services.AddSingleton<IAresLookupService, TestAres>();
         services.AddSingleton<ICnbRateService, CnbRateService>();
         services.AddSingleton<Core.Eet.IEetTransport, Core.Eet.HttpEetTransport>();
         services.AddSingleton<Core.Eet.IEetKlient, Core.Eet.EetKlient>();
+        services.AddSingleton<ISecretProtector, TestProtector>();
+        services.AddSingleton<EetFrontaWorker>();
+        services.AddSingleton<IEetFrontaSignal>(sp => sp.GetRequiredService<EetFrontaWorker>());
         services.AddTransient<IEetService, EfEetService>();
+        services.AddSingleton<INavigationService, NavigationService>();
 
         foreach (var vm in typeof(MainViewModel).Assembly.GetTypes()
                      .Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("ViewModel") && t.Namespace == "GalmeRel.ViewModels"))
@@ -60,6 +75,14 @@ public sealed class TestApp : IDisposable
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         db.Database.EnsureCreated();
         SchemaUpgrader.Upgrade(db);
+    }
+
+    /// <summary>On the program's own database (UserDataPaths.MainDb), which backups, restore and import work on; no backups of other tests.</summary>
+    public static TestApp OnMainDb()
+    {
+        foreach (var f in Directory.GetFiles(UserDataPaths.BackupsDir)) File.Delete(f);
+        File.Delete(UserDataPaths.MainDb);
+        return new(dbPath: UserDataPaths.MainDb);
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();

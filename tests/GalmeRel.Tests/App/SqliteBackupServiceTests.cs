@@ -1,53 +1,36 @@
-using GalmeRel.App.Services;
 using GalmeRel.Core.Entities;
 using GalmeRel.Core.Services;
-using GalmeRel.Data;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
+using GalmeRel.Tests.Migration;
+using GalmeRel.ViewModels;
 
 namespace GalmeRel.Tests.App;
 
 /// <summary>The backup service works on the program's own database (UserDataPaths.MainDb).</summary>
-public class SqliteBackupServiceTests
+[Collection(nameof(KonzoleKolekce))]
+public sealed class SqliteBackupServiceTests : IDisposable
 {
-    private static AppDbContext MainDb() =>
-        new(new DbContextOptionsBuilder<AppDbContext>().UseSqlite($"Data Source={UserDataPaths.MainDb}").Options);
+    private readonly TestApp _app = TestApp.OnMainDb();
 
-    private static SqliteBackupService Service()
-    {
-        var services = new ServiceCollection();
-        services.AddDbContext<AppDbContext>(o => o.UseSqlite($"Data Source={UserDataPaths.MainDb}"), ServiceLifetime.Scoped);
-        return new SqliteBackupService(services.BuildServiceProvider());
-    }
+    private IBackupService Service() => _app.Get<IBackupService>();
 
-    private static void Reset()
+    private string[] Firmy()
     {
-        SqliteConnection.ClearAllPools();
-        foreach (var f in Directory.GetFiles(UserDataPaths.BackupsDir)) File.Delete(f);
-        File.Delete(UserDataPaths.MainDb);
-        using var db = MainDb();
-        db.Database.EnsureCreated();
-        SchemaUpgrader.Upgrade(db);
-    }
-
-    private static string[] Firmy()
-    {
-        using var db = MainDb();
+        using var db = _app.NewDb();
         return db.FirmaInfo.Select(f => f.Nazev!).OrderBy(n => n).ToArray();
     }
 
-    private static void PridejFirmu(string nazev)
+    private void PridejFirmu(string nazev)
     {
-        using var db = MainDb();
+        using var db = _app.NewDb();
         db.FirmaInfo.Add(new FirmaInfo { Nazev = nazev });
         db.SaveChanges();
     }
 
+    public void Dispose() => _app.Dispose();
+
     [Fact]
     public async Task Backup_is_listed_and_restore_brings_back_its_data_after_a_safety_backup()
     {
-        Reset();
         var service = Service();
         PridejFirmu("Alfa");
 
@@ -69,7 +52,6 @@ public class SqliteBackupServiceTests
     [Fact]
     public async Task Restore_refuses_a_damaged_backup_and_leaves_the_database()
     {
-        Reset();
         var service = Service();
         PridejFirmu("Alfa");
         var vadna = Path.Combine(UserDataPaths.BackupsDir, "zaucto-backup-2020-01-01-000000-manual.zip");
@@ -86,7 +68,6 @@ public class SqliteBackupServiceTests
     [Fact]
     public async Task New_backup_rotates_old_backups_of_the_program_only()
     {
-        Reset();
         var dir = UserDataPaths.BackupsDir;
         string Stara(string jmeno, DateTime cas)
         {
@@ -110,5 +91,32 @@ public class SqliteBackupServiceTests
         Assert.False(File.Exists(starsi));
         Assert.False(File.Exists(pred20dny));
         Assert.False(File.Exists(predRokem));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Settings_create_and_list_a_backup_and_restore_it_after_the_question_with_the_counts(bool confirmed)
+    {
+        await _app.Get<SettingsViewModel>().CreateBackupCommand.ExecuteAsync(null);
+        var migrace = _app.Get<IMigrationService>();
+        migrace.RunDemoSeed(UserDataPaths.MainDb);
+        var calls = new List<string>();
+        var vm = _app.Get<SettingsViewModel>();
+        vm.ConfirmRestoreAction = msg =>
+        {
+            calls.Add("confirm " + (msg.Contains("9 vydaných") && msg.Contains("5 přijatých") && msg.Contains("10 adres")));
+            return confirmed;
+        };
+        vm.ReleaseDatabaseAction = () => calls.Add("release");
+        vm.AfterRestoreRestartAction = () => calls.Add("restart");
+        await vm.LoadBackupsCommand.ExecuteAsync(null);
+        vm.SelectedBackup = Assert.Single(vm.Backups);
+        Assert.Equal("manual", vm.SelectedBackup.Reason);
+
+        await vm.RestoreBackupCommand.ExecuteAsync(null);
+
+        Assert.Equal(confirmed ? ["confirm True", "release", "restart"] : ["confirm True"], calls);
+        Assert.Equal(confirmed, (await migrace.SpocitejDataKNahrazeniAsync(UserDataPaths.MainDb)).JePrazdna);
     }
 }

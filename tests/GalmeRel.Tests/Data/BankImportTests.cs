@@ -19,7 +19,7 @@ public class BankImportTests
     [Fact]
     public async Task Vypis_se_rozebere_sparuje_a_potvrzene_platby_zaplati_faktury()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var firma = Sestava.Firma(app);
         var f1 = Sestava.Vydana(app, firma, "FV1", 1210m, vs: "1");
         var f2 = Sestava.Vydana(app, firma, "FV2", 500m, vs: "2");
@@ -77,7 +77,7 @@ public class BankImportTests
         "\"2\";\"10.09.2026\";\"1 234,50\";\"CZK\";\"123456789\";\"ODBĚRATEL s.r.o.\";\"0100\";\"2026001\";\"za FV\"\n")]
     public async Task Vypis_kazde_banky_se_rozebere(BankFormat format, bool cp1250, string obsah)
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
 
         var t = await app.Get<IBankImportService>().ParseCsvAsync(Soubor(obsah, cp1250), format);
 
@@ -91,7 +91,7 @@ public class BankImportTests
     [Fact]
     public async Task Soubor_jine_banky_se_odmitne()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         await Assert.ThrowsAsync<FormatException>(() => app.Get<IBankImportService>()
             .ParseCsvAsync(Soubor("Datum;Objem\n10.09.2026;100,00\n"), BankFormat.Kb));
     }
@@ -99,7 +99,7 @@ public class BankImportTests
     [Fact]
     public async Task Parovani_bere_jen_nezaplacene_faktury_firmy_podle_vs_a_zbyvajici_castky()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var firma = Sestava.Firma(app);
         var jina = Sestava.Firma(app, "87654321");
         var castecna = Sestava.Vydana(app, firma, "FV10", 1000m, vs: "10");

@@ -11,7 +11,7 @@ public class InvoiceTests
     [Fact]
     public async Task Vydane_faktury_cislovani_uprava_storno_kopie_filtry_a_strankovani()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var firma = Sestava.Firma(app);
         var jina = Sestava.Firma(app, "87654321");
         var odberatel = Sestava.Adresa(app, "Žluťoučký kůň s.r.o.");
@@ -69,7 +69,7 @@ public class InvoiceTests
     [Fact]
     public async Task Prijate_faktury_zalozeni_uprava_a_filtr()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var firma = Sestava.Firma(app);
         var dodavatel = Sestava.Adresa(app, "Dodavatel Brno");
         var svc = app.Get<IInvoiceService>();
@@ -97,7 +97,7 @@ public class InvoiceTests
     [Fact]
     public async Task Platby_urcuji_stav_a_datum_zaplaceni()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var firma = Sestava.Firma(app);
         var f = Sestava.Vydana(app, firma, "FV1", 1000m);
         var pay = app.Get<IPaymentService>();
@@ -135,7 +135,7 @@ public class InvoiceTests
     [InlineData(1000, StavFaktury.ZalohovaFaktura, new double[] { 1000 }, StavFaktury.ZalohovaFaktura)]
     public async Task Stav_podle_soucetu_plateb(decimal castka, string stav, double[] platby, string ocekavany)
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var f = Sestava.Vydana(app, Sestava.Firma(app), "FV1", castka, stav: stav);
         foreach (var p in platby)
             await app.Get<IPaymentService>().RecordIssuedPaymentAsync(f.Id, (decimal)p, Leden);
@@ -145,7 +145,7 @@ public class InvoiceTests
     [Fact]
     public async Task Zmena_castky_prepocita_stav_a_storno_uprava_nevrati()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var firma = Sestava.Firma(app);
         var f = Sestava.Vydana(app, firma, "FV1", 1000m);
         var svc = app.Get<IInvoiceService>();

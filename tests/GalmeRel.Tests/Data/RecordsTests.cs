@@ -10,7 +10,7 @@ public class RecordsTests
     [Fact]
     public async Task Adresar_zalozeni_hledani_uprava_a_smazani()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var svc = app.Get<IAddressBookService>();
         Assert.Equal(1, await svc.GetNextIdAsync());
         var a = await svc.CreateAsync(new Adresar { Nazev = "Čížek a syn", Mesto = "Plzeň", Ico = "11111111" });
@@ -38,7 +38,7 @@ public class RecordsTests
     [Fact]
     public async Task Auditni_log_zapis_hledani_obdobi_a_uklid()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var svc = app.Get<IAuditService>();
         await svc.LogAsync("Vytvoření", "Faktura", "Faktura FV1 vystavena", "Firma A", 7);
         await svc.LogAsync("Smazání", "Adresář", "Kontakt odstraněn");
@@ -65,7 +65,7 @@ public class RecordsTests
     [Fact]
     public async Task Nastaveni_a_sazby_dph()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var svc = app.Get<ISettingsService>();
         var n = await svc.GetSettingsAsync();
         Assert.Equal((14, "ks", 21), (n.DnuSplatnosti, n.MernaJednotka, n.Dph1));
@@ -92,7 +92,7 @@ public class RecordsTests
     [Fact]
     public async Task Sklad_produkty_kategorie_prijem_vydej_a_statistiky()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var svc = app.Get<IWarehouseService>();
         var kat = await svc.CreateCategoryAsync(new Kategorie { Nazev = "Spojovací materiál" });
         var sroub = await svc.CreateProductAsync(new Produkt { Nazev = "Šroub M6", KategorieId = kat.Id, NakupniCena = 2m, MinimalniMnozstvi = 10 });
@@ -126,7 +126,7 @@ public class RecordsTests
     [Fact]
     public async Task Firmy_zalozeni_aktualni_hledani_uprava_a_smazani()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var svc = app.Get<ICompanyService>();
         Assert.Null(await svc.GetCurrentAsync());
         var prvni = await svc.CreateAsync(new FirmaInfo { Nazev = "Zeta s.r.o.", Ico = "11111111" });

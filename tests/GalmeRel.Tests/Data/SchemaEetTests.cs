@@ -15,7 +15,7 @@ public class SchemaEetTests
     [Fact]
     public async Task Starsi_databaze_dostane_chybejici_sloupce_a_tabulky()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         using (var db = app.NewDb())
         {
             db.Database.ExecuteSqlRaw("DROP TABLE EetTrzby; ALTER TABLE FakturyVydane DROP COLUMN DuvodOpravy; " +
@@ -50,7 +50,7 @@ public class SchemaEetTests
     private static async Task<(TestApp, int, IEetService, TestEetTransport)> Eet(string odpoved)
     {
         var transport = new TestEetTransport(string.Format(Obalka, odpoved));
-        var app = Sestava.App(s => s.AddSingleton<IEetTransport>(transport));
+        var app = new TestApp(s => s.AddSingleton<IEetTransport>(transport));
         var firma = Sestava.Firma(app);
         var eet = app.Get<IEetService>();
         var n = await eet.GetNastaveniAsync(firma);

@@ -13,7 +13,7 @@ public class UserLicenseTests
     [Fact]
     public async Task Uzivatele_prvni_superadmin_prihlaseni_zamceni_a_hesla()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var svc = app.Get<IAuthService>();
         Assert.False(await svc.HasAnyUserAsync());
         var admin = await svc.RegisterAsync("Jana", "Nová", "jana", "tajne123", UserRole.SuperAdmin);
@@ -48,7 +48,7 @@ public class UserLicenseTests
     [Fact]
     public async Task Zkusebni_verze_jen_jednou_na_pocitac()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var svc = app.Get<ILicenseService>();
         Assert.Equal("Žádná aktivní licence.", (await svc.ValidateCurrentLicenseAsync()).ErrorMessage);
 
@@ -87,7 +87,7 @@ public class UserLicenseTests
     [InlineData("neni licence", "Chyba při aktivaci")]
     public async Task Licencni_soubor_bez_platneho_podpisu_se_odmitne(string pripad, string chyba)
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var svc = app.Get<ILicenseService>();
         var soubor = pripad switch
         {
@@ -112,7 +112,7 @@ public class UserLicenseTests
     [InlineData(LicenseType.Standard, 100, true, "<License>", "Licenční soubor je poškozený.")]
     public async Task Ulozena_licence_se_overi_znovu(LicenseType typ, int dnu, bool tentoPocitac, string klic, string chyba)
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var svc = app.Get<ILicenseService>();
         using (var db = app.NewDb())
         {

@@ -27,7 +27,7 @@ public class VatTests
     [Fact]
     public async Task Obrat_za_rok_scita_firmy_se_stejnym_ico_a_hlida_limity()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var a = Sestava.Firma(app, "12345678");
         var b = Sestava.Firma(app, "12345678");
         var jina = Sestava.Firma(app, "99999999");
@@ -51,7 +51,7 @@ public class VatTests
     [Fact]
     public async Task Kontrolni_hlaseni_radi_doklady_do_oddilu_a_xml_je_ma()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var firma = Sestava.Firma(app, "12345678");
         var platce = Sestava.Adresa(app, "Plátce", "cz 87654321");
         var obcan = Sestava.Adresa(app, "Občan");
@@ -94,7 +94,7 @@ public class VatTests
     [Fact]
     public async Task Kontrolni_hlaseni_varuje_u_neplatce_bez_kurzu_a_prenesene_bez_kodu()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         int firma;
         using (var db = app.NewDb())
         {
@@ -123,7 +123,7 @@ public class VatTests
     [Fact]
     public async Task Pohoda_export_vydanych_faktur_za_obdobi()
     {
-        using var app = Sestava.App();
+        using var app = new TestApp();
         var firma = Sestava.Firma(app, "12345678");
         var odberatel = Sestava.Adresa(app, "Odběratel", "CZ87654321");
         var f = V(firma, "FV1", 1_100m, 222m, Zari, odberatel, polozky: [Sestava.Polozka(1_000m, 21), Sestava.Polozka(100m, 12)]);

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using GalmeRel.Core.Models;
 using GalmeRel.Data;
 using GalmeRel.Data.Services;
@@ -20,7 +19,7 @@ public sealed class ProgramTests : IDisposable
     private static string Cesta(string pripona) => Path.Combine(TestData.Dir, $"mig-{Guid.NewGuid():N}{pripona}");
 
     /// <summary>The old program's database as the stand-in provider reads it: a SQLite file named .sdf.</summary>
-    private static string StaraDatabaze()
+    internal static string StaraDatabaze()
     {
         var sdf = Cesta(".sdf");
         using var conn = new SqliteConnection($"Data Source={sdf};Pooling=False");

@@ -8,7 +8,7 @@ public class CompanyProfileViewModelTests
     [Fact]
     public async Task A_company_is_added_from_ares_with_its_iban_then_edited_and_deleted()
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         var images = new Queue<byte[]?>([[1, 2, 3], null]);
         var vm = app.Get<CompanyProfileViewModel>();
         vm.BrowseImageAction = images.Dequeue;

@@ -10,7 +10,7 @@ public class DashboardViewModelTests
     [Fact]
     public async Task Lists_a_company_s_issued_and_received_invoices_page_by_page_with_their_eet_state()
     {
-        using var app = Faktury.Start();
+        using var app = new TestApp();
         var (firma, zakaznik) = Faktury.Seed(app);
         using (var db = app.NewDb())
         {
@@ -46,7 +46,7 @@ public class DashboardViewModelTests
     [Fact]
     public async Task Copies_cancels_and_deletes_the_selected_issued_invoice()
     {
-        using var app = Faktury.Start();
+        using var app = new TestApp();
         var (firma, zakaznik) = Faktury.Seed(app);
         using (var db = app.NewDb())
         {

@@ -22,7 +22,7 @@ public class ExistingViewModelTests
     [Fact]
     public async Task Audit_log_pages_by_the_saved_page_size_and_filters()
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         var audit = app.Get<IAuditService>();
         for (var i = 0; i < 30; i++)
             await audit.LogAsync("Test", "Oblast", $"záznam {i}");
@@ -47,7 +47,7 @@ public class ExistingViewModelTests
     [Fact]
     public async Task Users_are_created_edited_reset_and_deactivated()
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         var auth = app.Get<IAuthService>();
         var vm = app.Get<UserManagementViewModel>();
         await vm.InitializeAsync();
@@ -78,7 +78,7 @@ public class ExistingViewModelTests
     [Fact]
     public async Task Vat_control_statement_prefers_a_payer_warns_of_missing_data_and_exports_xml()
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         Firma(app, "A neplátce", DphStatus.NePlatceDph);
         Firma(app, "B plátce", DphStatus.PlatceDph);
         var vm = app.Get<VatControlStatementViewModel>();
@@ -101,7 +101,7 @@ public class ExistingViewModelTests
     [InlineData(false)]
     public async Task Pohoda_export_writes_the_ranges_invoices_and_logs_it_unless_cancelled(bool save)
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         var firmaId = Firma(app, "Alfa", DphStatus.PlatceDph);
         using (var db = app.NewDb())
         {
@@ -123,7 +123,7 @@ public class ExistingViewModelTests
     [Fact]
     public async Task Address_book_fills_from_ares_checks_the_account_and_deletes_only_without_invoices()
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         var vm = app.Get<AddressBookViewModel>();
         await vm.InitializeAsync();
 
@@ -158,7 +158,7 @@ public class ExistingViewModelTests
     [InlineData("", true, SubjektTyp.Osvc, ZpusobUcetnictvi.DanovaEvidence, DphStatus.IdentifikovanaOsoba)]
     public async Task Welcome_wizard_creates_the_first_company(string ico, bool identifikovana, SubjektTyp typ, ZpusobUcetnictvi ucetnictvi, DphStatus dph)
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         var vm = app.Get<WelcomeWizardViewModel>();
         var finished = 0;
         vm.OnFinishedAction = () => finished++;

@@ -11,7 +11,7 @@ public class InvoiceEditorViewModelTests
     [Fact]
     public async Task Creates_an_issued_invoice_edits_it_and_makes_a_credit_note_from_it()
     {
-        using var app = Faktury.Start();
+        using var app = new TestApp();
         Faktury.Seed(app);
         var nav = app.Get<INavigationService>();
 
@@ -36,22 +36,18 @@ public class InvoiceEditorViewModelTests
 
         // Edit from the dashboard the editor returned to.
         var dashboard = Assert.IsType<DashboardViewModel>(nav.CurrentView);
-        await dashboard.InitializeAsync();
         dashboard.SelectedIssuedInvoice = Assert.Single(dashboard.IssuedInvoices);
         dashboard.EditInvoiceCommand.Execute(null);
         var edit = Assert.IsType<InvoiceEditorViewModel>(nav.CurrentView);
-        await edit.InitializeAsync();
         Assert.Equal(("FV6", 2, "Zákazník a.s."), (edit.CisloFaktury, edit.LineItems.Count, edit.Zakaznik?.Nazev));
         edit.LineItems[0].MjMnozstvi = 3;
         await edit.SaveCommand.ExecuteAsync(null);
         Assert.Null(edit.ErrorMessage);
 
         dashboard = Assert.IsType<DashboardViewModel>(nav.CurrentView);
-        await dashboard.InitializeAsync();
         dashboard.SelectedIssuedInvoice = Assert.Single(dashboard.IssuedInvoices);
         dashboard.CreateCreditNoteCommand.Execute(null);
         var dobropis = Assert.IsType<InvoiceEditorViewModel>(nav.CurrentView);
-        await dobropis.InitializeAsync();
         dobropis.DuvodOpravy = "Vrácení zboží";
         await dobropis.SaveCommand.ExecuteAsync(null);
         Assert.Null(dobropis.ErrorMessage);
@@ -71,7 +67,7 @@ public class InvoiceEditorViewModelTests
     [InlineData(true, false, "Doklad musí mít alespoň jednu položku.")]
     public async Task Refuses_an_invoice_without_customer_or_lines(bool zakaznik, bool polozka, string hlaska)
     {
-        using var app = Faktury.Start();
+        using var app = new TestApp();
         var seed = Faktury.Seed(app);
         var ed = app.Get<InvoiceEditorViewModel>();
         await ed.InitializeAsync();
@@ -90,7 +86,7 @@ public class InvoiceEditorViewModelTests
     [InlineData(InvoiceEditorMode.Zalohova, true)]
     public async Task Without_licence_past_the_free_tier_refuses_taxable_invoices_not_advances(InvoiceEditorMode mode, bool ulozeno)
     {
-        using var app = Faktury.Start();
+        using var app = new TestApp();
         var (firma, zakaznik) = Faktury.Seed(app);
         var vydane = Enumerable.Range(1, 25).Select(i => new FakturaVydana
         {

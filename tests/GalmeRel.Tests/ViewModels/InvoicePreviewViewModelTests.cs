@@ -1,3 +1,4 @@
+using GalmeRel.App.Services;
 using GalmeRel.Core.Models;
 using GalmeRel.ViewModels;
 
@@ -8,23 +9,19 @@ public class InvoicePreviewViewModelTests
     [Fact]
     public async Task Shows_a_saved_invoice_with_its_title_vat_recap_and_qr_payment_code()
     {
-        var qr = new QrZaznam();
-        using var app = Faktury.Start(qr);
+        using var app = new TestApp();
         Faktury.Seed(app);
         await (await Faktury.NovaFakturaAsync(app)).SaveCommand.ExecuteAsync(null);
         var dashboard = Assert.IsType<DashboardViewModel>(app.Get<INavigationService>().CurrentView);
-        await dashboard.InitializeAsync();
         dashboard.SelectedIssuedInvoice = Assert.Single(dashboard.IssuedInvoices);
 
         dashboard.PreviewInvoiceCommand.Execute(null);
         var vm = Assert.IsType<InvoicePreviewViewModel>(app.Get<INavigationService>().CurrentView);
-        await vm.InitializeAsync();
 
         Assert.Equal(("FV6", "Zákazník a.s.", "Zjednodušený daňový doklad"), (vm.CisloFaktury, vm.Customer?.Nazev, vm.DocumentTitle));
         Assert.True(vm.ShowVatRecap);
         Assert.Equal([new RadekRekapitulaceDph(21, 200m, 42m, 242m, null), new RadekRekapitulaceDph(12, 99.99m, 12m, 111.99m, null)],
             vm.VatRecap);
-        Assert.Equal("SPD*1.0*ACC:CZ6508000000192000145399*AM:353.99*CC:CZK*X-VS:6*MSG:Faktura FV6", qr.Text);
-        Assert.Same(qr.Png, vm.QrPng);
+        Assert.Equal(new QrCodeService().GenerateQrPng("SPD*1.0*ACC:CZ6508000000192000145399*AM:353.99*CC:CZK*X-VS:6*MSG:Faktura FV6"), vm.QrPng);
     }
 }

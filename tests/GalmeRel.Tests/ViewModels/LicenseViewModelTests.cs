@@ -1,7 +1,9 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
+using GalmeRel.Core.Services;
 using GalmeRel.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GalmeRel.Tests.ViewModels;
 
@@ -10,7 +12,7 @@ public class LicenseViewModelTests
     [Fact]
     public async Task Trial_activation_is_shown_once_per_machine_and_deactivation_clears_it()
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         var vm = app.Get<LicenseViewModel>();
         await vm.InitializeAsync();
         Assert.Null(vm.License);
@@ -36,7 +38,7 @@ public class LicenseViewModelTests
     [Fact]
     public async Task A_licence_file_signed_with_another_key_and_an_online_activation_are_refused()
     {
-        using var app = Vm.App();
+        using var app = new TestApp(s => s.AddSingleton<IOnlineLicenseService, RefusingOnlineLicense>());
         var vm = app.Get<LicenseViewModel>();
         await vm.InitializeAsync();
 

@@ -1,4 +1,5 @@
 using GalmeRel.Core.Enums;
+using GalmeRel.Core.Models;
 using GalmeRel.Core.Services;
 using GalmeRel.ViewModels;
 
@@ -9,7 +10,7 @@ public class LoginViewModelTests
     [Fact]
     public async Task First_user_is_registered_as_super_admin_then_signs_in_and_a_wrong_password_is_refused()
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         var first = app.Get<LoginViewModel>();
         await first.InitializeAsync();
         Assert.True(first.IsFirstRun);
@@ -49,33 +50,35 @@ public class LoginViewModelTests
     [Fact]
     public async Task Demo_is_seeded_once_marked_and_left_each_with_a_restart()
     {
-        using var app = Vm.App();
-        var calls = app.Get<Calls>();
+        using var app = new TestApp();
+        var restarts = 0;
         var vm = app.Get<LoginViewModel>();
-        vm.RestartAppAction = () => calls.Add("restart");
+        vm.RestartAppAction = () => restarts++;
+        var zurnal = UserDataPaths.DemoDb + "-journal";
         try
         {
-            // A failed seed leaves no demo file, no mode and no restart.
-            app.Get<FakeMigration>().SeedResult = 1;
+            // A seed that fails half-way (SQLite cannot write its journal) leaves no demo file, no mode and no restart.
+            Directory.CreateDirectory(zurnal);
             await vm.StartDemoCommand.ExecuteAsync(null);
+            Directory.Delete(zurnal);
             Assert.False(UserDataPaths.IsDemoMode);
             Assert.False(File.Exists(UserDataPaths.DemoDb));
             Assert.NotNull(vm.ErrorMessage);
+            Assert.Equal(0, restarts);
 
-            app.Get<FakeMigration>().SeedResult = 0;
             await vm.StartDemoCommand.ExecuteAsync(null);
             await vm.StartDemoCommand.ExecuteAsync(null);
-            var seed = "seed " + UserDataPaths.DemoDb;
-            Assert.Equal([seed, seed, "restart", "restart"], calls);
+            Assert.Equal(new DataKNahrazeni(9, 5, 10), await app.Get<IMigrationService>().SpocitejDataKNahrazeniAsync(UserDataPaths.DemoDb));
+            Assert.Equal(2, restarts);
             Assert.True(UserDataPaths.IsDemoMode);
 
             var next = app.Get<LoginViewModel>();
-            next.RestartAppAction = () => calls.Add("restart");
+            next.RestartAppAction = () => restarts++;
             await next.InitializeAsync();
             Assert.True(next.IsDemoMode);
             next.LeaveDemoCommand.Execute(null);
             Assert.False(UserDataPaths.IsDemoMode);
-            Assert.Equal(5, calls.Count);
+            Assert.Equal(3, restarts);
         }
         finally
         {

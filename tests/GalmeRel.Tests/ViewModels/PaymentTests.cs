@@ -1,21 +1,11 @@
 using GalmeRel.Core.Entities;
 using GalmeRel.Core.Services;
 using GalmeRel.ViewModels;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace GalmeRel.Tests.ViewModels;
 
 public class PaymentTests
 {
-    /// <summary>ISecretProtector of the WPF App (DPAPI), for EfEetService: keeps the text as is.</summary>
-    sealed class PlainSecrets : ISecretProtector
-    {
-        public string Zasifrovat(string text) => text;
-        public string? Desifrovat(string sifra) => sifra;
-    }
-
-    static TestApp NewApp() => new(s => s.AddSingleton<ISecretProtector, PlainSecrets>());
-
     /// <summary>Stores an invoice (issued or received) with optional payments; returns its Id.</summary>
     internal static int Seed(TestApp app, bool issued, decimal net, decimal vat, DateTime date,
         int? firma = null, string? stav = StavFaktury.Nezaplaceno, DateTime? splatnost = null,
@@ -66,7 +56,7 @@ public class PaymentTests
     [InlineData(false)]
     public async Task Part_payment_then_rest_pays_the_invoice_and_deleting_one_reopens_it(bool issued)
     {
-        using var app = NewApp();
+        using var app = new TestApp();
         var id = Seed(app, issued, 1000m, 210m, DateTime.Today);
 
         var dlg = await Open(app, id, issued);
@@ -94,7 +84,7 @@ public class PaymentTests
     [Fact]
     public async Task Zero_amount_is_refused_and_an_edited_payment_restates_the_invoice()
     {
-        using var app = NewApp();
+        using var app = new TestApp();
         var id = Seed(app, true, 500m, 0m, DateTime.Today, platby: 200m);
 
         var dlg = await Open(app, id, true);
@@ -117,7 +107,7 @@ public class PaymentTests
     [Fact]
     public async Task Overview_shows_the_rest_filters_unpaid_and_overdue_and_opens_the_payment_dialog()
     {
-        using var app = NewApp();
+        using var app = new TestApp();
         var today = DateTime.Today;
         var overdue = Seed(app, true, 1000m, 0m, today.AddDays(-30), splatnost: today.AddDays(-1),
             stav: StavFaktury.CastecneZaplaceno, platby: 400m);

@@ -7,7 +7,7 @@ public class SettingsViewModelTests
     [Fact]
     public async Task Settings_and_vat_rates_are_saved_and_read_back_and_a_theme_choice_is_applied()
     {
-        using var app = Vm.App();
+        using var app = new TestApp();
         var themes = new List<string>();
         var vm = app.Get<SettingsViewModel>();
         vm.ChangeThemeAction = themes.Add;
@@ -36,30 +36,5 @@ public class SettingsViewModelTests
 
         vm.SelectedTheme = "Axiora";
         Assert.Equal(["Axiora"], themes);
-    }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Restore_asks_with_the_counts_then_releases_the_database_restores_and_restarts(bool confirmed)
-    {
-        using var app = Vm.App();
-        var calls = app.Get<Calls>();
-        var vm = app.Get<SettingsViewModel>();
-        vm.ConfirmRestoreAction = msg =>
-        {
-            calls.Add("confirm " + (msg.Contains("2 vydaných") && msg.Contains("1 přijatých") && msg.Contains("3 adres")));
-            return confirmed;
-        };
-        vm.ReleaseDatabaseAction = () => calls.Add("release");
-        vm.AfterRestoreRestartAction = () => calls.Add("restart");
-        await vm.LoadBackupsCommand.ExecuteAsync(null);
-        vm.SelectedBackup = vm.Backups.Single();
-
-        await vm.RestoreBackupCommand.ExecuteAsync(null);
-
-        Assert.Equal(confirmed
-            ? ["count", "confirm True", "release", "restore b.zip", "restart"]
-            : ["count", "confirm True"], calls);
     }
 }

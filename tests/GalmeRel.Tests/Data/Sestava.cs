@@ -1,52 +1,10 @@
-using System.Text;
-using GalmeRel.Core.Eet;
 using GalmeRel.Core.Entities;
 using GalmeRel.Core.Services;
-using GalmeRel.ViewModels;
-using GalmeRel.ViewModels.Base;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace GalmeRel.Tests.Data;
 
-/// <summary>Reversible stand-in for the App's DPAPI protector; text it did not make gives null.</summary>
-sealed class TestProtector : ISecretProtector
-{
-    public string Zasifrovat(string text) => "enc:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-    public string? Desifrovat(string sifra) =>
-        sifra.StartsWith("enc:") ? Encoding.UTF8.GetString(Convert.FromBase64String(sifra[4..])) : null;
-}
-
-sealed class TestNavigation : INavigationService
-{
-    public ViewModelBase? CurrentView => null;
-    public bool CanGoBack => false;
-    public void NavigateTo<T>() where T : ViewModelBase { }
-    public void NavigateTo<T>(Action<T> configure) where T : ViewModelBase { }
-    public void GoBack() { }
-    public event Action? CurrentViewChanged { add { } remove { } }
-}
-
-/// <summary>EET gateway stand-in: answers every message with the reply it is given and keeps what was sent.</summary>
-sealed class TestEetTransport(string odpoved) : IEetTransport
-{
-    public List<string> Odeslane { get; } = new();
-    public Task<EetHttpOdpoved> PoslatAsync(Uri url, string soapXml, CancellationToken ct)
-    {
-        Odeslane.Add(soapXml);
-        return Task.FromResult(new EetHttpOdpoved(200, odpoved, "gtid-1"));
-    }
-}
-
 static class Sestava
 {
-    /// <summary>The program's services plus the App-layer doubles the Data jobs need.</summary>
-    public static TestApp App(Action<IServiceCollection>? dalsi = null) => new(s =>
-    {
-        s.AddSingleton<ISecretProtector, TestProtector>();
-        s.AddSingleton<INavigationService, TestNavigation>();
-        dalsi?.Invoke(s);
-    });
-
     public static int Firma(TestApp app, string? ico = "12345678", string? pred = "FV", int cislo = 0)
     {
         using var db = app.NewDb();
