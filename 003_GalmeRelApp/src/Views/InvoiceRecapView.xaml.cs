@@ -14,4 +14,8 @@ public partial class InvoiceRecapView : UserControl
     {
         InitializeComponent();
     }
+
+    /// <summary>Clearing the company combo sets VybranaFirma to null, i.e. all companies.</summary>
+    private void VsechnyFirmy_Click(object sender, System.Windows.RoutedEventArgs e) =>
+        FirmaCombo.SelectedItem = null;
 }

@@ -34,6 +34,19 @@ public partial class LoginView : Window
         vm.HideForgotPassword();
     }
 
+    // PasswordBox.Password cannot be data-bound, so each edit is pushed to the view model.
+    private void LoginPasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is LoginViewModel vm)
+            vm.Password = LoginPasswordBox.Password;
+    }
+
+    private void NewPasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is LoginViewModel vm)
+            vm.NewPassword = NewPasswordBox.Password;
+    }
+
     /// <summary>
     /// Enter triggers only first-user registration. A normal sign-in is not submitted here.
     /// </summary>

@@ -9,7 +9,23 @@ public partial class WarehouseView : UserControl
     public WarehouseView()
     {
         InitializeComponent();
+        // The type combos are not bound: they show the view model's filter and edited type when
+        // the view is built (also on going back) and whenever a product card sets EditTyp.
+        DataContextChanged += (_, e) =>
+        {
+            if (e.NewValue is not WarehouseViewModel vm) return;
+            Vybrat(TypFilterCombo, vm.FilterTyp);
+            Vybrat(EditTypCombo, vm.EditTyp);
+            vm.PropertyChanged += (_, a) =>
+            {
+                if (a.PropertyName == nameof(WarehouseViewModel.EditTyp)) Vybrat(EditTypCombo, vm.EditTyp);
+            };
+        };
     }
+
+    /// <summary>Selects the item whose Tag is the given type (the untagged "all" item for null).</summary>
+    private static void Vybrat(ComboBox combo, ProduktTyp? typ) =>
+        combo.SelectedItem = combo.Items.OfType<ComboBoxItem>().FirstOrDefault(i => Equals(i.Tag, typ));
 
     private void TypFilterCombo_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
@@ -35,4 +51,8 @@ public partial class WarehouseView : UserControl
                 vm.EditTyp = typ;
         }
     }
+
+    /// <summary>Clearing the category combo sets FilterKategorie to null, i.e. all categories.</summary>
+    private void VsechnyKategorie_Click(object sender, System.Windows.RoutedEventArgs e) =>
+        KategorieFilterCombo.SelectedItem = null;
 }
