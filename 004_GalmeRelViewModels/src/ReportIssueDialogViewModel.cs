@@ -64,7 +64,7 @@ public partial class ReportIssueDialogViewModel : DialogViewModelBase
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             var json = JsonSerializer.Serialize(body);
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
-            using var response = await http.PostAsync(ApiBaseUrl + "/error", content);
+            using var response = await http.PostAsync(ServerUrl.Resolve(ApiBaseUrl + "/error"), content);
 
             // WasSent is set only on a success status, so a failed attempt leaves it false and the
             // user can retry.

@@ -11,5 +11,5 @@ public static class EetEndpointy
     /// <summary>
     /// Any value other than Produkce goes to the playground gateway.
     /// </summary>
-    public static Uri Url(EetProstredi prostredi) => new(prostredi == EetProstredi.Produkce ? Produkce : Playground);
+    public static Uri Url(EetProstredi prostredi) => new(Services.ServerUrl.Resolve(prostredi == EetProstredi.Produkce ? Produkce : Playground));
 }

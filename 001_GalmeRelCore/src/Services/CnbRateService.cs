@@ -24,7 +24,7 @@ public class CnbRateService : ICnbRateService
     {
         try
         {
-            var url = $"{BaseUrl}?date={den:yyyy-MM-dd}&lang=CZ";
+            var url = ServerUrl.Resolve($"{BaseUrl}?date={den:yyyy-MM-dd}&lang=CZ");
             // Any JSON or format error from Parse lands in the general catch and is reported with
             // its message.
             var json = await Http.GetStringAsync(url, ct);

@@ -42,7 +42,7 @@ public class HttpAdsService : IAdsService
     {
         try
         {
-            var json = await _http.GetStringAsync(AdsUrl);
+            var json = await _http.GetStringAsync(ServerUrl.Resolve(AdsUrl));
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(CachePath)!);
@@ -87,7 +87,7 @@ public class HttpAdsService : IAdsService
         if (adId <= 0) return;
         try
         {
-            var url = string.Format(ClickUrlTemplate, adId);
+            var url = ServerUrl.Resolve(string.Format(ClickUrlTemplate, adId));
             using var req = new HttpRequestMessage(HttpMethod.Post, url);
             // The empty body makes the POST carry a content length of zero.
             req.Content = new StringContent(string.Empty);

@@ -35,7 +35,7 @@ public class HttpAresLookupService : IAresLookupService
         try
         {
             // The ICO is escaped because it is appended directly to the URL path.
-            using var resp = await _http.GetAsync(BaseUrl + Uri.EscapeDataString(normalized), ct);
+            using var resp = await _http.GetAsync(ServerUrl.Resolve(BaseUrl + Uri.EscapeDataString(normalized)), ct);
             // A 404 response is reported as "not found" rather than as a server error.
             if (resp.StatusCode == System.Net.HttpStatusCode.NotFound)
                 return (null, "IČO nenalezeno v ARES.");

@@ -29,7 +29,7 @@ public class HttpUpdateService : IUpdateService
     {
         try
         {
-            var response = await _http.GetStringAsync(VersionUrl);
+            var response = await _http.GetStringAsync(ServerUrl.Resolve(VersionUrl));
             return JsonSerializer.Deserialize<UpdateInfo>(response, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
@@ -49,7 +49,7 @@ public class HttpUpdateService : IUpdateService
     public async Task<string?> DownloadUpdateAsync(UpdateInfo info, Action<int>? progressCallback = null)
     {
         var url = info.Url;
-        if (url.StartsWith("/", StringComparison.Ordinal)) url = "https://portal.example/new" + url;
+        if (url.StartsWith("/", StringComparison.Ordinal)) url = ServerUrl.Resolve("https://portal.example/new" + url);
 
         var tempDir = Path.Combine(Path.GetTempPath(), "GalmeRel-update");
         Directory.CreateDirectory(tempDir);

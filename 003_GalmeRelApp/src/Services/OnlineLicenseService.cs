@@ -210,7 +210,7 @@ public class OnlineLicenseService : IOnlineLicenseService, ILicenseRefreshServic
         content.Headers.ContentLength = Encoding.UTF8.GetByteCount(json);
 
         using var request = new HttpRequestMessage(HttpMethod.Post,
-            $"{ApiBaseUrl}/activate") { Content = content };
+            ServerUrl.Resolve($"{ApiBaseUrl}/activate")) { Content = content };
         var response = await _httpClient.SendAsync(request);
         var responseJson = await response.Content.ReadAsStringAsync();
         // Case-insensitive matching lets snake_case or camelCase keys map onto the PascalCase
