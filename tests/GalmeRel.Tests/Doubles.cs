@@ -1,16 +1,7 @@
-using System.Text;
 using GalmeRel.Core.Eet;
 using GalmeRel.Core.Services;
 
 namespace GalmeRel.Tests;
-
-/// <summary>For the App's DpapiSecretProtector (DPAPI is Windows only): reversible; text it did not make gives null.</summary>
-sealed class TestProtector : ISecretProtector
-{
-    public string Zasifrovat(string text) => "enc:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-    public string? Desifrovat(string sifra) =>
-        sifra.StartsWith("enc:") ? Encoding.UTF8.GetString(Convert.FromBase64String(sifra[4..])) : null;
-}
 
 /// <summary>For HttpAresLookupService (the ARES server is outside): knows one company.</summary>
 sealed class TestAres : IAresLookupService

@@ -56,7 +56,7 @@ public sealed class TestApp : IDisposable
         services.AddSingleton<ICnbRateService, CnbRateService>();
         services.AddSingleton<Core.Eet.IEetTransport, Core.Eet.HttpEetTransport>();
         services.AddSingleton<Core.Eet.IEetKlient, Core.Eet.EetKlient>();
-        services.AddSingleton<ISecretProtector, TestProtector>();
+        services.AddSingleton<ISecretProtector, GalmeRel.Stubs.PlainSecretProtector>();
         services.AddSingleton<EetFrontaWorker>();
         services.AddSingleton<IEetFrontaSignal>(sp => sp.GetRequiredService<EetFrontaWorker>());
         services.AddTransient<IEetService, EfEetService>();

@@ -58,7 +58,7 @@ public class SchemaEetTests
         (n.Zapnuto, n.IdJednotky, n.IdPokl, n.CestaCertifikatu) = (true, "11", "POKL1", Certifikat("heslo123"));
         await eet.UlozitNastaveniAsync(n, "heslo123");
         await eet.UlozitNastaveniAsync(n, null);
-        Assert.Equal("heslo123", new TestProtector().Desifrovat((await eet.GetNastaveniAsync(firma)).HesloCertifikatuSifrovane!));
+        Assert.Equal("heslo123", new GalmeRel.Stubs.PlainSecretProtector().Desifrovat((await eet.GetNastaveniAsync(firma)).HesloCertifikatuSifrovane!));
         return (app, firma, eet, transport);
     }
 

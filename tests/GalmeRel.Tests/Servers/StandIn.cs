@@ -38,17 +38,9 @@ public sealed class StandIn : IDisposable
         Environment.SetEnvironmentVariable(Promenne[1], Directory.CreateDirectory(LocalData).FullName);
     }
 
-    /// <summary>The program's services with the App's outside-server services, as App.xaml.cs registers them.</summary>
+    /// <summary>The program's services with the App's ARES lookup and the shared update dialog, as App.xaml.cs registers them.</summary>
     public static TestApp Aplikace() => new(s => s
-        .AddSingleton<ISecretProtector, PlainSecretProtector>()
-        .AddSingleton<INavigationService, NavigationService>()
-        .AddTransient<IOnlineLicenseService, OnlineLicenseService>()
-        .AddTransient<ILicenseRefreshService, OnlineLicenseService>()
-        .AddSingleton<IUpdateService, HttpUpdateService>()
-        .AddSingleton<IAdsService, HttpAdsService>()
         .AddSingleton<IAresLookupService, HttpAresLookupService>()
-        .AddSingleton<EetFrontaWorker>()
-        .AddSingleton<IEetFrontaSignal>(sp => sp.GetRequiredService<EetFrontaWorker>())
         .AddSingleton<UpdateDialogViewModel>());
 
     /// <summary>Waits up to 15 s for a value that background work produces.</summary>
