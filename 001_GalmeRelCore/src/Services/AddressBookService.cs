@@ -11,7 +11,7 @@ namespace GalmeRel.Core.Services
         /// Every member of this class throws NotImplementedException, so a caller resolving the
         /// interface to this type fails on the first call.
         /// </summary>
-        public Task<List<Adresar>> SearchAsync(string searchText)
+        public Task<List<Adresar>> SearchAsync(string? searchText)
         {
             throw new NotImplementedException("Implementace bude v GalmeRel.Data.");
         }

@@ -10,12 +10,12 @@ public interface IAddressBookService
     /// <summary>
     /// Vyhledávání v adresáři.
     /// </summary>
-    Task<List<Adresar>> SearchAsync(string searchText);
+    Task<List<Adresar>> SearchAsync(string? searchText);
 
     /// <summary>
     /// Stránkovaná varianta SearchAsync().
     /// </summary>
-    Task<PagedResult<Adresar>> SearchPagedAsync(string searchText, int pageNumber = 1, int pageSize = 50);
+    Task<PagedResult<Adresar>> SearchPagedAsync(string? searchText, int pageNumber = 1, int pageSize = 50);
 
     /// <summary>
     /// Najít kontakt podle ID.

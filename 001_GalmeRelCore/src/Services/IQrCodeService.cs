@@ -11,5 +11,5 @@ public interface IQrCodeService
     /// <param name="text">Text k zakódování.</param>
     /// <param name="pixelsPerModule">Velikost jednoho modulu v pixelech.</param>
     /// <returns>Bajty výsledného PNG obrazu.</returns>
-    byte[] GenerateQrPng(string text, int pixelsPerModule = 10);
+    byte[]? GenerateQrPng(string text, int pixelsPerModule = 10);
 }

@@ -15,7 +15,7 @@ public interface IUpdateService
     /// </summary>
     /// <param name="info">Update info z CheckForUpdateAsync.</param>
     /// <param name="progressCallback">Prubeh stahovani 0-100 (null = bez progress).</param>
-    Task<string> DownloadUpdateAsync(UpdateInfo info, Action<int>? progressCallback = null);
+    Task<string?> DownloadUpdateAsync(UpdateInfo info, Action<int>? progressCallback = null);
 
     /// <summary>
     /// Aktualni verze aplikace.
