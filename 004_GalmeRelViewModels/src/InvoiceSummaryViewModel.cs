@@ -1,10 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GalmeRel.Core.Entities;
-using GalmeRel.Core.Enums;
 using GalmeRel.Core.Services;
-using GalmeRel.ViewModels.Base;
 
 namespace GalmeRel.ViewModels;
 
@@ -12,21 +9,10 @@ namespace GalmeRel.ViewModels;
 /// „Soupis faktur": seznam vydaných nebo přijatých faktur účtující firmy za období
 /// se součtovým řádkem, k tisku.
 /// </summary>
-public partial class InvoiceSummaryViewModel : ViewModelBase
+public partial class InvoiceSummaryViewModel : DokladyZaObdobiViewModel
 {
-    private readonly IInvoiceService _invoiceService;
-    private readonly ICompanyService _companyService;
-    private readonly PeriodFilter _periodFilter;
-
-    public IReadOnlyList<TimePeriod> Obdobi { get; } = Enum.GetValues<TimePeriod>();
-    public ObservableCollection<FirmaInfo> DostupneFirmy { get; } = new();
     public ObservableCollection<DokladRadek> Invoices { get; } = new();
 
-    /// <summary>Null = všechny firmy.</summary>
-    [ObservableProperty] private FirmaInfo? _vybranaFirma;
-    [ObservableProperty] private TimePeriod _vybraneObdobi = TimePeriod.Mesic;
-    [ObservableProperty] private DateTime _datumOd;
-    [ObservableProperty] private DateTime _datumDo;
     /// <summary>true = vydané faktury, false = přijaté.</summary>
     [ObservableProperty] private bool _isIssued = true;
 
@@ -34,44 +20,18 @@ public partial class InvoiceSummaryViewModel : ViewModelBase
     [ObservableProperty] private SouhrnDokladu? _celkem;
 
     public InvoiceSummaryViewModel(IInvoiceService invoiceService, ICompanyService companyService, PeriodFilter periodFilter)
+        : base(invoiceService, companyService, periodFilter)
     {
-        _invoiceService = invoiceService;
-        _companyService = companyService;
-        _periodFilter = periodFilter;
-        (DatumOd, DatumDo) = _periodFilter.GetRange(VybraneObdobi);
-    }
-
-    /// <summary>Vlastní období ponechá zadaná data.</summary>
-    partial void OnVybraneObdobiChanged(TimePeriod value)
-    {
-        if (value != TimePeriod.Vlastni)
-            (DatumOd, DatumDo) = _periodFilter.GetRange(value);
-    }
-
-    public override async Task InitializeAsync()
-    {
-        DostupneFirmy.Clear();
-        foreach (var f in await _companyService.GetAllAsync())
-            DostupneFirmy.Add(f);
-        var current = await _companyService.GetCurrentAsync();
-        VybranaFirma = DostupneFirmy.FirstOrDefault(f => f.Id == current?.Id);
-        await LoadAsync();
     }
 
     [RelayCommand]
-    private async Task LoadAsync()
+    protected override async Task LoadAsync()
     {
         try
         {
             IsLoading = true;
             ErrorMessage = null;
-            // DatumDo platí celý den.
-            var filter = new InvoiceFilter
-            {
-                FirmaInfoId = VybranaFirma?.Id,
-                DatumOd = DatumOd.Date,
-                DatumDo = DatumDo.Date.AddDays(1).AddTicks(-1)
-            };
+            var filter = FiltrObdobi();
             var rows = IsIssued
                 ? (await _invoiceService.GetIssuedInvoicesAsync(filter)).Select(DokladRadek.Z)
                 : (await _invoiceService.GetReceivedInvoicesAsync(filter)).Select(DokladRadek.Z);
