@@ -79,6 +79,7 @@ public class EfSettingsService : ISettingsService
                 e.Sazba = rate.Sazba;
                 e.Popis = rate.Popis;
                 e.IsDefault = rate.IsDefault;
+                e.IsActive = rate.IsActive;
             }
         }
 

@@ -79,13 +79,14 @@ public class RecordsTests
         await svc.UpdateVatRatesAsync(new List<DphSazba>
         {
             new() { Id = zakladni.Id, Sazba = 21, Popis = "Základní", IsDefault = true },
-            new() { Id = sazby.Single(s => s.Sazba == 12).Id, Sazba = 12, Popis = "Snížená" },
+            new() { Id = sazby.Single(s => s.Sazba == 12).Id, Sazba = 12, Popis = "Snížená", IsActive = false },
             new() { Sazba = 5, Popis = "Nová" }
         });
         using (var db = app.NewDb())
         {
             Assert.Equal(new[] { 5, 12, 21 }, db.DphSazby.OrderBy(s => s.Sazba).Select(s => s.Sazba));
             Assert.Equal("Základní", db.DphSazby.Find(zakladni.Id)!.Popis);
+            Assert.False(db.DphSazby.Single(s => s.Sazba == 12).IsActive);
         }
     }
 
