@@ -38,6 +38,12 @@ public class InvoiceTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.UpdateIssuedInvoiceAsync(zmena));
 
         await svc.CancelIssuedInvoiceAsync(b.Id);
+        using (var db = app.NewDb())
+        {
+            var f = db.FakturyVydane.Find(a.Id)!;
+            (f.MenaKod, f.Kurz, f.PrenesenaDanPovinnost) = ("EUR", 25m, true);
+            db.SaveChanges();
+        }
         var kopie = await svc.CopyIssuedInvoiceAsync(a.Id);
 
         using (var db = app.NewDb())
@@ -48,6 +54,7 @@ public class InvoiceTests
             Assert.Equal((StavFaktury.Zruseno, DateTime.Today), (storno.Stav, storno.DatumZruseni));
             var k = db.FakturyVydane.Include(f => f.Polozky).Single(f => f.Id == kopie.Id);
             Assert.Equal(("FV4", StavFaktury.Nezaplaceno, 2000m, DateTime.Today), (k.CisloFaktury, k.Stav, k.Polozky.Single().CelkemBez, k.DatumVydani));
+            Assert.Equal(("EUR", 25m, true), (k.MenaKod, k.Kurz, k.PrenesenaDanPovinnost));
             Assert.Equal(4, db.FirmaInfo.Find(firma)!.FakturaCislo);
         }
 
