@@ -68,8 +68,7 @@ public static class Program
     public static int RunDemoSeed(string dbPath)
     {
         PripravSchema(dbPath);
-        using var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbPath, Pooling = false }.ToString());
-        conn.Open();
+        using var conn = Otevri(dbPath);
         DemoDataSeeder.SeedDemoData(conn);
         return 0;
     }
@@ -118,8 +117,7 @@ public static class Program
                 souhrn.Upozorni($"Tabulka {tabulka} nemá v nové databázi obdobu, vynechána.");
         }
 
-        using var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbPath }.ToString());
-        conn.Open();
+        using var conn = Otevri(dbPath);
         // Mazání při zapnutých cizích klíčích, aby proběhla kaskáda schématu (položky, platby…).
         using (var tx = conn.BeginTransaction())
         {
@@ -194,6 +192,17 @@ public static class Program
             return 0;
         cmd.CommandText = $"SELECT COUNT(*) FROM \"{tabulka}\"";
         return Convert.ToInt32(cmd.ExecuteScalar());
+    }
+
+    /// <summary>
+    /// Spojení mimo pool: po zavření nedrží soubor otevřený a vypnuté cizí klíče importu se nevrátí
+    /// do poolu, ze kterého čte aplikace.
+    /// </summary>
+    private static SqliteConnection Otevri(string dbPath)
+    {
+        var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbPath, Pooling = false }.ToString());
+        conn.Open();
+        return conn;
     }
 
     private static void Proved(SqliteConnection conn, string sql)
