@@ -37,6 +37,8 @@ public partial class InvoiceEditorViewModel : ViewModelBase
     private int? _upravovanyId;
     private int? _puvodniDokladId;
     private string? _stav = StavFaktury.Nezaplaceno;
+    // Upravovaný doklad se už počítal do limitu bezplatné verze.
+    private bool _pocitalSeDoLimitu;
     // Číslo nabídnuté z číselné řady; nezmění-li ho uživatel, přidělí se při uložení další volné.
     private string? _nabizeneCislo;
     private Nastaveni _nastaveni = new();
@@ -159,7 +161,7 @@ public partial class InvoiceEditorViewModel : ViewModelBase
             }
 
             if (JeVydana && _upravovanyId is null)
-                _nabizeneCislo = CisloFaktury = await _invoiceService.PeekNextInvoiceNumberAsync(VybranaFirma?.Id);
+                await NabidnoutCisloAsync();
         }
         catch (Exception ex)
         {
@@ -192,6 +194,7 @@ public partial class InvoiceEditorViewModel : ViewModelBase
             _upravovanyId = f.Id;
             _stav = f.Stav;
             _puvodniDokladId = f.PuvodniDokladId;
+            _pocitalSeDoLimitu = PocitaSeDoLimitu(f);
             DuvodOpravy = f.DuvodOpravy;
             CisloFaktury = f.CisloFaktury;
             DatumVydani = f.DatumVydani;
@@ -259,6 +262,23 @@ public partial class InvoiceEditorViewModel : ViewModelBase
         if (string.IsNullOrEmpty(VariabilniSymbol) || VariabilniSymbol == InvoiceNumberGenerator.VariabilniSymbolZCisla(oldValue ?? ""))
             VariabilniSymbol = InvoiceNumberGenerator.VariabilniSymbolZCisla(newValue);
     }
+
+    /// <summary>Splatnost jde s datem vystavení: datum vystavení + dny splatnosti z nastavení.</summary>
+    partial void OnDatumVydaniChanged(DateTime? value)
+    {
+        if (value is { } datum) DatumSplatnosti = datum.AddDays(_nastaveni.DnuSplatnosti);
+    }
+
+    /// <summary>Nový vydaný doklad nabízí číslo a konstantní symbol zvolené firmy, jako při otevření editoru.</summary>
+    partial void OnVybranaFirmaChanged(FirmaInfo? value)
+    {
+        if (!JeVydana || _upravovanyId is not null || IsLoading) return;
+        KonstantniSymbol = value?.VychoziKs;
+        _ = NabidnoutCisloAsync();
+    }
+
+    private async Task NabidnoutCisloAsync() =>
+        _nabizeneCislo = CisloFaktury = await _invoiceService.PeekNextInvoiceNumberAsync(VybranaFirma?.Id);
 
     private InvoiceLineItemViewModel PridatPolozku()
     {
@@ -369,6 +389,10 @@ public partial class InvoiceEditorViewModel : ViewModelBase
         return $"Bezplatná verze umožňuje vystavit {licence.FreeTierLimit} faktur za rok. Pro další doklady aktivujte licenci.";
     }
 
+    /// <summary>Počítá se do limitu jako v IOnlineLicenseService.GetIssuedInvoiceCountThisYearAsync: zdanitelné plnění vystavené letos.</summary>
+    private static bool PocitaSeDoLimitu(FakturaVydana f) =>
+        StavFaktury.JeZdanitelnePlneni(f.Stav ?? "", f.DokladTyp) && f.DatumVydani >= new DateTime(DateTime.Today.Year, 1, 1);
+
     [RelayCommand]
     private async Task SaveAsync()
     {
@@ -432,18 +456,19 @@ public partial class InvoiceEditorViewModel : ViewModelBase
             Polozky = LineItems.Select(p => p.NaSkladZbozi()).ToList()
         };
 
-        if (_upravovanyId is not null)
-        {
-            await _invoiceService.UpdateIssuedInvoiceAsync(f);
-            return true;
-        }
-
-        // Doklady, které se do limitu nepočítají (zálohové, zrušené), bezplatná verze neomezuje.
-        if (StavFaktury.JeZdanitelnePlneni(f.Stav ?? "", f.DokladTyp)
+        // Doklady, které se do limitu nepočítají (zálohové, zrušené), bezplatná verze neomezuje;
+        // úpravu jen tehdy, když se jí doklad začne do limitu počítat.
+        if ((_upravovanyId is null ? StavFaktury.JeZdanitelnePlneni(f.Stav ?? "", f.DokladTyp) : !_pocitalSeDoLimitu && PocitaSeDoLimitu(f))
             && await OdmitnutiBezplatneVerzeAsync(_licenseService) is { } odmitnuti)
         {
             ErrorMessage = odmitnuti;
             return false;
+        }
+
+        if (_upravovanyId is not null)
+        {
+            await _invoiceService.UpdateIssuedInvoiceAsync(f);
+            return true;
         }
 
         if (f.CisloFaktury == _nabizeneCislo)

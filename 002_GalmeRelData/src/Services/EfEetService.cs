@@ -296,6 +296,8 @@ public partial class EfEetService : IEetService
         try
         {
             var zaznam = await _db.EetTrzby.FirstOrDefaultAsync(z => z.Id == zaznamId, ct);
+            // Worker ve vlastním scope mohl záznam mezitím odeslat: platí stav uložený v databázi.
+            if (zaznam != null) await _db.Entry(zaznam).ReloadAsync(ct);
             if (zaznam == null || zaznam.Stav == EetStav.Evidovano) return zaznam; // odeslaná se znovu neodesílá
 
             var nastaveni = await _db.EetNastaveni.AsNoTracking().FirstOrDefaultAsync(n => n.FirmaInfoId == zaznam.FirmaInfoId, ct);

@@ -403,6 +403,10 @@ public class EfInvoiceService : IInvoiceService
         var copy = new FakturaVydana
         {
             CisloFaktury = string.Empty,
+            // Symbol odvozený z čísla; CreateIssuedInvoiceWithNextNumberAsync ho přizpůsobí přidělenému číslu.
+            VariabilniSymbol = InvoiceNumberGenerator.VariabilniSymbolZCisla(string.Empty),
+            KonstantniSymbol = source.KonstantniSymbol,
+            DokladTyp = source.DokladTyp,
             FirmaInfoId = source.FirmaInfoId,
             DatumVydani = DateTime.Today,
             DatumUzdp = DateTime.Today,

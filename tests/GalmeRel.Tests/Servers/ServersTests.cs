@@ -106,6 +106,12 @@ public class ServersTests(StandIn server)
             (z.Stav, z.KodChyby, z.Pokusy, z.PoradCis, z.CelkTrzba));
         Assert.Equal(platne, z.Pok is { Length: 39 } pok && pok.EndsWith("-ff"));
         Assert.NotNull(z.GlobalTransactionId);
+
+        // „Odeslat znovu" na náhledu (sdílený kontext drží záznam ještě před odesláním workerem):
+        // zaevidovaná se neposílá, odmítnutá jde jako další pokus.
+        await app.Get<InvoicePreviewViewModel>().ResendEetCommand.ExecuteAsync(z);
+        using (var db = app.NewDb())
+            Assert.Equal((platne ? 1 : 2, z.Pok), (db.EetTrzby.Single().Pokusy, db.EetTrzby.Single().Pok));
     }
 
     [Fact]

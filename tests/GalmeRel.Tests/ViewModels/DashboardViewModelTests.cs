@@ -53,7 +53,8 @@ public class DashboardViewModelTests
             db.Add(new FakturaVydana
             {
                 CisloFaktury = "FV1", FirmaInfoId = firma.Id, KodAdresare = zakaznik.Id, DatumVydani = DateTime.Today,
-                Stav = StavFaktury.Nezaplaceno, Polozky = { new SkladZbozi { NazevZbozi = "Práce", MjMnozstvi = 1 } }
+                Stav = StavFaktury.Nezaplaceno, Polozky = { new SkladZbozi { NazevZbozi = "Práce", MjMnozstvi = 1 } },
+                VariabilniSymbol = "1", KonstantniSymbol = "0308", DokladTyp = "Faktura"
             });
             db.SaveChanges();
         }
@@ -65,6 +66,11 @@ public class DashboardViewModelTests
         await vm.CopyInvoiceCommand.ExecuteAsync(null);
         Assert.Equal(["FV1", "FV6"], vm.IssuedInvoices.Select(f => f.CisloFaktury).Order());
         Assert.Single(Vyber("FV6").Polozky);
+        using (var db = app.NewDb())
+        {
+            var k = db.FakturyVydane.Single(f => f.CisloFaktury == "FV6");
+            Assert.Equal(("6", "0308", "Faktura"), (k.VariabilniSymbol, k.KonstantniSymbol, k.DokladTyp));
+        }
 
         Vyber("FV1");
         await vm.CancelInvoiceCommand.ExecuteAsync(null);

@@ -81,6 +81,8 @@ public class InvoiceEditorViewModelTests
         Assert.Empty(db.FakturyVydane);
     }
 
+    private const string Limit = "Bezplatná verze umožňuje vystavit 25 faktur za rok. Pro další doklady aktivujte licenci.";
+
     [Theory]
     [InlineData(InvoiceEditorMode.Nova, false)]
     [InlineData(InvoiceEditorMode.Zalohova, true)]
@@ -111,8 +113,42 @@ public class InvoiceEditorViewModelTests
 
         using var check = app.NewDb();
         Assert.Equal(ulozeno ? 26 : 25, check.FakturyVydane.Count());
-        Assert.Equal(ulozeno ? null : "Bezplatná verze umožňuje vystavit 25 faktur za rok. Pro další doklady aktivujte licenci.",
-            ed.ErrorMessage);
-        if (ulozeno) Assert.Equal("Zálohová faktura", check.FakturyVydane.OrderBy(f => f.Id).Last().DokladTyp);
+        Assert.Equal(ulozeno ? null : Limit, ed.ErrorMessage);
+        if (!ulozeno) return;
+        Assert.Equal("Zálohová faktura", check.FakturyVydane.OrderBy(f => f.Id).Last().DokladTyp);
+
+        // Záloha upravená na řádný doklad by se začala počítat do limitu: odmítne se; úprava počítaného dokladu ne.
+        var nav = app.Get<INavigationService>();
+        foreach (var (id, odmitnuti) in new[] { (check.FakturyVydane.Max(f => f.Id), Limit), (vydane[1].Id, (string?)null) })
+        {
+            nav.NavigateTo<InvoiceEditorViewModel>(vm => (vm.Mode, vm.Typ, vm.SourceInvoiceId) = (InvoiceEditorMode.Nahled, InvoiceType.Vydana, id));
+            var uprava = Assert.IsType<InvoiceEditorViewModel>(nav.CurrentView);
+            uprava.TypDokladu = null;
+            await uprava.SaveCommand.ExecuteAsync(null);
+            Assert.Equal(odmitnuti, uprava.ErrorMessage);
+        }
+    }
+
+    [Fact]
+    public async Task A_new_invoice_follows_the_issue_date_and_the_chosen_company()
+    {
+        using var app = new TestApp();
+        Faktury.Seed(app);
+        using (var db = app.NewDb())
+        {
+            db.Add(new FirmaInfo { Nazev = "Druhá s.r.o.", FakturaPred = "VF", FakturaCislo = 8, VychoziKs = "0308" });
+            db.SaveChanges();
+        }
+        var ed = await Faktury.NovaFakturaAsync(app);
+
+        ed.DatumVydani = new DateTime(2025, 1, 3);
+        ed.VybranaFirma = ed.Firmy.Single(f => f.Nazev == "Druhá s.r.o.");
+        await Servers.StandIn.Az(() => ed.CisloFaktury == "VF9" ? ed : null);
+        Assert.Equal((new DateTime(2025, 1, 17), "0308"), (ed.DatumSplatnosti, ed.KonstantniSymbol));
+        await ed.SaveCommand.ExecuteAsync(null);
+
+        using var check = app.NewDb();
+        var f = check.FakturyVydane.Single();
+        Assert.Equal(("VF9", "9", "0308", new DateTime(2025, 1, 17)), (f.CisloFaktury, f.VariabilniSymbol, f.KonstantniSymbol, f.DatumSplatnosti));
     }
 }
