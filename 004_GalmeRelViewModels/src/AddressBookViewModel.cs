@@ -57,7 +57,7 @@ public partial class AddressBookViewModel : ViewModelBase
         _settingsService = settingsService;
         _aresService = aresService;
 
-        Paging = new PaginationViewModel(SearchAsync, 50);
+        Paging = new PaginationViewModel(NacistStrankuAsync, 50);
     }
 
     public override async Task InitializeAsync()
@@ -69,8 +69,15 @@ public partial class AddressBookViewModel : ViewModelBase
         await SearchAsync();
     }
 
+    /// <summary>Nové hledání začíná od první stránky; stránkování hledá dál na zvolené stránce.</summary>
     [RelayCommand]
-    private async Task SearchAsync()
+    private Task SearchAsync()
+    {
+        Paging.ResetToFirstPage();
+        return NacistStrankuAsync();
+    }
+
+    private async Task NacistStrankuAsync()
     {
         try
         {
@@ -174,7 +181,7 @@ public partial class AddressBookViewModel : ViewModelBase
             var savedId = EditingAddress.Id;
             IsEditing = false;
             EditingAddress = null;
-            await SearchAsync();
+            await NacistStrankuAsync();
 
             // Po save + reload vyber zpět ten adresář, co jsme uložili.
             // Bez tohohle SelectedAddress = null → Edit ho pak nemůže načíst a hlásí
@@ -305,7 +312,7 @@ public partial class AddressBookViewModel : ViewModelBase
             ErrorMessage = null;
             await _addressBookService.DeleteAsync(SelectedAddress.Id);
             ShowToast($"Adresa {SelectedAddress.Nazev} byla smazána.");
-            await SearchAsync();
+            await NacistStrankuAsync();
         }
         catch (Exception ex)
         {

@@ -32,9 +32,9 @@ public partial class AuditLogViewModel : ViewModelBase
     {
         _auditService = auditService;
         _settingsService = settingsService;
-        // Paging calls back into LoadLogsAsync on page changes; the page size of 50 applies only
+        // Paging calls back into NacistStrankuAsync on page changes; the page size of 50 applies only
         // until InitializeAsync reads the stored setting.
-        Paging = new PaginationViewModel(() => LoadLogsAsync(), defaultPageSize: 50);
+        Paging = new PaginationViewModel(NacistStrankuAsync, defaultPageSize: 50);
     }
 
     public override async Task InitializeAsync()
@@ -45,8 +45,15 @@ public partial class AuditLogViewModel : ViewModelBase
         await LoadLogsAsync();
     }
 
+    /// <summary>„Filtrovat" začíná od první stránky; stránkování filtruje dál na zvolené stránce.</summary>
     [RelayCommand]
-    private async Task LoadLogsAsync()
+    private Task LoadLogsAsync()
+    {
+        Paging.ResetToFirstPage();
+        return NacistStrankuAsync();
+    }
+
+    private async Task NacistStrankuAsync()
     {
         try
         {

@@ -12,13 +12,16 @@ namespace GalmeRel.ViewModels;
 
 /// <summary>
 /// Účtující firmy: seznam, založení, úprava a smazání; údaje z ARES, účet a IBAN, finanční úřad,
-/// logo, podpis a razítko.
+/// logo, podpis a razítko; obrat vybrané firmy vůči limitu pro registraci k DPH.
 /// </summary>
 public partial class CompanyProfileViewModel : ViewModelBase
 {
     private readonly ICompanyService _companyService;
     private readonly IAresLookupService _aresService;
     private readonly ISpaydService _spaydService;
+    private readonly IVatMonitorService _vatMonitorService;
+    // IBAN odvozený z účtu upravované firmy před úpravou; takový IBAN jde s účtem.
+    private string? _ibanPuvodnihoUctu;
 
     /// <summary>Výběr obrázku; null = zrušeno nebo nečitelný soubor.</summary>
     public Func<byte[]?>? BrowseImageAction { get; set; }
@@ -33,16 +36,55 @@ public partial class CompanyProfileViewModel : ViewModelBase
     [ObservableProperty] private string? _aresStatusMessage;
     [ObservableProperty] private bool _aresStatusIsError;
 
+    /// <summary>Letošní zdanitelný obrat vybrané firmy (IVatMonitorService); null = žádná firma.</summary>
+    [ObservableProperty] private VatMonitorResult? _obratDph;
+    /// <summary>Varování a termíny k obratu, po řádcích; null = není co hlásit.</summary>
+    [ObservableProperty] private string? _upozorneniObratu;
+
     public IReadOnlyList<FinancniUrad> FinancniUrady => FinancniUrad.Vsechny;
     public IReadOnlyList<SubjektTyp> SubjektTypy { get; } = Enum.GetValues<SubjektTyp>();
     public IReadOnlyList<DphStatus> DphStatusy { get; } = Enum.GetValues<DphStatus>();
     public IReadOnlyList<ZpusobUcetnictvi> ZpusobyUcetnictvi { get; } = Enum.GetValues<ZpusobUcetnictvi>();
 
-    public CompanyProfileViewModel(ICompanyService companyService, IAresLookupService aresService, ISpaydService spaydService)
+    public CompanyProfileViewModel(ICompanyService companyService, IAresLookupService aresService, ISpaydService spaydService,
+        IVatMonitorService vatMonitorService)
     {
         _companyService = companyService;
         _aresService = aresService;
         _spaydService = spaydService;
+        _vatMonitorService = vatMonitorService;
+    }
+
+    partial void OnSelectedCompanyChanged(FirmaInfo? value) => _ = NacistObratAsync(value);
+
+    private async Task NacistObratAsync(FirmaInfo? firma)
+    {
+        try
+        {
+            var o = firma is null ? null : await _vatMonitorService.CalculateYearTurnoverAsync(firma.Id);
+            ObratDph = o;
+            UpozorneniObratu = o is null ? null : Upozorneni(o);
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = $"Chyba při výpočtu obratu: {ex.Message}";
+        }
+    }
+
+    private static string? Upozorneni(VatMonitorResult o)
+    {
+        var radky = new List<string>();
+        if (o.PrekrocenOkamzityLimit)
+            radky.Add($"Okamžitý limit 2 536 500 Kč překročen {o.DatumPrekroceniOkamziteho:d. M. yyyy}.");
+        else if (o.PrekrocenRocniLimit)
+            radky.Add($"Roční limit 2 000 000 Kč překročen {o.DatumPrekroceniRocniho:d. M. yyyy}.");
+        else if (o.JeVarovani80)
+            radky.Add($"Obrat přesáhl {(o.JeVarovani90 ? 90 : 80)} % limitu pro registraci k DPH.");
+        if (o.PlatcemOd is { } od)
+            radky.Add($"Plátcem DPH od {od:d. M. yyyy}, přihlášku k registraci podejte do {o.LhutaPrihlasky:d. M. yyyy}.");
+        if (o.PocetBezKurzu > 0)
+            radky.Add($"Bez kurzu nezapočteno faktur: {o.PocetBezKurzu}.");
+        return radky.Count == 0 ? null : string.Join(Environment.NewLine, radky);
     }
 
     public override Task InitializeAsync() => LoadAsync();
@@ -73,6 +115,7 @@ public partial class CompanyProfileViewModel : ViewModelBase
     [RelayCommand]
     private void Add()
     {
+        _ibanPuvodnihoUctu = null;
         EditingCompany = new FirmaInfo { FakturaPred = "", FakturaCislo = 1, FakturaPo = "", VsTyp = "cislo" };
         IsEditing = true;
     }
@@ -88,6 +131,7 @@ public partial class CompanyProfileViewModel : ViewModelBase
 
         // The form edits a copy, so the listed company stays untouched until the save succeeds.
         var f = SelectedCompany;
+        _ibanPuvodnihoUctu = _spaydService.ConvertToIban(f.Ucet, f.KodBanky);
         EditingCompany = new FirmaInfo
         {
             Id = f.Id, Nazev = f.Nazev, Provozovna = f.Provozovna, Ulice = f.Ulice, Mesto = f.Mesto, Psc = f.Psc,
@@ -120,8 +164,8 @@ public partial class CompanyProfileViewModel : ViewModelBase
             ErrorMessage = $"Neplatné číslo účtu: {msg}";
             return;
         }
-        // IBAN left blank is derived from the Czech account.
-        if (string.IsNullOrWhiteSpace(firma.Iban))
+        // IBAN left blank, or derived from the account before the edit, is derived from the Czech account.
+        if (string.IsNullOrWhiteSpace(firma.Iban) || firma.Iban == _ibanPuvodnihoUctu)
             firma.Iban = _spaydService.ConvertToIban(firma.Ucet, firma.KodBanky);
 
         try

@@ -17,6 +17,8 @@ public partial class LicenseViewModel : ViewModelBase
 
     public Func<string?>? OpenFileAction { get; set; }
     public Action<string>? CopyToClipboardAction { get; set; }
+    /// <summary>Po změně licence překreslí prémiový stav hlavního okna (MainViewModel.RefreshPremiumAsync).</summary>
+    public Func<Task>? RefreshPremiumAction { get; set; }
 
     [ObservableProperty] private LicenseInfo? _license;
     [ObservableProperty] private bool _isValid;
@@ -141,6 +143,7 @@ public partial class LicenseViewModel : ViewModelBase
                 return;
             }
             await NacistStavAsync();
+            if (RefreshPremiumAction != null) await RefreshPremiumAction();
             ShowToast(License is null ? "Licence deaktivována." : "Licence aktivována.");
         }
         catch (Exception ex)

@@ -260,6 +260,7 @@ public partial class MainViewModel : ViewModelBase
     {
         vm.OpenFileAction = OpenLicenseFileAction;
         vm.CopyToClipboardAction = CopyToClipboardAction;
+        vm.RefreshPremiumAction = RefreshPremiumAsync;
     });
 
     [RelayCommand]

@@ -35,9 +35,10 @@ public class ExistingViewModelTests
         await vm.InitializeAsync();
         Assert.Equal((25, 30, 2), (vm.Logs.Count, vm.TotalCount, vm.Paging.TotalPages));
 
+        await vm.Paging.NextPageCommand.ExecuteAsync(null);
         vm.SearchText = "záznam 7";
         await vm.LoadLogsCommand.ExecuteAsync(null);
-        Assert.Equal("záznam 7", Assert.Single(vm.Logs).Popis);
+        Assert.Equal(("záznam 7", 1), (Assert.Single(vm.Logs).Popis, vm.Paging.CurrentPage));
 
         await vm.ClearFiltersCommand.ExecuteAsync(null);
         await vm.Paging.NextPageCommand.ExecuteAsync(null);
@@ -151,6 +152,18 @@ public class ExistingViewModelTests
         await vm.DeleteCommand.ExecuteAsync(null);
         await vm.ConfirmDeleteCommand.ExecuteAsync(null);
         Assert.Empty(vm.Addresses);
+
+        // Hledání spuštěné na druhé stránce začíná od první.
+        using (var db = app.NewDb())
+        {
+            db.Adresar.AddRange(new Adresar { Nazev = "Brno a.s." }, new Adresar { Nazev = "Praha a.s." });
+            db.SaveChanges();
+        }
+        await vm.Paging.ChangePageSizeCommand.ExecuteAsync(1);
+        await vm.Paging.NextPageCommand.ExecuteAsync(null);
+        vm.SearchText = "brno";
+        await vm.SearchCommand.ExecuteAsync(null);
+        Assert.Equal(("Brno a.s.", 1), (Assert.Single(vm.Addresses).Nazev, vm.Paging.CurrentPage));
     }
 
     [Theory]

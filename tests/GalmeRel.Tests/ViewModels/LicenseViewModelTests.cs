@@ -13,8 +13,9 @@ public class LicenseViewModelTests
     public async Task Trial_activation_is_shown_once_per_machine_and_deactivation_clears_it()
     {
         using var app = new TestApp();
-        var vm = app.Get<LicenseViewModel>();
-        await vm.InitializeAsync();
+        var main = app.Get<MainViewModel>();
+        main.NavigateToLicenseCommand.Execute(null);
+        var vm = Assert.IsType<LicenseViewModel>(app.Get<INavigationService>().CurrentView);
         Assert.Null(vm.License);
         Assert.False(vm.IsValid);
         Assert.Equal("Žádná aktivní licence.", vm.StatusMessage);
@@ -23,12 +24,12 @@ public class LicenseViewModelTests
 
         await vm.ActivateTrialCommand.ExecuteAsync(null);
         Assert.True(vm.License!.IsTrial);
-        Assert.True(vm.IsValid);
+        Assert.True(vm.IsValid && main.IsPremium);
         Assert.Null(vm.ErrorMessage);
 
         await vm.DeactivateCommand.ExecuteAsync(null);
         Assert.Null(vm.License);
-        Assert.False(vm.IsValid);
+        Assert.False(vm.IsValid || main.IsPremium);
 
         await vm.ActivateTrialCommand.ExecuteAsync(null);
         Assert.StartsWith("Zkušební verze již byla", vm.ErrorMessage);
