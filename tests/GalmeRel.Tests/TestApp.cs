@@ -13,8 +13,8 @@ namespace GalmeRel.Tests;
 /// <summary>
 /// The program's services composed as App.xaml.cs composes them, the App's own included, on a
 /// fresh SQLite file created as the program creates it (EnsureCreated, then SchemaUpgrader).
-/// Doubles (Doubles.cs) stand only for DPAPI and the outside servers; <c>configure</c> may
-/// replace a service.
+/// The stubs' plain secret protector stands for DPAPI; outside calls go to the stand-in server
+/// (Servers/StandIn.cs) where a test starts it; <c>configure</c> may replace a service.
 /// </summary>
 public sealed class TestApp : IDisposable
 {
@@ -52,7 +52,7 @@ public sealed class TestApp : IDisposable
         services.AddSingleton<IMigrationService, DesktopMigrationService>();
         services.AddSingleton<IUpdateService, HttpUpdateService>();
         services.AddSingleton<IAdsService, HttpAdsService>();
-        services.AddSingleton<IAresLookupService, TestAres>();
+        services.AddSingleton<IAresLookupService, HttpAresLookupService>();
         services.AddSingleton<ICnbRateService, CnbRateService>();
         services.AddSingleton<Core.Eet.IEetTransport, Core.Eet.HttpEetTransport>();
         services.AddSingleton<Core.Eet.IEetKlient, Core.Eet.EetKlient>();
@@ -65,6 +65,7 @@ public sealed class TestApp : IDisposable
         foreach (var vm in typeof(MainViewModel).Assembly.GetTypes()
                      .Where(t => t.IsClass && !t.IsAbstract && t.Name.EndsWith("ViewModel") && t.Namespace == "GalmeRel.ViewModels"))
             services.AddTransient(vm);
+        services.AddSingleton<UpdateDialogViewModel>();
         services.AddSingleton<Func<CustomerEditDialogViewModel>>(sp => () => sp.GetRequiredService<CustomerEditDialogViewModel>());
         services.AddSingleton<Func<PaymentDialogViewModel>>(sp => () => sp.GetRequiredService<PaymentDialogViewModel>());
 

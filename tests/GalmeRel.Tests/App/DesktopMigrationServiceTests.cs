@@ -2,6 +2,7 @@ using GalmeRel.Core.Models;
 using GalmeRel.Core.Services;
 using GalmeRel.Tests.Migration;
 using GalmeRel.ViewModels;
+using Microsoft.EntityFrameworkCore;
 
 namespace GalmeRel.Tests.App;
 
@@ -9,19 +10,6 @@ namespace GalmeRel.Tests.App;
 [Collection(nameof(KonzoleKolekce))]
 public class DesktopMigrationServiceTests
 {
-    [Fact]
-    public async Task Demo_seed_fills_a_database_the_dashboard_lists()
-    {
-        using var app = new TestApp();
-        Assert.Equal(0, app.Get<IMigrationService>().RunDemoSeed(app.DbPath));
-
-        var vm = app.Get<DashboardViewModel>();
-        await vm.InitializeAsync();
-
-        Assert.Equal((9, 5), (vm.IssuedPaging.TotalCount, vm.ReceivedPaging.TotalCount));
-        Assert.NotEmpty(vm.Firmy);
-    }
-
     [Fact]
     public async Task Import_of_an_old_database_replaces_the_data_after_the_question_and_a_backup_and_shows_the_summary()
     {
@@ -38,9 +26,19 @@ public class DesktopMigrationServiceTests
 
         Assert.True(vm.ImportCompleted, vm.ImportLog);
         Assert.Matches(@"FakturyVydane\s+1 records", vm.ImportLog);
+        Assert.Contains("Upozornění (2)", vm.ImportLog);   // table Tisky, column Poradi
         Assert.Contains("✓ Import dokončen úspěšně!", vm.ImportLog);
         Assert.Equal(["confirm True", "restart"], calls);
         Assert.Equal("pre-import", Assert.Single(await app.Get<IBackupService>().ListBackupsAsync()).Reason);
         Assert.Equal(new DataKNahrazeni(1, 5, 1), await migrace.SpocitejDataKNahrazeniAsync(UserDataPaths.MainDb));
+        using var db = app.NewDb();
+        var faktura = Assert.Single(db.FakturyVydane.Include(f => f.Adresar).Include(f => f.Polozky));
+        Assert.Equal(("2015001", 0m, 1210.5m, true, new DateTime(2015, 3, 2)),
+            (faktura.CisloFaktury, faktura.CenaCelDph, faktura.CenaCelSDph, faktura.PrenesenaDanPovinnost, faktura.DatumVydani!.Value));
+        Assert.Equal("Pekárna Novák; Brno", faktura.Adresar!.Nazev);
+        var polozka = Assert.Single(faktura.Polozky);
+        Assert.Equal(("Chléb", "ks", 2m), (polozka.NazevZbozi, polozka.MjTyp, polozka.MjMnozstvi));
+        // The demo's payments went with its invoices.
+        Assert.Empty(db.FakturyVydanePlatby);
     }
 }

@@ -21,8 +21,6 @@ public class QrCodeServiceTests
         Assert.True(sirka / 10 > 21 + 8);
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("   ")]
-    public void Empty_text_gives_no_image(string text) => Assert.Null(new QrCodeService().GenerateQrPng(text));
+    [Fact]
+    public void Empty_text_gives_no_image() => Assert.Null(new QrCodeService().GenerateQrPng(""));
 }

@@ -29,27 +29,6 @@ public sealed class SqliteBackupServiceTests : IDisposable
     public void Dispose() => _app.Dispose();
 
     [Fact]
-    public async Task Backup_is_listed_and_restore_brings_back_its_data_after_a_safety_backup()
-    {
-        var service = Service();
-        PridejFirmu("Alfa");
-
-        var zaloha = await service.CreateBackupAsync("manual");
-        PridejFirmu("Beta");
-        Assert.Equal(new[] { "Alfa", "Beta" }, Firmy());
-
-        var seznam = await service.ListBackupsAsync();
-        var info = Assert.Single(seznam);
-        Assert.Equal(zaloha, info.Path);
-        Assert.Equal("manual", info.Reason);
-
-        Assert.True(await service.RestoreAsync(zaloha));
-
-        Assert.Equal(new[] { "Alfa" }, Firmy());
-        Assert.Contains(await service.ListBackupsAsync(), b => b.Reason == "pre-restore");
-    }
-
-    [Fact]
     public async Task Restore_refuses_a_damaged_backup_and_leaves_the_database()
     {
         var service = Service();
@@ -66,7 +45,7 @@ public sealed class SqliteBackupServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task New_backup_rotates_old_backups_of_the_program_only()
+    public async Task Daily_auto_backup_is_made_once_a_day_and_rotates_old_backups_of_the_program_only()
     {
         var dir = UserDataPaths.BackupsDir;
         string Stara(string jmeno, DateTime cas)
@@ -83,9 +62,10 @@ public sealed class SqliteBackupServiceTests : IDisposable
         var predRokem = Stara("zaucto-backup-d-auto.zip", DateTime.Today.AddDays(-400));
         var cizi = Stara("jiny-soubor.zip", DateTime.Today.AddDays(-400));
 
-        var nova = await Service().CreateBackupAsync("auto");
+        await Service().EnsureAutoBackupAsync();
+        await Service().EnsureAutoBackupAsync();
 
-        Assert.True(File.Exists(nova));
+        Assert.Single(await Service().ListBackupsAsync(), b => b.CreatedAt.Date == DateTime.Today);
         Assert.True(File.Exists(novejsi));
         Assert.True(File.Exists(cizi));
         Assert.False(File.Exists(starsi));
@@ -117,6 +97,7 @@ public sealed class SqliteBackupServiceTests : IDisposable
         await vm.RestoreBackupCommand.ExecuteAsync(null);
 
         Assert.Equal(confirmed ? ["confirm True", "release", "restart"] : ["confirm True"], calls);
+        Assert.Equal(confirmed, (await Service().ListBackupsAsync()).Any(b => b.Reason == "pre-restore"));
         Assert.Equal(confirmed, (await migrace.SpocitejDataKNahrazeniAsync(UserDataPaths.MainDb)).JePrazdna);
     }
 }

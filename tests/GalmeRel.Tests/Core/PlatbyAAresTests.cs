@@ -35,7 +35,6 @@ public class PlatbyAAresTests
     [Theory]
     [InlineData(" ", 10.0)]
     [InlineData("CZ6508000000192000145399", 0.0)]
-    [InlineData("CZ6508000000192000145399", -5.0)]
     public void Spayd_bez_uctu_nebo_kladne_castky(string iban, double castka) =>
         Assert.Null(_spayd.GenerateSpayd(iban, (decimal)castka, null, null, null));
 

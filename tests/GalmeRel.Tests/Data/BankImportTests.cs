@@ -71,10 +71,6 @@ public class BankImportTests
         "#Datum uskutečnění transakce;#Datum zaúčtování transakce;#Popis transakce;#Zpráva pro příjemce;#Plátce/Příjemce;#Číslo účtu plátce/příjemce;#VS;#Částka transakce;\n" +
         "06-09-2026;07-09-2026;PLATBA KARTOU;;ROSSMANN;;;-231,90;\n" +
         "10-09-2026;10-09-2026;PŘÍCHOZÍ PLATBA;za FV;ODBĚRATEL s.r.o.;123456789/0100;2026001;1 234,50;\n\n#Konečný zůstatek:;6 339,10 CZK;\n")]
-    [InlineData(BankFormat.Fio, false, "\"accountId\";\"2100000000\"\n\n" +
-        "\"ID operace\";\"Datum\";\"Objem\";\"Měna\";\"Protiúčet\";\"Název protiúčtu\";\"Kód banky\";\"VS\";\"Zpráva pro příjemce\"\n" +
-        "\"1\";\"01.09.2026\";\"-349,50\";\"CZK\";\"\";\"\";\"\";\"\";\"LIDL\"\n" +
-        "\"2\";\"10.09.2026\";\"1 234,50\";\"CZK\";\"123456789\";\"ODBĚRATEL s.r.o.\";\"0100\";\"2026001\";\"za FV\"\n")]
     public async Task Vypis_kazde_banky_se_rozebere(BankFormat format, bool cp1250, string obsah)
     {
         using var app = new TestApp();

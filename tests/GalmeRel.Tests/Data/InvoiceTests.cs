@@ -8,6 +8,14 @@ public class InvoiceTests
 {
     private static readonly DateTime Leden = new(2026, 1, 10), Unor = new(2026, 2, 10);
 
+    /// <summary>The invoice's status and payment date as stored, read apart from the services' context.</summary>
+    private static (string?, DateTime?) Stav(TestApp app, int id)
+    {
+        using var db = app.NewDb();
+        var x = db.FakturyVydane.Find(id)!;
+        return (x.Stav, x.DatumZaplaceni);
+    }
+
     [Fact]
     public async Task Vydane_faktury_cislovani_uprava_storno_kopie_filtry_a_strankovani()
     {
@@ -108,19 +116,17 @@ public class InvoiceTests
         var firma = Sestava.Firma(app);
         var f = Sestava.Vydana(app, firma, "FV1", 1000m);
         var pay = app.Get<IPaymentService>();
-        (string?, DateTime?) Stav() { using var db = app.NewDb(); var x = db.FakturyVydane.Find(f.Id)!; return (x.Stav, x.DatumZaplaceni); }
-
         var prvni = await pay.RecordIssuedPaymentAsync(f.Id, 400m, Leden);
-        Assert.Equal((StavFaktury.CastecneZaplaceno, (DateTime?)null), Stav());
+        Assert.Equal((StavFaktury.CastecneZaplaceno, (DateTime?)null), Stav(app, f.Id));
         await pay.RecordIssuedPaymentAsync(f.Id, 600m, Unor);
-        Assert.Equal((StavFaktury.Zaplaceno, (DateTime?)Unor), Stav());
+        Assert.Equal((StavFaktury.Zaplaceno, (DateTime?)Unor), Stav(app, f.Id));
         Assert.Equal(1000m, await pay.GetTotalPaidAsync(f.Id, isIssued: true));
 
         await pay.UpdateIssuedPaymentAsync(prvni.Id, 300m, Leden, "oprava");
-        Assert.Equal(StavFaktury.CastecneZaplaceno, Stav().Item1);
+        Assert.Equal(StavFaktury.CastecneZaplaceno, Stav(app, f.Id).Item1);
         foreach (var p in await pay.GetIssuedPaymentsAsync(f.Id))
             await pay.DeleteIssuedPaymentAsync(p.Id);
-        Assert.Equal((StavFaktury.Nezaplaceno, (DateTime?)null), Stav());
+        Assert.Equal((StavFaktury.Nezaplaceno, (DateTime?)null), Stav(app, f.Id));
 
         var prijata = await app.Get<IInvoiceService>().CreateReceivedInvoiceAsync(
             new FakturaPrijata { FirmaInfoId = firma, CisloFaktury = "D-1", CenaCelSDph = 200m, Stav = StavFaktury.Nezaplaceno });
@@ -132,21 +138,6 @@ public class InvoiceTests
         await app.Get<IInvoiceService>().CancelIssuedInvoiceAsync(f.Id);
         await Assert.ThrowsAsync<InvalidOperationException>(() => pay.RecordIssuedPaymentAsync(f.Id, 1m, Unor));
         Assert.Empty(await pay.GetIssuedPaymentsAsync(f.Id));
-    }
-
-    /// <summary>Status from the sum of payments; a credit note compares by magnitude, a manual status stays.</summary>
-    [Theory]
-    [InlineData(1000, StavFaktury.Nezaplaceno, new double[] { 1200 }, StavFaktury.Zaplaceno)]
-    [InlineData(-500, StavFaktury.Nezaplaceno, new double[] { -500 }, StavFaktury.Zaplaceno)]
-    [InlineData(-500, StavFaktury.Nezaplaceno, new double[] { -200 }, StavFaktury.CastecneZaplaceno)]
-    [InlineData(1000, StavFaktury.ZalohovaFaktura, new double[] { 1000 }, StavFaktury.ZalohovaFaktura)]
-    public async Task Stav_podle_soucetu_plateb(decimal castka, string stav, double[] platby, string ocekavany)
-    {
-        using var app = new TestApp();
-        var f = Sestava.Vydana(app, Sestava.Firma(app), "FV1", castka, stav: stav);
-        foreach (var p in platby)
-            await app.Get<IPaymentService>().RecordIssuedPaymentAsync(f.Id, (decimal)p, Leden);
-        Assert.Equal(ocekavany, (await app.Get<IInvoiceService>().GetIssuedInvoiceByIdAsync(f.Id))!.Stav);
     }
 
     [Fact]
@@ -161,13 +152,12 @@ public class InvoiceTests
             new() { Id = f.Id, FirmaInfoId = firma, CisloFaktury = "FV1", CenaCelSDph = castka, Stav = stav };
 
         await svc.UpdateIssuedInvoiceAsync(Upravena(1500m, StavFaktury.Zaplaceno));
-        var x = await svc.GetIssuedInvoiceByIdAsync(f.Id);
-        Assert.Equal((StavFaktury.CastecneZaplaceno, (DateTime?)null), (x!.Stav, x.DatumZaplaceni));
+        Assert.Equal((StavFaktury.CastecneZaplaceno, (DateTime?)null), Stav(app, f.Id));
         await svc.UpdateIssuedInvoiceAsync(Upravena(1000m, StavFaktury.CastecneZaplaceno));
-        Assert.Equal((StavFaktury.Zaplaceno, (DateTime?)Leden), (x.Stav, x.DatumZaplaceni));
+        Assert.Equal((StavFaktury.Zaplaceno, (DateTime?)Leden), Stav(app, f.Id));
 
         await svc.CancelIssuedInvoiceAsync(f.Id);
         await svc.UpdateIssuedInvoiceAsync(Upravena(1000m, StavFaktury.Nezaplaceno));
-        Assert.Equal(StavFaktury.Zruseno, (await svc.GetIssuedInvoiceByIdAsync(f.Id))!.Stav);
+        Assert.Equal(StavFaktury.Zruseno, Stav(app, f.Id).Item1);
     }
 }

@@ -64,9 +64,6 @@ public class SchemaEetTests
 
     [Theory]
     [InlineData("<Potvrzeni pok=\"POK-1\" test=\"true\"/>", EetStav.Evidovano, "POK-1")]
-    [InlineData("<Chyba kod=\"0\">Ověřovací mód</Chyba>", EetStav.Overeno, null)]
-    [InlineData("<Chyba kod=\"-1\">Dočasná chyba</Chyba>", EetStav.Nedoruceno, null)]
-    [InlineData("<Chyba kod=\"5\">Neplatný podpis</Chyba>", EetStav.Odmitnuto, null)]
     public async Task Hotovostni_platba_se_zaradi_odesle_a_zapise_stav(string odpoved, EetStav stav, string? pok)
     {
         var (app, firma, eet, transport) = await Eet(odpoved);

@@ -1,8 +1,4 @@
-using GalmeRel.Core.Models;
-using GalmeRel.Data;
-using GalmeRel.Data.Services;
 using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using MigrationProgram = GalmeRel.Migration.Program;
 
 namespace GalmeRel.Tests.Migration;
@@ -40,8 +36,6 @@ public sealed class ProgramTests : IDisposable
         return sdf;
     }
 
-    private AppDbContext Db() => new(new DbContextOptionsBuilder<AppDbContext>().UseSqlite($"Data Source={_db}").Options);
-
     private static (int Kod, string Vystup) SKonzoli(Func<int> akce)
     {
         var (puvodni, puvodniChyby) = (Console.Out, Console.Error);
@@ -53,50 +47,12 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact]
-    public async Task Import_prenese_stara_data_a_secte_je_v_souhrnu()
-    {
-        var sdf = StaraDatabaze();
-        MigrationProgram.RunDemoSeed(_db);
-
-        var (kod, vystup) = SKonzoli(() => MigrationProgram.RunSdfImport(sdf, _db, "heslo"));
-
-        Assert.True(kod == 0, vystup);
-        Assert.Matches(@"FakturyVydane\s+1 records", vystup);
-        Assert.Matches(@"SkladZbozi\s+1 records", vystup);
-        Assert.Contains("Upozornění (2)", vystup);   // table Tisky, column Poradi
-        await using var db = Db();
-        var faktura = Assert.Single(await db.FakturyVydane.Include(f => f.Adresar).Include(f => f.Polozky).ToListAsync());
-        Assert.Equal(("2015001", 0m, 1210.5m, true, new DateTime(2015, 3, 2)),
-            (faktura.CisloFaktury, faktura.CenaCelDph, faktura.CenaCelSDph, faktura.PrenesenaDanPovinnost, faktura.DatumVydani!.Value));
-        Assert.Equal("Pekárna Novák; Brno", faktura.Adresar!.Nazev);
-        var polozka = Assert.Single(faktura.Polozky);
-        Assert.Equal(("Chléb", "ks", 2m), (polozka.NazevZbozi, polozka.MjTyp, polozka.MjMnozstvi));
-        // Tables the old database lacks keep their rows; the demo's payments went with its invoices.
-        Assert.Equal(5, await db.FakturyPrijate.CountAsync());
-        Assert.Empty(await db.FakturyVydanePlatby.ToListAsync());
-        Assert.Equal(new DataKNahrazeni(1, 5, 1), MigrationProgram.SpocitejDataKNahrazeni(_db));
-    }
-
-    [Fact]
     public void Import_chybejiciho_souboru_selze_a_databazi_nezalozi()
     {
         var (kod, _) = SKonzoli(() => MigrationProgram.RunSdfImport(Cesta(".sdf"), _db, null));
 
         Assert.NotEqual(0, kod);
         Assert.False(File.Exists(_db));
-    }
-
-    [Fact]
-    public async Task Demo_data_se_spocitaji_a_demo_uzivatel_se_prihlasi()
-    {
-        var (kod, _) = SKonzoli(() => MigrationProgram.RunDemoSeed(_db));
-
-        Assert.Equal(0, kod);
-        Assert.Equal(new DataKNahrazeni(9, 5, 10), MigrationProgram.SpocitejDataKNahrazeni(_db));
-        await using var db = Db();
-        var (uzivatel, chyba) = await new EfAuthService(db).LoginAsync("demo", "demo1234");
-        Assert.Null(chyba);
-        Assert.Equal("demo", uzivatel!.Login);
     }
 
     [Theory]

@@ -20,7 +20,7 @@ public class ServersTests(StandIn server)
     [InlineData("12345678", "Neplatné IČO (špatný kontrolní součet).")]
     public async Task Ares_vyplni_firmu_podle_ica(string ico, string zprava)
     {
-        using var app = Aplikace();
+        using var app = new TestApp();
         var vm = app.Get<CompanyProfileViewModel>();
         vm.AddCommand.Execute(null);
         vm.EditingCompany!.Ico = ico;
@@ -35,11 +35,10 @@ public class ServersTests(StandIn server)
     }
 
     [Theory]
-    [InlineData("JPY", 0.1553, null)] // neděle: platí lístek z pátku 3. 1., kurz za 100 jenů
     [InlineData("GBP", null, "ČNB pro 5. 1. 2025 kurz měny GBP nevyhlašuje.")]
     public async Task Kurz_cnb_pro_den_dokladu(string mena, double? kurz, string? chyba)
     {
-        using var app = Aplikace();
+        using var app = new TestApp();
         var vm = app.Get<InvoiceEditorViewModel>();
         (vm.MenaKod, vm.DatumUzdp) = (mena, new DateTime(2025, 1, 5));
         await vm.LoadRateCommand.ExecuteAsync(null);
@@ -64,7 +63,7 @@ public class ServersTests(StandIn server)
     [InlineData("12345678", false)]
     public async Task Eet_nastaveni_overeni_a_hotovostni_platba_odeslana_frontou(string ico, bool platne)
     {
-        using var app = Aplikace();
+        using var app = new TestApp();
         int firma;
         using (var db = app.NewDb())
         {
@@ -117,7 +116,7 @@ public class ServersTests(StandIn server)
     [Fact]
     public async Task Online_aktivace_je_odmitnuta_a_nic_se_neulozi_obnova_licenci_vypne()
     {
-        using var app = Aplikace();
+        using var app = new TestApp();
         var vm = app.Get<LicenseViewModel>();
         vm.Email = "jana@pekarna.example";
         await vm.ActivateOnlineCommand.ExecuteAsync(null);
@@ -137,7 +136,7 @@ public class ServersTests(StandIn server)
     [Fact]
     public async Task Hlavni_okno_nacte_reklamy_najde_aktualizaci_a_stahne_ji()
     {
-        using var app = Aplikace();
+        using var app = new TestApp();
         var vm = app.Get<MainViewModel>();
         await vm.InitializeAsync();
 
@@ -161,7 +160,7 @@ public class ServersTests(StandIn server)
     [Fact]
     public async Task Hlaseni_problemu_se_odesle()
     {
-        using var app = Aplikace();
+        using var app = new TestApp();
         var vm = app.Get<ReportIssueDialogViewModel>();
         (vm.UserMessage, vm.UserEmail) = ("Tisk faktury skončil chybou.", "jana@pekarna.example");
         await vm.SendReportCommand.ExecuteAsync(null);

@@ -1,10 +1,6 @@
 using System.IO.Compression;
-using GalmeRel.App.Services;
-using GalmeRel.Core.Services;
 using GalmeRel.Stubs;
-using GalmeRel.ViewModels;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace GalmeRel.Tests.Servers;
 
@@ -37,11 +33,6 @@ public sealed class StandIn : IDisposable
         Environment.SetEnvironmentVariable(Promenne[0], Url);
         Environment.SetEnvironmentVariable(Promenne[1], Directory.CreateDirectory(LocalData).FullName);
     }
-
-    /// <summary>The program's services with the App's ARES lookup and the shared update dialog, as App.xaml.cs registers them.</summary>
-    public static TestApp Aplikace() => new(s => s
-        .AddSingleton<IAresLookupService, HttpAresLookupService>()
-        .AddSingleton<UpdateDialogViewModel>());
 
     /// <summary>Waits up to 15 s for a value that background work produces.</summary>
     public static async Task<T> Az<T>(Func<T?> hodnota) where T : class

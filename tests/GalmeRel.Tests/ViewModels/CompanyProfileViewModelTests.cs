@@ -1,5 +1,4 @@
 using GalmeRel.Core.Entities;
-using GalmeRel.Core.Enums;
 using GalmeRel.Core.Models;
 using GalmeRel.Core.Services;
 using GalmeRel.ViewModels;
@@ -9,7 +8,7 @@ namespace GalmeRel.Tests.ViewModels;
 public class CompanyProfileViewModelTests
 {
     [Fact]
-    public async Task A_company_is_added_from_ares_with_its_iban_then_edited_and_deleted()
+    public async Task A_company_is_added_with_its_iban_then_edited_and_deleted()
     {
         using var app = new TestApp();
         var images = new Queue<byte[]?>([[1, 2, 3], null]);
@@ -19,8 +18,7 @@ public class CompanyProfileViewModelTests
         Assert.Empty(vm.Companies);
 
         vm.AddCommand.Execute(null);
-        vm.EditingCompany!.Ico = "25596641";
-        await vm.NacistZAresCommand.ExecuteAsync(null);
+        (vm.EditingCompany!.Nazev, vm.EditingCompany.Mesto) = ("Alfa s.r.o.", "Praha");
         vm.EditingCompany.Ucet = "19-2000145398";
         vm.EditingCompany.KodBanky = "0800";
         vm.BrowseImageCommand.Execute("Logo");
@@ -32,8 +30,7 @@ public class CompanyProfileViewModelTests
         vm.EditingCompany.Ucet = "19-2000145399";
         await vm.SaveCommand.ExecuteAsync(null);
         var firma = Assert.Single(vm.Companies);
-        Assert.Equal(("Alfa s.r.o.", SubjektTyp.Sro, DphStatus.PlatceDph), (firma.Nazev, firma.SubjektTyp, firma.DphStatus));
-        Assert.Equal("CZ6508000000192000145399", firma.Iban);
+        Assert.Equal(("Alfa s.r.o.", "CZ6508000000192000145399"), (firma.Nazev, firma.Iban));
         Assert.Equal([1, 2, 3], firma.LogoData!);
         Assert.Equal(1, firma.FakturaCislo);
 

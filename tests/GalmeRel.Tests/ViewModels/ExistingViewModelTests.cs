@@ -5,7 +5,8 @@ using GalmeRel.ViewModels;
 
 namespace GalmeRel.Tests.ViewModels;
 
-/// <summary>The jobs of the view models that came with the first commit.</summary>
+/// <summary>The jobs of the view models that came with the first commit; ARES is the stand-in server's.</summary>
+[Collection(nameof(Servers.Servery))]
 public class ExistingViewModelTests
 {
     private static int Firma(TestApp app, string nazev, DphStatus dph, string? dic = null)
@@ -129,9 +130,9 @@ public class ExistingViewModelTests
         await vm.InitializeAsync();
 
         vm.AddCommand.Execute(null);
-        vm.EditingAddress!.Ico = "25596641";
+        vm.EditingAddress!.Ico = "27182819";
         await vm.NacistZAresCommand.ExecuteAsync(null);
-        Assert.Equal(("Alfa s.r.o.", "CZ25596641"), (vm.EditingAddress!.Nazev, vm.EditingAddress.Dic));
+        Assert.Equal(("Eulerova truhlárna s.r.o.", "CZ27182819"), (vm.EditingAddress!.Nazev, vm.EditingAddress.Dic));
         (vm.EditingAddress.CisloUctu, vm.EditingAddress.KodBanky) = ("19-2000145398", "0800");
         await vm.SaveCommand.ExecuteAsync(null);
         Assert.True(vm.IsEditing);
@@ -166,8 +167,19 @@ public class ExistingViewModelTests
         Assert.Equal(("Brno a.s.", 1), (Assert.Single(vm.Addresses).Nazev, vm.Paging.CurrentPage));
     }
 
+    [Fact]
+    public void Documentation_finds_the_manual_the_build_copies_beside_the_program()
+    {
+        using var app = new TestApp();
+        app.Get<MainViewModel>().OpenDocumentationCommand.Execute(null);
+        var vm = Assert.IsType<DocumentationViewModel>(app.Get<INavigationService>().CurrentView);
+        Assert.True(vm.DocumentExists);
+        Assert.Null(vm.LoadError);
+        Assert.Contains("<html", File.ReadAllText(vm.DocumentPath), StringComparison.OrdinalIgnoreCase);
+    }
+
     [Theory]
-    [InlineData("25596641", false, SubjektTyp.Sro, ZpusobUcetnictvi.PodvojneUcetnictvi, DphStatus.PlatceDph)]
+    [InlineData("27182819", false, SubjektTyp.Sro, ZpusobUcetnictvi.PodvojneUcetnictvi, DphStatus.PlatceDph)]
     [InlineData("", true, SubjektTyp.Osvc, ZpusobUcetnictvi.DanovaEvidence, DphStatus.IdentifikovanaOsoba)]
     public async Task Welcome_wizard_creates_the_first_company(string ico, bool identifikovana, SubjektTyp typ, ZpusobUcetnictvi ucetnictvi, DphStatus dph)
     {
