@@ -32,7 +32,10 @@ public class EfAuditService : IAuditService
         }
         catch
         {
-            // Logování nesmí shodit aplikaci
+            // Logování nesmí shodit aplikaci. Neuložený záznam se ale přestane sledovat, jinak by ho
+            // sdílený kontext zkoušel uložit znovu s každým dalším uložením jiných služeb.
+            foreach (var neulozeny in _db.ChangeTracker.Entries<AuditLog>().Where(e => e.State == EntityState.Added).ToList())
+                neulozeny.State = EntityState.Detached;
         }
     }
 
@@ -44,7 +47,7 @@ public class EfAuditService : IAuditService
         if (datumOd.HasValue)
             query = query.Where(l => l.Datum >= datumOd.Value);
         if (datumDo.HasValue)
-            query = query.Where(l => l.Datum <= datumDo.Value.AddDays(1));
+            query = query.Where(l => l.Datum < datumDo.Value.AddDays(1));
 
         // maxCount is applied before the text filter, so fewer than maxCount rows may come back
         // even when more would match.

@@ -12,6 +12,7 @@ public class EfAuthService : IAuthService
     // Nastavení zámku
     private const int MaxFailedAttempts = 5;
     private const int LockoutMinutes = 15;
+    private const string NeplatnePrihlaseni = "Neplatné přihlašovací jméno nebo heslo.";
 
     public EfAuthService(AppDbContext db) => _db = db;
 
@@ -21,7 +22,7 @@ public class EfAuthService : IAuthService
             .FirstOrDefaultAsync(u => u.Login == login);
 
         if (user is null)
-            return (null, "Neplatné přihlašovací jméno.");
+            return (null, NeplatnePrihlaseni);
 
         if (!user.IsActive)
             return (null, "Účet je deaktivován.");
@@ -46,9 +47,8 @@ public class EfAuthService : IAuthService
             }
 
             await _db.SaveChangesAsync();
-            // With a limit of 5, the first failure reports 4 attempts left and the fourth reports
-            // 1.
-            return (null, $"Neplatné heslo. Zbývá {MaxFailedAttempts - user.FailedLoginAttempts} pokusů.");
+            // Stejná zpráva jako pro neznámý login, aby z ní nešlo poznat, který login existuje.
+            return (null, NeplatnePrihlaseni);
         }
 
         // Úspěšné přihlášení

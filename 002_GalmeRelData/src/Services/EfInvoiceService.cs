@@ -188,9 +188,9 @@ public class EfInvoiceService : IInvoiceService
         // A missing invoice is ignored without an error.
         if (existing is null) return;
 
-        // The uniqueness check runs only when the number changed, and it excludes this invoice
-        // itself. Saving an invoice under its own number never fails.
-        if (existing.CisloFaktury != invoice.CisloFaktury)
+        // The uniqueness check runs only when the number or the company changed, and it excludes
+        // this invoice itself. Saving an invoice under its own number and company never fails.
+        if (existing.CisloFaktury != invoice.CisloFaktury || existing.FirmaInfoId != invoice.FirmaInfoId)
         {
             await OveritVolneCisloAsync(invoice.FirmaInfoId, invoice.CisloFaktury, existing.Id);
         }

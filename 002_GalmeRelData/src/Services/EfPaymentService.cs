@@ -223,12 +223,10 @@ public class EfPaymentService : IPaymentService
     }
 
     /// <summary>
-    /// Sums in memory; an invoice with no payments, or any database error, returns 0.
+    /// Sums in memory; an invoice with no payments returns 0, a database error goes to the caller.
     /// </summary>
     public async Task<decimal> GetTotalPaidAsync(int invoiceId, bool isIssued)
     {
-        try
-        {
         if (isIssued)
         {
             var amounts = await _db.FakturyVydanePlatby
@@ -242,7 +240,5 @@ public class EfPaymentService : IPaymentService
             .Select(p => p.Zaplaceno)
             .ToListAsync();
         return amounts2.Sum();
-        }
-        catch { return 0m; }
     }
 }

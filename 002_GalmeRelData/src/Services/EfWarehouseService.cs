@@ -209,20 +209,20 @@ public class EfWarehouseService : IWarehouseService
 
         if (datumDo.HasValue)
         {
-            // The upper bound is pushed one day past datumDo and compared with <=, so a midnight
-            // datumDo takes in that whole day plus the exact next midnight; a datumDo that already
-            // carries a time of day reaches a further day.
-            query = query.Where(m => m.Datum <= datumDo.Value.AddDays(1));
+            // The upper bound is pushed one day past datumDo and compared with <, so a midnight
+            // datumDo takes in that whole day; a datumDo that already carries a time of day
+            // reaches into a further day.
+            query = query.Where(m => m.Datum < datumDo.Value.AddDays(1));
         }
 
-        // Only the 500 newest matching movements are loaded, so the paged variant can never page
-        // past 500 rows.
+        // Only the 500 newest matching movements are loaded; the paged variant below reads all of
+        // them itself.
         return await query.OrderByDescending(m => m.Datum).Take(500).ToListAsync();
     }
 
     public async Task<PagedResult<SkladovyPohyb>> GetMovementsPagedAsync(int pageNumber = 1, int pageSize = 50)
     {
-        var movements = await GetMovementsAsync();
+        var movements = await _db.SkladovePohyby.Include(m => m.Produkt).OrderByDescending(m => m.Datum).ToListAsync();
         return movements.ToPagedResult(pageNumber, pageSize);
     }
 

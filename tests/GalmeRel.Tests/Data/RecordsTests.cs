@@ -52,6 +52,19 @@ public class RecordsTests
     }
 
     [Fact]
+    public async Task Nezdareny_zapis_auditu_nebrani_dalsimu_ukladani_sdileneho_kontextu()
+    {
+        using var app = new TestApp();
+        // The database refuses the entry (NOT NULL); the error is dropped, and the entry must not stay pending.
+        await app.Get<IAuditService>().LogAsync("Export", "KH", null!);
+
+        await app.Get<IAddressBookService>().CreateAsync(new Adresar { Nazev = "Beneš" });
+        using var db = app.NewDb();
+        Assert.Equal("Beneš", db.Adresar.Single().Nazev);
+        Assert.Empty(db.AuditLog);
+    }
+
+    [Fact]
     public async Task Sazby_dph_se_upravi_pridaji_a_chybejici_smazou()
     {
         using var app = new TestApp();
@@ -80,6 +93,14 @@ public class RecordsTests
         await svc.CreateProductAsync(new Produkt { Nazev = "Matka M6" });
 
         Assert.Equal("Šroub M6", (await svc.GetProductsAsync("sroub")).Single().Nazev);
+        using (var seed = app.NewDb())
+        {
+            seed.SkladovePohyby.AddRange(Enumerable.Range(0, 501).Select(i => new SkladovyPohyb { ProduktId = sroub.Id, Mnozstvi = 1, Datum = new DateTime(2025, 1, 1).AddHours(i) }));
+            seed.SaveChanges();
+        }
+        var posledni = await svc.GetMovementsPagedAsync(11, 50);
+        Assert.Equal((501, new DateTime(2025, 1, 1)), (posledni.TotalCount, posledni.Items.Single().Datum));
+
         await svc.DeleteCategoryAsync(kat.Id);
         using var db = app.NewDb();
         Assert.Null(db.Produkty.Find(sroub.Id)!.KategorieId);

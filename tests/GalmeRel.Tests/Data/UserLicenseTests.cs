@@ -19,7 +19,7 @@ public class UserLicenseTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => svc.RegisterAsync("X", "Y", "jana", "x", UserRole.Cteni));
 
         for (var i = 1; i < 5; i++)
-            Assert.Contains($"Zbývá {5 - i} pokusů", (await svc.LoginAsync("jana", "spatne")).Error);
+            Assert.Equal("Neplatné přihlašovací jméno nebo heslo.", (await svc.LoginAsync("jana", "spatne")).Error);
         Assert.Contains("Účet zamčen", (await svc.LoginAsync("jana", "spatne")).Error);
         var zamceny = await svc.LoginAsync("jana", "tajne123");
         Assert.Null(zamceny.User);
@@ -30,7 +30,7 @@ public class UserLicenseTests
         Assert.False(await svc.ChangePasswordAsync(admin.Id, "spatne", "x"));
         Assert.True(await svc.ChangePasswordAsync(admin.Id, "nove456", "dalsi789"));
         Assert.NotNull((await svc.LoginAsync("jana", "dalsi789")).User);
-        Assert.Equal("Neplatné přihlašovací jméno.", (await svc.LoginAsync("nikdo", "x")).Error);
+        Assert.Equal("Neplatné přihlašovací jméno nebo heslo.", (await svc.LoginAsync("nikdo", "x")).Error);
     }
 
     /// <summary>A licence in the program's format, signed with a key the test makes (not the program's).</summary>

@@ -31,7 +31,12 @@ public class LoginViewModelTests
         login.Password = "spatne";
         await login.LoginCommand.ExecuteAsync(null);
         Assert.Null(login.LoggedInUser);
-        Assert.Equal("Neplatné heslo. Zbývá 4 pokusů.", login.ErrorMessage);
+        Assert.Equal("Neplatné přihlašovací jméno nebo heslo.", login.ErrorMessage);
+        // An unknown login gets the same answer, so it tells no one which logins exist.
+        login.Login = "nikdo";
+        await login.LoginCommand.ExecuteAsync(null);
+        Assert.Equal("Neplatné přihlašovací jméno nebo heslo.", login.ErrorMessage);
+        login.Login = "jana";
 
         login.Password = "tajne123";
         await login.LoginCommand.ExecuteAsync(null);
