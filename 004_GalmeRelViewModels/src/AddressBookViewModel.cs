@@ -181,6 +181,9 @@ public partial class AddressBookViewModel : ViewModelBase
             var savedId = EditingAddress.Id;
             IsEditing = false;
             EditingAddress = null;
+            // Jako při zrušení: další formulář neukáže výsledek tohoto hledání v ARES.
+            AresStatusMessage = null;
+            AresStatusIsError = false;
             await NacistStrankuAsync();
 
             // Po save + reload vyber zpět ten adresář, co jsme uložili.
@@ -281,21 +284,28 @@ public partial class AddressBookViewModel : ViewModelBase
             return;
         }
 
-        // Both issued and received invoices count; the contact can be deleted only when their sum
-        // is zero.
-        var filter = new InvoiceFilter { KodAdresare = SelectedAddress.Id };
-        var issued = await _invoiceService.GetIssuedInvoicesAsync(filter);
-        var received = await _invoiceService.GetReceivedInvoicesAsync(filter);
-        var total = issued.Count + received.Count;
-
-        if (total > 0)
+        try
         {
-            ShowToast($"Nelze smazat — {SelectedAddress.Nazev} má {total} faktur.");
-            return;
-        }
+            // Both issued and received invoices count; the contact can be deleted only when their
+            // sum is zero.
+            var filter = new InvoiceFilter { KodAdresare = SelectedAddress.Id };
+            var issued = await _invoiceService.GetIssuedInvoicesAsync(filter);
+            var received = await _invoiceService.GetReceivedInvoicesAsync(filter);
+            var total = issued.Count + received.Count;
 
-        // This only opens the confirmation; ConfirmDeleteAsync does the actual deletion.
-        IsDeleteConfirmVisible = true;
+            if (total > 0)
+            {
+                ShowToast($"Nelze smazat — {SelectedAddress.Nazev} má {total} faktur.");
+                return;
+            }
+
+            // This only opens the confirmation; ConfirmDeleteAsync does the actual deletion.
+            IsDeleteConfirmVisible = true;
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = $"Chyba při mazání: {ex.Message}";
+        }
     }
 
     [RelayCommand]

@@ -117,7 +117,10 @@ public partial class EetSettingsViewModel : ViewModelBase
     {
         try
         {
-            _nacteno = await _eet.GetNastaveniAsync(firmaId);
+            var nacteno = await _eet.GetNastaveniAsync(firmaId);
+            // Mezitím vybraná jiná firma má vlastní načítání; starší výsledek se zahodí.
+            if (SelectedCompany?.Id != firmaId) return;
+            _nacteno = nacteno;
 
             Zapnuto = _nacteno.Zapnuto;
             JeProdukce = _nacteno.Prostredi == EetProstredi.Produkce;

@@ -116,8 +116,9 @@ namespace GalmeRel.ViewModels
                 {
                     Console.SetOut(orig);
                     Console.SetError(origErr);
+                    // Also when the import throws, so the messages that explain the failure stay in the log.
+                    ImportLog += sw.ToString();
                 }
-                ImportLog += sw.ToString();
                 // Pools are released a second time after the import. Failures are ignored because
                 // the outcome is already fixed by exitCode.
                 try { ReleaseDatabaseAction?.Invoke(); } catch { }

@@ -54,6 +54,7 @@ public partial class UserManagementViewModel : ViewModelBase
         try
         {
             IsLoading = true;
+            ErrorMessage = null;
             var users = await _authService.GetAllUsersAsync();
             // The list is cleared only after the fetch succeeds, so a failed load keeps the
             // previous rows and shows an error instead.
@@ -145,7 +146,10 @@ public partial class UserManagementViewModel : ViewModelBase
                     return;
                 }
 
-                await _authService.RegisterAsync(EditJmeno.Trim(), EditPrijmeni.Trim(), EditLogin.Trim(), EditPassword, EditRole);
+                var novy = await _authService.RegisterAsync(EditJmeno.Trim(), EditPrijmeni.Trim(), EditLogin.Trim(), EditPassword, EditRole);
+                // Registrace e-mail nepřebírá; uloží se úpravou nového uživatele.
+                novy.Email = EditEmail?.Trim();
+                await _authService.UpdateUserAsync(novy);
                 ShowToast("Uživatel vytvořen.");
             }
 
@@ -190,9 +194,16 @@ public partial class UserManagementViewModel : ViewModelBase
             return;
         }
 
-        await _authService.ResetPasswordAsync(SelectedUser.Id, NewPassword);
-        IsResetPasswordVisible = false;
-        ShowToast($"Heslo uživatele {SelectedUser.CeleJmeno} resetováno.");
+        try
+        {
+            await _authService.ResetPasswordAsync(SelectedUser.Id, NewPassword);
+            IsResetPasswordVisible = false;
+            ShowToast($"Heslo uživatele {SelectedUser.CeleJmeno} resetováno.");
+        }
+        catch (Exception ex)
+        {
+            ShowToast($"Chyba: {ex.Message}");
+        }
     }
 
     [RelayCommand]
@@ -210,9 +221,16 @@ public partial class UserManagementViewModel : ViewModelBase
             return;
         }
 
-        await _authService.DeactivateUserAsync(SelectedUser.Id);
-        ShowToast($"Uživatel {SelectedUser.CeleJmeno} deaktivován.");
-        // The list is reloaded so that it reflects the deactivated state.
-        await LoadUsersAsync();
+        try
+        {
+            await _authService.DeactivateUserAsync(SelectedUser.Id);
+            ShowToast($"Uživatel {SelectedUser.CeleJmeno} deaktivován.");
+            // The list is reloaded so that it reflects the deactivated state.
+            await LoadUsersAsync();
+        }
+        catch (Exception ex)
+        {
+            ShowToast($"Chyba: {ex.Message}");
+        }
     }
 }

@@ -178,9 +178,11 @@ public partial class VatControlStatementViewModel : ViewModelBase
             IsLoading = true;
             var xml = _khService.SerializeToXml(Nahled);
 
-            var nazev = JeMesicniObdobi
-                ? $"KH_DPH_{VybranyRok}-{VybranyMesic:D2}.xml"
-                : $"KH_DPH_{VybranyRok}-Q{VybraneCtvrtleti}.xml";
+            // Název i auditní záznam popisují načtený náhled, ne výběr změněný po jeho načtení.
+            var obdobi = Nahled.Obdobi;
+            var nazev = obdobi.IsMesicni
+                ? $"KH_DPH_{obdobi.Rok}-{obdobi.Mesic:D2}.xml"
+                : $"KH_DPH_{obdobi.Rok}-Q{obdobi.Ctvrtleti}.xml";
 
             var path = SaveXmlFileAction(nazev);
             // An empty or null path means the dialog was cancelled. Nothing is written and no
@@ -193,8 +195,8 @@ public partial class VatControlStatementViewModel : ViewModelBase
 
             await _auditService.LogAsync(
                 "Export", "KH DPH",
-                $"Exportováno kontrolní hlášení DPH za období {(JeMesicniObdobi ? $"{VybranyMesic:D2}/{VybranyRok}" : $"Q{VybraneCtvrtleti}/{VybranyRok}")} do {Path.GetFileName(path)}",
-                VybranaFirma?.Nazev, VybranaFirma?.Id);
+                $"Exportováno kontrolní hlášení DPH za období {(obdobi.IsMesicni ? $"{obdobi.Mesic:D2}/{obdobi.Rok}" : $"Q{obdobi.Ctvrtleti}/{obdobi.Rok}")} do {Path.GetFileName(path)}",
+                Nahled.NazevFirmy, Nahled.FirmaInfoId);
 
             ShowToast($"XML uloženo: {Path.GetFileName(path)}");
         }

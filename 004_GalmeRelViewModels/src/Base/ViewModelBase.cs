@@ -15,15 +15,19 @@ public abstract partial class ViewModelBase : ObservableObject
 
     public virtual Task InitializeAsync() => Task.CompletedTask;
     
+    private int _toastCislo;
+
     /// <summary>
-    /// Fire-and-forget: a newer toast started within 3 seconds is hidden when the earlier delay
-    /// ends.
+    /// Fire-and-forget: each toast stays 3 seconds; a newer toast is not hidden by an earlier
+    /// one's delay.
     /// </summary>
     protected async void ShowToast(string message)
     {
+        var cislo = ++_toastCislo;
         ToastMessage = message;
         IsToastVisible = true;
         await Task.Delay(3000);
+        if (cislo != _toastCislo) return;
         IsToastVisible = false;
         ToastMessage = null;
     }

@@ -2,6 +2,7 @@ using GalmeRel.Core.Entities;
 using GalmeRel.Core.Enums;
 using GalmeRel.Core.Services;
 using GalmeRel.ViewModels;
+using Microsoft.Data.Sqlite;
 
 namespace GalmeRel.Tests.ViewModels;
 
@@ -16,6 +17,13 @@ public class ExistingViewModelTests
         db.FirmaInfo.Add(f);
         db.SaveChanges();
         return f.Id;
+    }
+
+    /// <summary>The database file is gone (e.g. a disconnected drive); SQLite opens an empty one in its place.</summary>
+    private static void DatabazeNedostupna(TestApp app)
+    {
+        SqliteConnection.ClearAllPools();
+        File.Delete(app.DbPath);
     }
 
     private static string XmlPath() => Path.Combine(TestData.Dir, $"{Guid.NewGuid():N}.xml");
@@ -75,6 +83,14 @@ public class ExistingViewModelTests
 
         await vm.DeactivateUserCommand.ExecuteAsync(null);
         Assert.Equal("Účet je deaktivován.", (await auth.LoginAsync("eva", "nove-heslo")).Error);
+
+        // Without its database, reset and deactivation report the error instead of throwing.
+        DatabazeNedostupna(app);
+        await vm.ConfirmResetPasswordCommand.ExecuteAsync(null);
+        Assert.StartsWith("Chyba: ", vm.ToastMessage);
+        vm.ToastMessage = null;
+        await vm.DeactivateUserCommand.ExecuteAsync(null);
+        Assert.StartsWith("Chyba: ", vm.ToastMessage);
     }
 
     [Fact]
@@ -91,11 +107,17 @@ public class ExistingViewModelTests
         Assert.True(vm.MaVarovani);
         Assert.Contains(vm.VarovaniSeznam, w => w.StartsWith("[CHYBI_FINANCNI_URAD]"));
 
+        // A selection changed after the preview does not rename or re-attribute the exported preview.
+        var (rok, mesic) = (vm.VybranyRok, vm.VybranyMesic);
+        vm.VybranyMesic = mesic % 12 + 1;
+        vm.VybranaFirma = vm.DostupneFirmy.Single(f => f.Nazev == "A neplátce");
         var path = XmlPath();
-        vm.SaveXmlFileAction = name => name.StartsWith("KH_DPH_") ? path : null;
+        vm.SaveXmlFileAction = name => name == $"KH_DPH_{rok}-{mesic:D2}.xml" ? path : null;
         await vm.ExportujXmlCommand.ExecuteAsync(null);
         Assert.Contains("<DPHKH1", File.ReadAllText(path));
-        Assert.Equal("KH DPH", (await app.Get<IAuditService>().GetLogsAsync()).Single().Oblast);
+        var zaznam = (await app.Get<IAuditService>().GetLogsAsync()).Single();
+        Assert.Equal(("KH DPH", "B plátce"), (zaznam.Oblast, zaznam.Firma));
+        Assert.Contains($"{mesic:D2}/{rok}", zaznam.Popis);
     }
 
     [Theory]
@@ -165,6 +187,12 @@ public class ExistingViewModelTests
         vm.SearchText = "brno";
         await vm.SearchCommand.ExecuteAsync(null);
         Assert.Equal(("Brno a.s.", 1), (Assert.Single(vm.Addresses).Nazev, vm.Paging.CurrentPage));
+
+        // Without its database, the delete check reports the error instead of throwing.
+        vm.SelectedAddress = vm.Addresses[0];
+        DatabazeNedostupna(app);
+        await vm.DeleteCommand.ExecuteAsync(null);
+        Assert.StartsWith("Chyba při mazání", vm.ErrorMessage);
     }
 
     [Fact]
