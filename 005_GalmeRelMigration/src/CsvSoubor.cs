@@ -30,11 +30,14 @@ public static class CsvSoubor
         if (reader.IsDBNull(i))
             return string.Empty;
         var hodnota = reader.GetValue(i);
+        // Binární sloupec (např. logo firmy) jde do CSV jako Base64, import ho převede zpět.
         var text = hodnota is DateTime dt
             ? dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
             : hodnota is System.IFormattable f
                 ? f.ToString(null, CultureInfo.InvariantCulture)
-                : hodnota.ToString() ?? string.Empty;
+                : hodnota is byte[] bajty
+                    ? System.Convert.ToBase64String(bajty)
+                    : hodnota.ToString() ?? string.Empty;
         return text;
     }
 

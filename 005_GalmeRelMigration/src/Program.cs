@@ -172,7 +172,7 @@ public static class Program
 
     /// <summary>
     /// CSV hodnota pro sloupec vlastnosti: prázdná je NULL (u povinné vlastnosti prázdný text či 0),
-    /// True/False u bool 1/0; ostatní text převede afinita sloupce.
+    /// True/False u bool 1/0, Base64 u binární vlastnosti bajty; ostatní text převede afinita sloupce.
     /// </summary>
     private static object Hodnota(string text, IProperty vlastnost)
     {
@@ -180,6 +180,8 @@ public static class Program
             return vlastnost.IsNullable ? DBNull.Value : vlastnost.ClrType == typeof(string) ? "" : 0;
         if (vlastnost.ClrType == typeof(bool) && bool.TryParse(text, out var b))
             return b ? 1 : 0;
+        if (vlastnost.ClrType == typeof(byte[]))
+            return Convert.FromBase64String(text);
         return text;
     }
 

@@ -38,6 +38,7 @@ public class DesktopMigrationServiceTests
         Assert.Equal("Pekárna Novák; Brno", faktura.Adresar!.Nazev);
         var polozka = Assert.Single(faktura.Polozky);
         Assert.Equal(("Chléb", "ks", 2m), (polozka.NazevZbozi, polozka.MjTyp, polozka.MjMnozstvi));
+        Assert.Equal([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A], db.FirmaInfo.Single().LogoData);
         // The demo's payments went with its invoices.
         Assert.Empty(db.FakturyVydanePlatby);
     }

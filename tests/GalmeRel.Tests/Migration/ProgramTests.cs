@@ -30,6 +30,9 @@ public sealed class ProgramTests : IDisposable
             CREATE TABLE SkladZbozi ("ID-Sklad" INTEGER PRIMARY KEY, "ID-Sklad1" INTEGER, NazevZbozi TEXT, MJtyp TEXT,
                 MJmnozstvi, MJcenaBez, DPHpr, MJcenaDPH, MJcenaS, CelkemBez, CelkemDPH, CelkemS, Poradi INTEGER);
             INSERT INTO SkladZbozi VALUES (11, 3, 'Chléb', 'ks', 2, 500.2, 21, 105.04, 605.25, 1000.41, 210.09, 1210.5, 1);
+            CREATE TABLE FirmaInfo ("ID-FirmaInfo" INTEGER PRIMARY KEY, Nazev TEXT, SubjektTyp INTEGER, DphStatus INTEGER,
+                ObratProDph NUMERIC, ZpusobUcetnictvi INTEGER, LogoData BLOB);
+            INSERT INTO FirmaInfo VALUES (1, 'Pekárna Novák', 0, 0, 0, 0, X'89504E470D0A1A0A');
             CREATE TABLE Tisky (Id INTEGER);
             """;
         cmd.ExecuteNonQuery();
