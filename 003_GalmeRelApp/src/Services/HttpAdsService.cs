@@ -43,17 +43,16 @@ public class HttpAdsService : IAdsService
         try
         {
             var json = await _http.GetStringAsync(ServerUrl.Resolve(AdsUrl));
+            var payload = JsonSerializer.Deserialize<AdsPayload>(json, _jsonOpts)
+                ?? throw new InvalidDataException("Empty ads payload");
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(CachePath)!);
-                // The raw JSON is cached before parsing, so a payload that fails to deserialize
-                // still replaces the previous cache.
+                // The raw JSON is cached only after it parses, so a payload that fails to
+                // deserialize leaves the previous cache for the fallback below.
                 await File.WriteAllTextAsync(CachePath, json);
             }
             catch { }
-
-            var payload = JsonSerializer.Deserialize<AdsPayload>(json, _jsonOpts)
-                ?? throw new InvalidDataException("Empty ads payload");
 
             // This is deliberately not awaited, so images download in the background and its
             // errors are swallowed inside.

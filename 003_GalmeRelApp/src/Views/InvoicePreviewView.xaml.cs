@@ -168,7 +168,8 @@ public partial class InvoicePreviewView : UserControl
             parts.Add(Sanitize(nazev));
 
         // Both parts can be missing or sanitize to nothing, for example a name made only of
-        // symbols. The fallback keeps the file name from being empty.
+        // symbols. Empty parts are dropped, and the fallback keeps the file name from being empty.
+        parts.RemoveAll(string.IsNullOrEmpty);
         if (parts.Count == 0)
             return "doklad";
 
@@ -241,8 +242,7 @@ public partial class InvoicePreviewView : UserControl
         while (cleaned.Contains("--"))
             cleaned = cleaned.Replace("--", "-");
 
-        // The result can be empty. An empty part still goes into the name, so the joined name can
-        // end up as a lone "-" or start with one.
+        // The result can be empty; BuildDocumentName then leaves that part out of the name.
         return cleaned.Trim('-');
     }
 }
