@@ -62,7 +62,7 @@ public static class EetFormat
     /// <summary>
     /// Vyloží zadaný čas jako pražský a doplní k němu offset pásma Europe/Prague.
     /// </summary>
-    public static System.DateTimeOffset ZPrazskehoCasu(System.DateTime mistni)
+    public static DateTimeOffset ZPrazskehoCasu(DateTime mistni)
     {
         // Resetting Kind makes GetUtcOffset read the value as Prague wall time. A Utc or Local
         // Kind would otherwise be converted first.

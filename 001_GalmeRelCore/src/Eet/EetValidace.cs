@@ -19,13 +19,13 @@ public sealed class EetValidaceException : Exception
     /// <summary>
     /// The message joins all errors with spaces; the list itself stays available through Chyby.
     /// </summary>
-    public EetValidaceException(System.Collections.Generic.IReadOnlyList<string> chyby)
+    public EetValidaceException(IReadOnlyList<string> chyby)
         : base("E-tržba neprošla kontrolou: " + string.Join(" ", chyby))
     {
         Chyby = chyby;
     }
 
-    public System.Collections.Generic.IReadOnlyList<string> Chyby { get; }
+    public IReadOnlyList<string> Chyby { get; }
 }
 
 /// <summary>
@@ -135,7 +135,7 @@ public static class EetValidator
         }
         // 99 999 999.99 passes while 100 000 000.00 fails; negative amounts are allowed within the
         // same bound.
-        if (decimal.Abs(hodnota) >= 100_000_000m)
+        if (decimal.Abs(hodnota) >= EetFormat.HraniceCastky)
             v.Chyby.Add(nazev + " musí být v absolutní hodnotě menší než 100 milionů Kč.");
     }
 }

@@ -170,7 +170,7 @@ public static class EetZprava
         var signed = new WsuSignedXml(doc);
         signed.SigningKey = klic;
         signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
-        signed.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
+        signed.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
 
         // The inclusive prefix list can only be set after the canonicalization URL is assigned,
         // since that assignment creates the transform object.
@@ -178,7 +178,7 @@ public static class EetZprava
             c14n.InclusiveNamespacesPrefixList = PrefixySignedInfo;
 
         var refBody = new Reference("#" + bodyId);
-        refBody.DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256";
+        refBody.DigestMethod = SignedXml.XmlDsigSHA256Url;
         refBody.AddTransform(new XmlDsigExcC14NTransform(PrefixyReference));
         signed.AddReference(refBody);
 

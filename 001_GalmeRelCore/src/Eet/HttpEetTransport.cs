@@ -35,7 +35,7 @@ public sealed class HttpEetTransport : IEetTransport
         // Replaces the default content type of StringContent so the charset matches the encoding
         // used.
         pozadavek.Content.Headers.ContentType = MediaTypeHeaderValue.Parse("text/xml; charset=utf-8");
-        pozadavek.Headers.TryAddWithoutValidation("SOAPAction", "http://fs.gov.cz/eet/OdeslaniTrzby");
+        pozadavek.Headers.TryAddWithoutValidation("SOAPAction", EetZprava.SoapAction);
         pozadavek.Headers.UserAgent.ParseAdd("Zaucto-EET/1.0");
 
         try

@@ -25,5 +25,5 @@ public static class MenaPrepocet
     public static decimal? NaKc(decimal castka, string? mena, decimal? kurz) =>
         !JeCiziMena(mena) ? castka
         : kurz is > 0 ? VatCalculator.Haler(castka * kurz.Value)
-        : (decimal?)null;
+        : null;
 }

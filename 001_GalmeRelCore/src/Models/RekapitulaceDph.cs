@@ -26,7 +26,7 @@ public static class RekapitulaceDph
                 var sazba = g.Key;
                 // In a foreign currency, DphKc can still be null when the rate is missing or not
                 // positive, because NaKc returns null in that case.
-                var dphKc = !ciziMena ? (decimal?)null : MenaPrepocet.NaKc(dph, mena, kurz);
+                var dphKc = !ciziMena ? null : MenaPrepocet.NaKc(dph, mena, kurz);
                 return new RadekRekapitulaceDph(
                     sazba,
                     g.Sum(p => p.CelkemBez),

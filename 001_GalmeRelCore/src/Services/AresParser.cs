@@ -29,13 +29,13 @@ public static class AresParser
         int remainder = sum % 11;
         // Remainder 0 maps to check digit 1 and remainder 1 to 0, because 11 minus those would
         // give 11 or 10, which are not single digits.
-        int decoded = remainder switch
+        int checkDigit = remainder switch
         {
             0 => 1,
             1 => 0,
             _ => 11 - remainder
         };
-        return decoded == s[7] - '0';
+        return checkDigit == s[7] - '0';
     }
 
     /// <summary>Odstraní mezery a doplní nuly zleva na 8 míst.</summary>
@@ -123,11 +123,11 @@ public static class AresParser
             // (s vnitřním spisovaZnacka), nebo jako string.
             // Procházíme všechny dalsiUdaje a vracíme první neprázdnou spisovou značku.
             string? spisovaZnacka = null;
-            if (root.TryGetProperty("dalsiUdaje", out var du) && du.ValueKind == JsonValueKind.Array)
+            if (root.TryGetProperty("dalsiUdaje", out var dalsiUdaje) && dalsiUdaje.ValueKind == JsonValueKind.Array)
             {
-                foreach (var du2 in du.EnumerateArray())
+                foreach (var udaj in dalsiUdaje.EnumerateArray())
                 {
-                    if (du2.TryGetProperty("spisovaZnacka", out var sz))
+                    if (udaj.TryGetProperty("spisovaZnacka", out var sz))
                     {
                         // Only the first element of an array is examined; later elements are
                         // ignored.

@@ -28,14 +28,14 @@ public static class BankAccountValidator
     public static (bool IsValid, string Normalized, string? Error) Validate(string? account, string? bankCode)
     {
         var acc = (account ?? "").Trim();
-        var bic = (bankCode ?? "").Trim();
+        var bank = (bankCode ?? "").Trim();
         // Both fields empty counts as valid with an empty normalized value, since an account is
         // optional.
-        if (acc.Length == 0 && bic.Length == 0) return (true, "", null);
+        if (acc.Length == 0 && bank.Length == 0) return (true, "", null);
         if (acc.Length == 0) return (false, acc, "Pokud zadáváte kód banky, vyplňte i číslo účtu.");
-        if (bic.Length == 0) return (false, acc, "Pokud zadáváte číslo účtu, vyplňte i kód banky.");
+        if (bank.Length == 0) return (false, acc, "Pokud zadáváte číslo účtu, vyplňte i kód banky.");
 
-        if (bic.Length != 4 || !AllDigits(bic))
+        if (bank.Length != 4 || !AllDigits(bank))
             return (false, acc, "Kód banky musí být čtyřmístné číslo.");
 
         // Rozdělit na prefix a číslo
@@ -69,10 +69,10 @@ public static class BankAccountValidator
         if (!IsModulo11Valid(number, NumberWeights))
             return (false, acc, "Neplatný kontrolní součet čísla účtu.");
 
-        // Normalizace: vždy "[prefix-]number/BIC" bez mezer
+        // Normalizace: vždy "[prefix-]number/bankCode" bez mezer
         string normalized = prefix.Length > 0
-            ? $"{prefix}-{number}/{bic}"
-            : $"{number}/{bic}";
+            ? $"{prefix}-{number}/{bank}"
+            : $"{number}/{bank}";
         return (true, normalized, null);
     }
 

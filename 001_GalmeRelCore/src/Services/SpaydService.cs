@@ -61,14 +61,13 @@ public class SpaydService : ISpaydService
 
     public string? GenerateSpaydFromAccount(string? ucet, string? kodBanky, string? iban, decimal amount, string? vs, string? ks, string? message, string currencyCode = "CZK")
     {
-        var iban2 = iban;
         // If the account cannot be converted, the null IBAN makes GenerateSpayd return null as
         // well.
-        if (string.IsNullOrWhiteSpace(iban2))
+        if (string.IsNullOrWhiteSpace(iban))
         {
-            iban2 = ConvertToIban(ucet, kodBanky);
+            iban = ConvertToIban(ucet, kodBanky);
         }
-        return GenerateSpayd(iban2!, amount, vs, ks, message, currencyCode);
+        return GenerateSpayd(iban!, amount, vs, ks, message, currencyCode);
     }
 
     /// <summary>
@@ -88,11 +87,11 @@ public class SpaydService : ISpaydService
 
         string cislo;
         string predcislo;
-        var pom = ucetClean.IndexOf('-');
-        if (pom >= 0)
+        var pomlcka = ucetClean.IndexOf('-');
+        if (pomlcka >= 0)
         {
-            predcislo = ucetClean.Substring(0, pom);
-            cislo = ucetClean.Substring(pom + 1);
+            predcislo = ucetClean.Substring(0, pomlcka);
+            cislo = ucetClean.Substring(pomlcka + 1);
         }
         else
         {

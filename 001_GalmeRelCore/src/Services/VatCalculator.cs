@@ -31,7 +31,7 @@ public class VatCalculator
     {
         // The VAT share of a gross price is rate / (100 + rate). For 21 %, 121 gross gives 21.00
         // VAT and 100.00 net.
-        var rateCoef = (decimal)vatRatePercent / (100m + vatRatePercent);
+        var rateCoef = vatRatePercent / (100m + vatRatePercent);
         var unitGross = Haler(grossUnitPrice);
         var unitVat = Haler(unitGross * rateCoef);
         // Net is the remainder, so net + VAT always equals the rounded gross exactly.
@@ -47,12 +47,12 @@ public class VatCalculator
     /// <summary>
     /// Sečte netto, DPH a brutto položek a součty zaokrouhlí na haléře.
     /// </summary>
-    public (decimal NetZaplatit, decimal Saldo, decimal Vypis) SumLineItems(IEnumerable<(decimal Net, decimal Vat, decimal Gross)> items)
+    public (decimal Net, decimal Vat, decimal Gross) SumLineItems(IEnumerable<(decimal Net, decimal Vat, decimal Gross)> items)
     {
         decimal n = 0, v = 0, g = 0;
         // The items are summed unrounded and rounded once at the end. An empty sequence gives
         // three zeros.
-        foreach (var (Net, Vat, Gross) in items) { n += Net; v += Vat; g += Gross; }
+        foreach (var (net, vat, gross) in items) { n += net; v += vat; g += gross; }
         return (Haler(n), Haler(v), Haler(g));
     }
 
