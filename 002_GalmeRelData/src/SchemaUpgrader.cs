@@ -1,5 +1,10 @@
+using System.Data;
+using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
 
 namespace GalmeRel.Data;
 
@@ -29,7 +34,7 @@ public static class SchemaUpgrader
         var conn = db.Database.GetDbConnection();
         // Only a connection opened here is closed again in finally; one the caller already had
         // open stays open.
-        var bylOtevreno = conn.State == System.Data.ConnectionState.Open;
+        var bylOtevreno = conn.State == ConnectionState.Open;
         if (!bylOtevreno)
             conn.Open();
         try
@@ -67,7 +72,7 @@ public static class SchemaUpgrader
     /// <summary>
     /// Vytvoří tabulky (a jejich indexy), které jsou v modelu, ale v databázi chybí.
     /// </summary>
-    private static void DoplnitTabulky(AppDbContext db, System.Data.Common.DbConnection conn)
+    private static void DoplnitTabulky(AppDbContext db, DbConnection conn)
     {
         var existujici = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         using (var cmd = conn.CreateCommand())
@@ -78,26 +83,25 @@ public static class SchemaUpgrader
                 existujici.Add(reader.GetString(0));
         }
 
-        var modelDB = db.GetService<Microsoft.EntityFrameworkCore.Metadata.IDesignTimeModel>();
-        var model = modelDB.Model;
+        var model = db.GetService<IDesignTimeModel>().Model;
         // Diffing against a null source yields create operations for the whole model, of which
         // only tables absent from the file are kept.
-        var rozdily = db.GetService<Microsoft.EntityFrameworkCore.Migrations.IMigrationsModelDiffer>()
+        var rozdily = db.GetService<IMigrationsModelDiffer>()
             .GetDifferences(null, model.GetRelationalModel());
 
-        var chybejiciTabulky = rozdily.OfType<Microsoft.EntityFrameworkCore.Migrations.Operations.CreateTableOperation>()
+        var chybejiciTabulky = rozdily.OfType<CreateTableOperation>()
             .Where(t => !existujici.Contains(t.Name))
             .ToList();
         if (chybejiciTabulky.Count == 0) return;
 
         var jmenaChybejicich = chybejiciTabulky.Select(t => t.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var pridat = new List<Microsoft.EntityFrameworkCore.Migrations.Operations.MigrationOperation>(chybejiciTabulky);
+        var pridat = new List<MigrationOperation>(chybejiciTabulky);
         // Only indexes belonging to newly created tables are added; indexes on existing tables are
         // left as they are.
-        pridat.AddRange(rozdily.OfType<Microsoft.EntityFrameworkCore.Migrations.Operations.CreateIndexOperation>()
+        pridat.AddRange(rozdily.OfType<CreateIndexOperation>()
             .Where(i => jmenaChybejicich.Contains(i.Table)));
 
-        var generator = db.GetService<Microsoft.EntityFrameworkCore.Migrations.IMigrationsSqlGenerator>();
+        var generator = db.GetService<IMigrationsSqlGenerator>();
         // Generated SQL is run statement by statement on the raw connection without a transaction,
         // so a failure can leave some tables created.
         foreach (var prikaz in generator.Generate(pridat, model))
@@ -108,7 +112,7 @@ public static class SchemaUpgrader
         }
     }
 
-    private static HashSet<string> NactiSloupce(System.Data.Common.DbConnection conn, string tabulka)
+    private static HashSet<string> NactiSloupce(DbConnection conn, string tabulka)
     {
         var sloupce = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         using (var cmd = conn.CreateCommand())

@@ -203,7 +203,7 @@ public class EfInvoiceService : IInvoiceService
         existing.FirmaInfoId = invoice.FirmaInfoId;
         existing.KodAdresare = invoice.KodAdresare;
         // Zrušená faktura se prostým uložením nevrací do jiného stavu.
-        if (existing.Stav != "Zrušeno")
+        if (existing.Stav != StavFaktury.Zruseno)
         {
             existing.Stav = invoice.Stav;
         }
@@ -216,22 +216,22 @@ public class EfInvoiceService : IInvoiceService
         existing.CenaCelSDph = invoice.CenaCelSDph;
         if (cenaSeZmenila)
         {
-            var platbyZmenenehoCisla = await _db.FakturyVydanePlatby
+            var platby = await _db.FakturyVydanePlatby
                 .Where(p => p.FakturaVydanaId == existing.Id)
                 .Select(p => new { p.Zaplaceno, p.DatumZaplaceni })
                 .ToListAsync();
             // With no payments on record, the status stays as it was set from the input above.
-            if (platbyZmenenehoCisla.Count > 0)
+            if (platby.Count > 0)
             {
                 existing.Stav = StavFaktury.PoZmeneCastky(
                     existing.Stav,
-                    platbyZmenenehoCisla.Sum(p => p.Zaplaceno),
+                    platby.Sum(p => p.Zaplaceno),
                     existing.CenaCelSDph);
                 // This uses the status just recalculated, so the payment date follows the new
                 // status, not the one sent in.
                 existing.DatumZaplaceni = DatumZaplaceniPodleStavu(
                     existing.Stav, existing.DatumZaplaceni,
-                    platbyZmenenehoCisla.Select(p => p.DatumZaplaceni));
+                    platby.Select(p => p.DatumZaplaceni));
             }
         }
         existing.DokladTyp = invoice.DokladTyp;
@@ -280,7 +280,7 @@ public class EfInvoiceService : IInvoiceService
         existing.FirmaInfoId = invoice.FirmaInfoId;
         existing.KodAdresare = invoice.KodAdresare;
         // Zrušená faktura se prostým uložením nevrací do jiného stavu.
-        if (existing.Stav != "Zrušeno")
+        if (existing.Stav != StavFaktury.Zruseno)
         {
             existing.Stav = invoice.Stav;
         }
@@ -293,19 +293,19 @@ public class EfInvoiceService : IInvoiceService
         existing.CenaCelSDph = invoice.CenaCelSDph;
         if (cenaSeZmenila)
         {
-            var platbyZmenenehoCisla = await _db.FakturyPrijatePlatby
+            var platby = await _db.FakturyPrijatePlatby
                 .Where(p => p.FakturaPrijataId == existing.Id)
                 .Select(p => new { p.Zaplaceno, p.DatumZaplaceni })
                 .ToListAsync();
-            if (platbyZmenenehoCisla.Count > 0)
+            if (platby.Count > 0)
             {
                 existing.Stav = StavFaktury.PoZmeneCastky(
                     existing.Stav,
-                    platbyZmenenehoCisla.Sum(p => p.Zaplaceno),
+                    platby.Sum(p => p.Zaplaceno),
                     existing.CenaCelSDph);
                 existing.DatumZaplaceni = DatumZaplaceniPodleStavu(
                     existing.Stav, existing.DatumZaplaceni,
-                    platbyZmenenehoCisla.Select(p => p.DatumZaplaceni));
+                    platby.Select(p => p.DatumZaplaceni));
             }
         }
         existing.DokladTyp = invoice.DokladTyp;
@@ -341,7 +341,7 @@ public class EfInvoiceService : IInvoiceService
         string stav, DateTime? soucasne, IEnumerable<DateTime?> datumyPlateb)
     {
         if (!StavFaktury.JeOdvozenyZPlateb(stav)) return soucasne;
-        if (stav != "Zaplaceno") return null;
+        if (stav != StavFaktury.Zaplaceno) return null;
         // Max skips null dates and returns null when every payment date is null. Example: dates 3
         // March, null, 10 March give 10 March.
         return soucasne ?? datumyPlateb.Max();
@@ -367,9 +367,9 @@ public class EfInvoiceService : IInvoiceService
         // Zrušená faktura se nemaže, jen se označí stavem a datem zrušení.
         var invoice = await _db.FakturyVydane.FirstOrDefaultAsync(f => f.Id == id);
         // Cancelling again is a no-op, so the original DatumZruseni is kept.
-        if (invoice is null || invoice.Stav == "Zrušeno") return;
+        if (invoice is null || invoice.Stav == StavFaktury.Zruseno) return;
 
-        invoice.Stav = "Zrušeno";
+        invoice.Stav = StavFaktury.Zruseno;
         invoice.DatumZruseni = DateTime.Today;
         await _db.SaveChangesAsync();
     }

@@ -31,7 +31,7 @@ public class EfPaymentService : IPaymentService
         var vydana = doklad as FakturaVydana;
         var prijata = doklad as FakturaPrijata;
         var stav = vydana != null ? vydana.Stav : prijata?.Stav;
-        if (stav == "Zrušeno")
+        if (stav == StavFaktury.Zruseno)
             throw new InvalidOperationException(
                 "Doklad je stornovaný — platbu k němu nelze zapsat.");
     }

@@ -34,7 +34,7 @@ public class EfPohodaExportService : IPohodaExportService
         var faktury = await _db.FakturyVydane
             .Include(f => f.Adresar)
             .Include(f => f.Polozky)
-            .Where(f => f.FirmaInfoId == firmaInfoId && f.Stav != "Zrušeno" &&
+            .Where(f => f.FirmaInfoId == firmaInfoId && f.Stav != StavFaktury.Zruseno &&
                 ((f.DatumUzdp.HasValue && f.DatumUzdp.Value >= datumOd && f.DatumUzdp.Value <= datumDo) ||
                  (!f.DatumUzdp.HasValue && f.DatumVydani.HasValue && f.DatumVydani.Value >= datumOd && f.DatumVydani.Value <= datumDo)))
             .OrderBy(f => f.DatumUzdp)

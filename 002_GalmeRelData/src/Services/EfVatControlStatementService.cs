@@ -197,7 +197,7 @@ public class EfVatControlStatementService : IVatControlStatementService
         // Tady je filtr na FirmaInfoId povinný — jinak by se do KH1 nasypaly faktury ze všech
         // firem v databázi (multi-firma aplikace). Zrušené faktury do hlášení nepatří.
         var fakturyPrijate = await _db.FakturyPrijate
-            .Where(f => f.Stav != "Zrušeno")
+            .Where(f => f.Stav != StavFaktury.Zruseno)
             .Where(f => f.FirmaInfoId == firmaInfoId)
             .Where(f => (f.DatumUzdp.HasValue && f.DatumUzdp.Value >= odDatum && f.DatumUzdp.Value <= doDatum)
                         || (!f.DatumUzdp.HasValue && f.DatumVydani.HasValue && f.DatumVydani.Value >= odDatum && f.DatumVydani.Value <= doDatum))
@@ -363,16 +363,16 @@ public class EfVatControlStatementService : IVatControlStatementService
         // A.4
         foreach (var r in report.A4)
         {
-            var rel = new XElement("VetaA4",
+            var veta = new XElement("VetaA4",
                 new XAttribute("c_radku", r.CRadku),
                 new XAttribute("dic_odb", OdstranPrefixCz(r.DicProtistrany)),
                 new XAttribute("c_evid_dd", r.CEvidDd),
                 new XAttribute("dppd", Datum(r.Dppd))
             );
-            PridejCastky(rel, r.ZakladDane1, r.Dan1, r.ZakladDane2, r.Dan2, r.ZakladDane3, r.Dan3);
-            rel.Add(new XAttribute("kod_rezim_pl", r.KodRezimuPl ?? 0));
-            rel.Add(new XAttribute("zdph_44", r.Zdph44));
-            dphkh1.Add(rel);
+            PridejCastky(veta, r.ZakladDane1, r.Dan1, r.ZakladDane2, r.Dan2, r.ZakladDane3, r.Dan3);
+            veta.Add(new XAttribute("kod_rezim_pl", r.KodRezimuPl ?? 0));
+            veta.Add(new XAttribute("zdph_44", r.Zdph44));
+            dphkh1.Add(veta);
         }
 
         // A.5 (souhrn) — vyloučíme pokud je prázdný
@@ -387,30 +387,30 @@ public class EfVatControlStatementService : IVatControlStatementService
         // B.1 — přijatá tuzemská plnění s přenesenou daňovou povinností.
         foreach (var r in report.B1)
         {
-            var q = new XElement("VetaB1",
+            var veta = new XElement("VetaB1",
                 new XAttribute("c_radku", r.CRadku),
                 new XAttribute("dic_dod", OdstranPrefixCz(r.DicProtistrany)),
                 new XAttribute("c_evid_dd", r.CEvidDd),
                 new XAttribute("duzp", Datum(r.Dppd))
             );
-            PridejCastky(q, r.ZakladDane1, r.Dan1, r.ZakladDane2, r.Dan2, r.ZakladDane3, r.Dan3);
-            q.Add(new XAttribute("kod_pred_pl", r.KodPredmetuPlneni ?? string.Empty));
-            dphkh1.Add(q);
+            PridejCastky(veta, r.ZakladDane1, r.Dan1, r.ZakladDane2, r.Dan2, r.ZakladDane3, r.Dan3);
+            veta.Add(new XAttribute("kod_pred_pl", r.KodPredmetuPlneni ?? string.Empty));
+            dphkh1.Add(veta);
         }
 
         // B.2
         foreach (var r in report.B2)
         {
-            var q = new XElement("VetaB2",
+            var veta = new XElement("VetaB2",
                 new XAttribute("c_radku", r.CRadku),
                 new XAttribute("dic_dod", OdstranPrefixCz(r.DicProtistrany)),
                 new XAttribute("c_evid_dd", r.CEvidDd),
                 new XAttribute("dppd", Datum(r.Dppd))
             );
-            PridejCastky(q, r.ZakladDane1, r.Dan1, r.ZakladDane2, r.Dan2, r.ZakladDane3, r.Dan3);
-            q.Add(new XAttribute("pomer", r.Pomer));
-            q.Add(new XAttribute("zdph_44", r.Zdph44));
-            dphkh1.Add(q);
+            PridejCastky(veta, r.ZakladDane1, r.Dan1, r.ZakladDane2, r.Dan2, r.ZakladDane3, r.Dan3);
+            veta.Add(new XAttribute("pomer", r.Pomer));
+            veta.Add(new XAttribute("zdph_44", r.Zdph44));
+            dphkh1.Add(veta);
         }
 
         // B.3
@@ -475,16 +475,16 @@ public class EfVatControlStatementService : IVatControlStatementService
     /// Pokud je kurz roven 1 (CZK), nedělá nic.
     /// </summary>
     private static (decimal z21, decimal d21, decimal z12, decimal d12, decimal z10, decimal d10) Prepocti(
-        (decimal cb21, decimal ch21, decimal cb12, decimal ch12, decimal cb10, decimal ch10) c, decimal k)
+        (decimal z21, decimal d21, decimal z12, decimal d12, decimal z10, decimal d10) c, decimal k)
     {
         if (k == 1m) return c;
         // Each of the six sums is multiplied by the rate and rounded to haléře separately, so base
         // plus tax in crowns can differ by a haléř from the converted invoice total. Example: base
         // 1 000.00 at rate 24.537 gives 24 537.00 Kč.
         return (
-            VatCalculator.Haler(c.cb21 * k), VatCalculator.Haler(c.ch21 * k),
-            VatCalculator.Haler(c.cb12 * k), VatCalculator.Haler(c.ch12 * k),
-            VatCalculator.Haler(c.cb10 * k), VatCalculator.Haler(c.ch10 * k)
+            VatCalculator.Haler(c.z21 * k), VatCalculator.Haler(c.d21 * k),
+            VatCalculator.Haler(c.z12 * k), VatCalculator.Haler(c.d12 * k),
+            VatCalculator.Haler(c.z10 * k), VatCalculator.Haler(c.d10 * k)
         );
     }
 
@@ -519,49 +519,48 @@ public class EfVatControlStatementService : IVatControlStatementService
             return null;
         }
 
-        var row = new VatControlLineItem
+        return new VatControlLineItem
         {
             DicProtistrany = dic,
             CEvidDd = OmezDelku(cisloFaktury ?? string.Empty, 60),
             Dppd = (duzp ?? DateTime.Today).Date,
             KodPredmetuPlneni = kod.Kod
         };
-        return row;
     }
 
     /// <summary>Souhrn základu/DPH vydaných položek ve třech sazbách DPH (21/12/10).</summary>
-    private static (decimal cb21, decimal ch21, decimal cb12, decimal ch12, decimal cb10, decimal ch10) AgregujPolozkyVydane(IEnumerable<SkladZbozi> polozky)
+    private static (decimal z21, decimal d21, decimal z12, decimal d12, decimal z10, decimal d10) AgregujPolozkyVydane(IEnumerable<SkladZbozi> polozky)
     {
-        decimal cb21 = 0, ch21 = 0, cb12 = 0, ch12 = 0, cb10 = 0, ch10 = 0;
+        decimal z21 = 0, d21 = 0, z12 = 0, d12 = 0, z10 = 0, d10 = 0;
         foreach (var p in polozky)
         {
             switch (p.DphPr)
             {
-                case 21: cb21 += p.CelkemBez; ch21 += p.CelkemDph; break;
-                case 12: cb12 += p.CelkemBez; ch12 += p.CelkemDph; break;
-                case 15: cb12 += p.CelkemBez; ch12 += p.CelkemDph; break;
-                case 10: cb10 += p.CelkemBez; ch10 += p.CelkemDph; break;
+                case 21: z21 += p.CelkemBez; d21 += p.CelkemDph; break;
+                case 12: z12 += p.CelkemBez; d12 += p.CelkemDph; break;
+                case 15: z12 += p.CelkemBez; d12 += p.CelkemDph; break;
+                case 10: z10 += p.CelkemBez; d10 += p.CelkemDph; break;
                 default: break;
             }
         }
-        return (cb21, ch21, cb12, ch12, cb10, ch10);
+        return (z21, d21, z12, d12, z10, d10);
     }
 
-    private static (decimal cb21, decimal ch21, decimal cb12, decimal ch12, decimal cb10, decimal ch10) AgregujPolozkyPrijate(IEnumerable<SkladZboziPrijata> polozky)
+    private static (decimal z21, decimal d21, decimal z12, decimal d12, decimal z10, decimal d10) AgregujPolozkyPrijate(IEnumerable<SkladZboziPrijata> polozky)
     {
-        decimal cb21 = 0, ch21 = 0, cb12 = 0, ch12 = 0, cb10 = 0, ch10 = 0;
+        decimal z21 = 0, d21 = 0, z12 = 0, d12 = 0, z10 = 0, d10 = 0;
         foreach (var p in polozky)
         {
             switch (p.DphPr)
             {
-                case 21: cb21 += p.CelkemBez; ch21 += p.CelkemDph; break;
-                case 12: cb12 += p.CelkemBez; ch12 += p.CelkemDph; break;
-                case 15: cb12 += p.CelkemBez; ch12 += p.CelkemDph; break;
-                case 10: cb10 += p.CelkemBez; ch10 += p.CelkemDph; break;
+                case 21: z21 += p.CelkemBez; d21 += p.CelkemDph; break;
+                case 12: z12 += p.CelkemBez; d12 += p.CelkemDph; break;
+                case 15: z12 += p.CelkemBez; d12 += p.CelkemDph; break;
+                case 10: z10 += p.CelkemBez; d10 += p.CelkemDph; break;
                 default: break;
             }
         }
-        return (cb21, ch21, cb12, ch12, cb10, ch10);
+        return (z21, d21, z12, d12, z10, d10);
     }
 
     /// Zaokrouhlí všechny hodnoty daného řádku na celé Kč pomocí AwayFromZero.

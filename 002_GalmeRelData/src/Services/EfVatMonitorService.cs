@@ -82,12 +82,12 @@ public class EfVatMonitorService : IVatMonitorService
 
             // Datum prvního překročení limitů v běžném roce.
             if (result.DatumPrekroceniRocniho == null
-                && result.Obrat > 2_000_000m)
+                && result.Obrat > VatMonitorResult.LimitRocni)
             {
                 result.DatumPrekroceniRocniho = f.Den!.Value.Date;
             }
             if (result.DatumPrekroceniOkamziteho == null
-                && result.Obrat > 2_536_500m)
+                && result.Obrat > VatMonitorResult.LimitOkamzity)
             {
                 result.DatumPrekroceniOkamziteho = f.Den!.Value.Date;
             }
