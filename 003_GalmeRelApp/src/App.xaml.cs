@@ -32,9 +32,8 @@ public partial class App : Application
         AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
         TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
 
-        // Setup DI — data v uživatelských úložištích (%LOCALAPPDATA% / %APPDATA%).
-        // Nejdřív zkusí krátkou cestu C:\GalreVel\; jinak fallback na %LOCALAPPDATA%.
-        // Jednorázově zkopíruje starou databázi a recepty z instalační složky
+        // Setup DI — data v uživatelské složce (UserDataPaths.Root, %LOCALAPPDATA%).
+        // Jednorázově zkopíruje starou databázi z instalační složky
         // (C:\Program Files\Galrevel\, kde aplikace nemá zápis) do nového místa.
         UserDataPaths.MigrateFromBaseDirectoryIfNeeded();
 
@@ -74,13 +73,12 @@ public partial class App : Application
         services.AddSingleton<IAdsService, HttpAdsService>();
         services.AddSingleton<IAresLookupService, HttpAresLookupService>();
         services.AddSingleton<ICnbRateService, CnbRateService>(); // kurzy ČNB (výpočet + EET)
-        // EET (Evidence tržeb) — spojení s FÚ a websocket server
+        // EET (Evidence tržeb) — spojení s FÚ
         services.AddSingleton<Core.Eet.IEetTransport, Core.Eet.HttpEetTransport>();
         services.AddSingleton<Core.Eet.IEetKlient, Core.Eet.EetKlient>();
         services.AddSingleton<ISecretProtector, DpapiSecretProtector>();
-        // Jeden sdílený worker: odesílá frontu ihned, nabízí eKasu websocket
-        // (služka vyvolá ihned) a reaguje na signál odeslání — žádný duplicitní
-        // websocket, žádný dodatečný polling.
+        // Jeden sdílený worker: odesílá frontu ihned po startu, pak každou minutu
+        // a hned po signálu nové tržby.
         services.AddSingleton<EetFrontaWorker>();
         // Resolves the already registered worker, so the signal interface and the worker are one
         // instance. A separate registration would create a second worker.

@@ -59,11 +59,10 @@ public class HttpAdsService : IAdsService
             _ = CacheImagesAsync(payload.Ads);
             return payload;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // The exception is discarded; any failure, including bad JSON, falls back to the
             // cache.
-            _ = ex;
             try
             {
                 if (File.Exists(CachePath))

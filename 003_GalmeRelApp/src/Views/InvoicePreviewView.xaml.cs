@@ -51,7 +51,7 @@ public partial class InvoicePreviewView : UserControl
     }
 
     // =========================
-    // ULOŽENÍ PDF (REÁLNÉ)
+    // ULOŽENÍ PDF
     // =========================
     private void SavePdfButton_Click(object sender, RoutedEventArgs e)
     {

@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     /// The URL fallback order is the current ad's target, then the checkout URL, then the product
     /// page. If all three are blank, nothing opens.
     /// </summary>
-    private async void Banner_Click(object sender, MouseButtonEventArgs e)
+    private void Banner_Click(object sender, MouseButtonEventArgs e)
     {
         if (DataContext is not MainViewModel vm)
             return;
@@ -47,7 +47,5 @@ public partial class MainWindow : Window
         {
             // ignorovat
         }
-
-        await System.Threading.Tasks.Task.CompletedTask;
     }
 }

@@ -19,7 +19,7 @@ public partial class WelcomeWizardView : Window
         if (e.NewValue is WelcomeWizardViewModel vm)
         {
             // Close the wizard window when the wizard finishes
-            vm.OnFinishedAction = new System.Action(this.Close);
+            vm.OnFinishedAction = Close;
         }
     }
 }
