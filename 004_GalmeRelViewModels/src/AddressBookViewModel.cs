@@ -15,7 +15,7 @@ public partial class AddressBookViewModel : ViewModelBase
     private readonly IAddressBookService _addressBookService;
     private readonly IInvoiceService _invoiceService;
     private readonly ISettingsService _settingsService;
-    private readonly GalmeRel.Core.Services.IAresLookupService _aresService;
+    private readonly IAresLookupService _aresService;
 
     public PaginationViewModel Paging { get; }
 
@@ -50,7 +50,7 @@ public partial class AddressBookViewModel : ViewModelBase
         IAddressBookService addressBookService,
         IInvoiceService invoiceService,
         ISettingsService settingsService,
-        GalmeRel.Core.Services.IAresLookupService aresService)
+        IAresLookupService aresService)
     {
         _addressBookService = addressBookService;
         _invoiceService = invoiceService;

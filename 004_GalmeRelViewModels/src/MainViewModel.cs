@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Reflection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using GalmeRel.Core.Entities;
 using GalmeRel.Core.Services;
 using GalmeRel.ViewModels.Base;
 
@@ -36,10 +37,10 @@ public partial class MainViewModel : ViewModelBase
         "v" + (Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.0.0");
 
     [ObservableProperty]
-    private ObservableCollection<Core.Entities.AdBanner> _activeAds = new();
+    private ObservableCollection<AdBanner> _activeAds = new();
 
     [ObservableProperty]
-    private Core.Entities.AdBanner? _currentAd;
+    private AdBanner? _currentAd;
 
     [ObservableProperty]
     private string _stripeCheckoutUrl = string.Empty;
@@ -91,12 +92,12 @@ public partial class MainViewModel : ViewModelBase
         // product URLs keep their previous values.
         if (!payload.GlobalEnabled)
         {
-            ActiveAds = new ObservableCollection<Core.Entities.AdBanner>();
+            ActiveAds = new ObservableCollection<AdBanner>();
             CurrentAd = null;
             return;
         }
 
-        ActiveAds = new ObservableCollection<Core.Entities.AdBanner>(payload.Ads);
+        ActiveAds = new ObservableCollection<AdBanner>(payload.Ads);
         StripeCheckoutUrl = payload.StripeCheckoutUrl;
         // A blank URL from the payload keeps the current product page URL.
         if (!string.IsNullOrWhiteSpace(payload.ProductPageUrl))
@@ -113,7 +114,7 @@ public partial class MainViewModel : ViewModelBase
         _ => PickWeightedAd(CurrentAd)
     };
 
-    private Core.Entities.AdBanner? PickWeightedAd(Core.Entities.AdBanner? avoid)
+    private AdBanner? PickWeightedAd(AdBanner? avoid)
     {
         if (ActiveAds.Count == 0) return null;
 

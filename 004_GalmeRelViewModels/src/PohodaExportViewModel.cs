@@ -4,14 +4,13 @@ using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalmeRel.Core.Entities;
-using GalmeRel;
 using GalmeRel.ViewModels.Base;
 using GalmeRel.Core.Services;
 
 namespace GalmeRel.ViewModels;
 
 /// <summary>
-/// VM pro dialog "Export do Pohody" (Phase 4 #1).
+/// VM pro dialog "Export do Pohody".
 /// </summary>
 public partial class PohodaExportViewModel : ViewModelBase
 {

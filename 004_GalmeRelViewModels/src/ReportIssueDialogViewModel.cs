@@ -43,7 +43,7 @@ public partial class ReportIssueDialogViewModel : DialogViewModelBase
             var version = Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "?";
 
             string? machineId = IncludeMachineId
-                ? GalmeRel.Core.Services.MachineIdentifier.GetMachineId()
+                ? MachineIdentifier.GetMachineId()
                 : null;
 
             string? logTail = IncludeLogTail

@@ -46,7 +46,6 @@ public partial class PaginationViewModel : ObservableObject
         ? "Žádné záznamy"
         : $"Stránka {CurrentPage} z {TotalPages}  |  Zobrazeno {Math.Min(PageSize, TotalCount - (CurrentPage - 1) * PageSize)} z {TotalCount}";
 
-#pragma warning disable CS1591 // Missing XML comment for publicly visible type or member
     [RelayCommand]
     private async Task NextPageAsync()
     {
@@ -54,7 +53,6 @@ public partial class PaginationViewModel : ObservableObject
         CurrentPage++;
         await _loadDataAsync();
     }
-#pragma warning restore CS1591 // Missing XML comment for publicly visible type or member
 
     [RelayCommand]
     private async Task PreviousPageAsync()
