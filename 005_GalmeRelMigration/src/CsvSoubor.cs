@@ -31,14 +31,13 @@ public static class CsvSoubor
             return string.Empty;
         var hodnota = reader.GetValue(i);
         // Binární sloupec (např. logo firmy) jde do CSV jako Base64, import ho převede zpět.
-        var text = hodnota is DateTime dt
+        return hodnota is DateTime dt
             ? dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
-            : hodnota is System.IFormattable f
+            : hodnota is IFormattable f
                 ? f.ToString(null, CultureInfo.InvariantCulture)
                 : hodnota is byte[] bajty
-                    ? System.Convert.ToBase64String(bajty)
+                    ? Convert.ToBase64String(bajty)
                     : hodnota.ToString() ?? string.Empty;
-        return text;
     }
 
     public static void ZapisRadek(TextWriter writer, IEnumerable<string> hodnoty)
@@ -71,7 +70,7 @@ public static class CsvSoubor
         {
             if (bunky.All(string.IsNullOrWhiteSpace))
                 continue;
-            var zaznam = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            var zaznam = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < hlavicka.Length && i < bunky.Count; i++)
             {
                 if (hlavicka[i].Length > 0)
